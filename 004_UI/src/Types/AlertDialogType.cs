@@ -1,0 +1,10 @@
+namespace UI.Types
+{
+    /// <summary>
+    /// Identifies which alert dialog content to show.
+    /// </summary>
+    public enum AlertDialogType 
+    {
+        ImageTextEmbeddingsModelDownload
+    }
+}

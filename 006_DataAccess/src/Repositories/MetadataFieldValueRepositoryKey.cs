@@ -1,0 +1,10 @@
+namespace DataAccess.Repositories;
+
+/// <summary>
+/// Tells default metadata value stores apart from custom ones.
+/// </summary>
+public enum MetadataFieldValueRepositoryKey
+{
+    Default,
+    Custom
+}

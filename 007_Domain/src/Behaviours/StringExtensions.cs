@@ -1,0 +1,24 @@
+using System.Globalization;
+using FenleNex.Win.SharedDependencies.Utilities.Option;
+
+namespace Domain.Behaviours;
+
+public static class StringExtensions
+{
+    /// <summary>
+    /// Invariant culture makes "." the only decimal mark, whatever the machine locale.
+    /// </summary>
+    public static Option<double> TryParseInvariantDouble(this string value)
+    {
+        if (!double.TryParse(
+            value,
+            NumberStyles.Float,
+            CultureInfo.InvariantCulture,
+            out double durationSeconds
+        ))
+        {
+            return Option.None<double>();
+        }
+        return Option.Some(durationSeconds);
+    }
+}

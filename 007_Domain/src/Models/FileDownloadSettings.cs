@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+
+namespace Domain.Models;
+
+/// <summary>
+/// BackoffSchedule is read-only; MaxRetries and the schedule are set independently here.
+/// </summary>
+public record FileDownloadSettings(
+    int CopyBufferSize,
+    int MaxRetries,
+    long ProgressByteThreshold,
+    TimeSpan ProgressTimeThreshold,
+    IReadOnlyList<TimeSpan> BackoffSchedule);

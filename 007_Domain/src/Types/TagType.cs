@@ -1,0 +1,11 @@
+namespace Domain.Types
+{
+    /// <summary>
+    /// USERCREATED is the first member and therefore the default value.
+    /// </summary>
+    public enum TagType
+    { 
+        USERCREATED,
+        AIGENERATED
+    }
+}

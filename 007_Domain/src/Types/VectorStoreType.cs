@@ -1,0 +1,10 @@
+namespace Domain.Types
+{
+    /// <summary>
+    /// SQLITE is the only member and the default value.
+    /// </summary>
+    public enum VectorStoreType
+    {
+        SQLITE
+    }
+}
