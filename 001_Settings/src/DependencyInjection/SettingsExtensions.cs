@@ -1,7 +1,7 @@
-namespace Settings.DependencyInjection;
-
 using Microsoft.Extensions.DependencyInjection;
 using Settings;
+
+namespace Settings.DependencyInjection;
 
 public static class SettingsExtensions {
   /// <summary>
@@ -9,7 +9,7 @@ public static class SettingsExtensions {
   /// ISettingsProvider must be registered separately.
   /// </summary>
   public static IServiceCollection AddSettings(this IServiceCollection services) {
-    services.AddSingleton<ISettings, Settings.Settings>();
+    services.AddSingleton<ISettings, Settings>();
     
     return services;
   }

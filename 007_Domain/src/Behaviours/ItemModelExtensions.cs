@@ -38,13 +38,12 @@ public static class ItemModelExtensions
             .GroupBy(itemModel => itemModel.Assets.GetAssetIdentityCollectionHash())
             .Select(group =>
             {
-                // The empty with-expression makes a copy, so the input item's StorageItems is left
-                // untouched.
-                ItemModel mergedItemModel = group.First() with { };
                 List<StorageItemModel> mergedStorageItemModels = [];
                 mergedStorageItemModels.AddRange(group
                     .SelectMany(itemModel => itemModel.StorageItems));
-                mergedItemModel.StorageItems = mergedStorageItemModels;
+                // The with-expression makes a copy, so the input item's StorageItems is left
+                // untouched.
+                ItemModel mergedItemModel = group.First() with { StorageItems = mergedStorageItemModels };
                 return mergedItemModel;
             })];
         return mergedItemModels;
@@ -163,8 +162,8 @@ public static class ItemModelExtensions
                     .Append(assetModel.FileName);
                 FileState newFileState = discoveredInParentNormalizedPaths
                     .Contains(assetNormalizedPath)
-                    ? FileState.Active
-                    : FileState.Missing;
+                    ? FileState.OK
+                    : FileState.MISSING;
                 // Only real state changes count, so items whose states already match are not
                 // returned.
                 if (newFileState != storageItemModel.FileState)

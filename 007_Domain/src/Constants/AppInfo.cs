@@ -54,9 +54,9 @@ public static class AppInfo
 
     public static FileDownloadSettings GetFileDownloadSettings()
     {
-        // Downloads retry up to three times, waiting 2, 5 and then 15 seconds. Only files of 1 MiB
-        // or more can resume, and progress is reported at most every 250 ms.
-        return new FileDownloadSettings(BufferSize: 81920, MaxAttempts: 3, ResumableDownloadMinimumFileSizeThreshold: 1024 * 1024, ProgressReportAgeLimit: TimeSpan.FromMilliseconds(250), RetryDelays: [TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(15)]);
+        // Downloads try up to three times, waiting 2, 5 and then 15 seconds. Progress is reported
+        // after each 1 MiB or 250 ms.
+        return new FileDownloadSettings(CopyBufferSize: 81920, MaxAttempts: 3, ProgressByteThreshold: 1024 * 1024, ProgressTimeThreshold: TimeSpan.FromMilliseconds(250), BackoffSchedule: [TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(15)]);
     }
 
     // File Paths and Locations
@@ -75,6 +75,10 @@ public static class AppInfo
     // Versioning
 
     public static ReleaseTypeEnum AppReleaseType => _appReleaseType;
+
+    public static Edition Edition => Edition.Canopy;
+    public static string VersionString => ApplicationVersion.ToString();
+    public static string PlatformString => OperatingSystem.IsWindows() ? "Windows" : OperatingSystem.IsMacOS() ? "macOS" : "Linux";
 
     /// <summary>
     /// Loaded once on first use and cached for the rest of the process.
@@ -117,13 +121,13 @@ public static class AppInfo
     public static DataAccessSettings GetDataAccessSettings()
     {
         // For SQLite, the connection string here is just the database file path.
-        return new DataAccessSettings(DataAccessType: DataAccessType.SQLITE, ConnectionString: _dataAccessFilePath, ConnectionStringArgs: null);
+        return new DataAccessSettings(DataAccessType: DataAccessType.SQLITE, ConnectionString: _dataAccessFilePath, Password: null);
     }
 
     // Vector Store
 
     public static VectorStoreSettings GetVectorStoreSettings()
     {
-        return new VectorStoreSettings(VectorStoreType: VectorStoreType.SQLITE, FilePath: _embeddingsFilePath, EmbeddingDimensions: _embeddingDimensions);
+        return new VectorStoreSettings(VectorStoreType: VectorStoreType.SQLITE, ConnectionString: _embeddingsFilePath, Dimensions: _embeddingDimensions);
     }
 }

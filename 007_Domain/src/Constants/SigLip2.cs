@@ -34,7 +34,7 @@ public static class SigLip2
     /// Each file's SHA-256 hex and byte size must match the pinned commit. The text model alone is
     /// about 1.13 GB.
     /// </summary>
-    public static IReadOnlyList<RequiredDownloadFile> Files => [new(Uri: new($"{HUGGING_FACE_BASE}/{HUGGINGFACE_REPO}/resolve/{PINNED_COMMIT_SHA}/onnx/vision_model.onnx"), HashHex: "49ae4958b1098ca995e929d646f7be05a69c65e6344beae07d58c6598ffc5210", FilePath: VisionFilePath, FileSize: 372975112),
-                                                                new(Uri: new($"{HUGGING_FACE_BASE}/{HUGGINGFACE_REPO}/resolve/{PINNED_COMMIT_SHA}/onnx/text_model.onnx"), HashHex: "d28c21c7f12c38b0ec43aacb7ce2228fba6bd6b20641802ef2b29809ece46af8", FilePath: TextFilePath, FileSize: 1129469657),
-                                                                new(Uri: new($"{HUGGING_FACE_BASE}/{HUGGINGFACE_REPO}/resolve/{PINNED_COMMIT_SHA}/tokenizer.model"), HashHex: "61a7b147390c64585d6c3543dd6fc636906c9af3865a5548f27f31aee1d4c8e2", FilePath: TokenizerFilePath, FileSize: 4241003)];
+    public static IReadOnlyList<RequiredDownloadFile> Files => [new(Url: new($"{HUGGING_FACE_BASE}/{HUGGINGFACE_REPO}/resolve/{PINNED_COMMIT_SHA}/onnx/vision_model.onnx"), ExpectedSha256: "49ae4958b1098ca995e929d646f7be05a69c65e6344beae07d58c6598ffc5210", TargetPath: VisionFilePath, ExpectedSizeBytes: 372975112),
+                                                                new(Url: new($"{HUGGING_FACE_BASE}/{HUGGINGFACE_REPO}/resolve/{PINNED_COMMIT_SHA}/onnx/text_model.onnx"), ExpectedSha256: "d28c21c7f12c38b0ec43aacb7ce2228fba6bd6b20641802ef2b29809ece46af8", TargetPath: TextFilePath, ExpectedSizeBytes: 1129469657),
+                                                                new(Url: new($"{HUGGING_FACE_BASE}/{HUGGINGFACE_REPO}/resolve/{PINNED_COMMIT_SHA}/tokenizer.model"), ExpectedSha256: "61a7b147390c64585d6c3543dd6fc636906c9af3865a5548f27f31aee1d4c8e2", TargetPath: TokenizerFilePath, ExpectedSizeBytes: 4241003)];
 }

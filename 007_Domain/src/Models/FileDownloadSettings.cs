@@ -4,11 +4,11 @@ using System.Collections.Generic;
 namespace Domain.Models;
 
 /// <summary>
-/// BackoffSchedule is read-only; MaxRetries and the schedule are set independently here.
+/// BackoffSchedule is read-only; MaxAttempts and the schedule are set independently here.
 /// </summary>
 public record FileDownloadSettings(
     int CopyBufferSize,
-    int MaxRetries,
+    int MaxAttempts,
     long ProgressByteThreshold,
     TimeSpan ProgressTimeThreshold,
     IReadOnlyList<TimeSpan> BackoffSchedule);

@@ -29,7 +29,7 @@ internal sealed class SigLip2Tokenizer
 
         _tokenizer = SentencePieceTokenizer.Create(
             stream,
-            addBeginOfSentence: false,
+            addBeginningOfSentence: false,
             addEndOfSentence: false);
     }
 

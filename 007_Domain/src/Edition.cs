@@ -1,0 +1,9 @@
+namespace Domain;
+
+/// <summary>
+/// The product edition this build is.
+/// </summary>
+public enum Edition
+{
+    Canopy,
+}

@@ -1,0 +1,9 @@
+// Stand-in for the maker's update library, which cannot be had: only the members the project calls.
+namespace FenleNex.Win.SharedDependencies.UpdateController.Types;
+
+public enum ReleaseTypeEnum
+{
+    PRODUCTION,
+    ALPHA,
+    BETA,
+}
