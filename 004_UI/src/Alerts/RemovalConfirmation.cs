@@ -18,9 +18,9 @@ internal static class RemovalConfirmation
         var checkedOptOut = false;
         var confirmed = await FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.AlertDialog.AlertDialog
             .Create(title, description)
-            .WithOptOut(FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.AlertDialog.Types.AlertOptOutType.DoNotShowAgain, () => { checkedOptOut = true; }, Localized.ConfirmationDontShowAgain)
+            .WithOptOut(FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.AlertDialog.Types.AlertOptOutType.Permanent, () => { checkedOptOut = true; }, Localized.ConfirmationDontShowAgain)
             .WithButtonWithReturnValue(FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.AlertDialog.Types.AlertButtonStyle.Destructive, confirmText ?? Localized.ConfirmationRemove, true)
-            .WithButtonWithReturnValue(FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.AlertDialog.Types.AlertButtonStyle.Cancel, Localized.ConfirmationCancel, false)
+            .WithButtonWithReturnValue(FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.AlertDialog.Types.AlertButtonStyle.Secondary, Localized.ConfirmationCancel, false)
             .ShowDialog<bool>(owner);
 
         if (confirmed && checkedOptOut)

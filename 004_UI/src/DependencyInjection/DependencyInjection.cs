@@ -64,7 +64,7 @@ public static class LicenseControllerExtensions
     /// after InitializeSettingsProvider, since that registers "LicenseType" with its Trial default.
     /// </summary>
     public static void InitializeLicenseController(
-        ISettingsProvider settingsProvider,
+        this ISettingsProvider settingsProvider,
         LicenseController 
             licenseController,
         IUpdateController updateController)
@@ -171,7 +171,7 @@ public static class Log4NetExtensions
     /// Non-release builds always log at Debug. Release builds log at Info unless the user has
     /// turned on debug logging.
     /// </summary>
-    public static Level GetGeneralLogThreshold(bool debugLoggingEnabled) => AppInfo.AppReleaseType != ReleaseTypeEnum.Release || debugLoggingEnabled ? Level.Debug : Level.Info;
+    public static Level GetGeneralLogThreshold(bool debugLoggingEnabled) => AppInfo.AppReleaseType != ReleaseTypeEnum.PRODUCTION || debugLoggingEnabled ? Level.Debug : Level.Info;
 
     public static RollingFileAppender CreateSessionLogAppender(
         PatternLayout layout)
@@ -206,7 +206,7 @@ public static class Log4NetExtensions
     }
     
     public static void DetermineLogLevel(
-        IOptionsMonitor<LoggerFilterOptions> logOptions,
+        this IOptionsMonitor<LoggerFilterOptions> logOptions,
         ISettingsProvider settingsProvider)
     {
         var logLevel = LogLevel.Debug;
@@ -268,7 +268,7 @@ public static class OnnxRuntimeLoggingExtensions
     /// pointer.
     /// </summary>
     private static DOrtLoggingFunction? _ortLoggingFunction;
-    public static void InitializeOnnxRuntimeLogging(ILogger logger, LoggerFilterOptions loggerFilterOptions)
+    public static void InitializeOnnxRuntimeLogging(this Microsoft.Extensions.Logging.ILogger logger, LoggerFilterOptions loggerFilterOptions)
     {
         _ortLoggingFunction =  (_, severity, category, _, codeLocation, message) =>
         {
@@ -324,7 +324,7 @@ public static class SentryExtensions
         return services;
     }
 
-    public static SentryEvent ShowSentryCrashDialog(SentryEvent sentryEvent)
+    public static SentryEvent ShowSentryCrashDialog(this SentryEvent sentryEvent)
     {
         // Lets the helper run its callbacks on the UI thread synchronously and get their results
         // back.
@@ -452,7 +452,7 @@ public static class SettingsProviderExtensions
     /// no default. A null default means the value is unset until the user or app writes one.
     /// </summary>
     public static void InitializeSettingsProvider(
-        ISettingsProvider settingsProvider)
+        this ISettingsProvider settingsProvider)
     {
         settingsProvider.Initialize("Canopy");
         settingsProvider.AddSupportedSetting("BuildVersion", null);

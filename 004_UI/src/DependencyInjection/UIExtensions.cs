@@ -150,12 +150,12 @@ namespace UI.DependencyInjection
             // The shared default messenger holds recipients weakly, so views and view models left
             // unregistered can still be collected.
             services.AddSingleton<IMessenger>(WeakReferenceMessenger.Default);
-            services.AddNotificationHandler<StorageStateChangedNotificationHandler, StorageStateChangedNotification>();
+            services.AddNotificationHandler<UI.Notifications.Storages.StorageStateChangedNotificationHandler, StorageStateChangedNotification>();
             services.AddNotificationHandler<ItemResetNotificationHandler, ItemResetNotification>();
             // Several handlers listen to the same JobNotification type; each receives every job
             // notification.
-            services.AddNotificationHandler<ScanJobNotificationHandler, FenleNex.Win.SharedDependencies.Utilities.JobProcessing.JobNotification>();
-            services.AddNotificationHandler<AddOrUpdateItemsJobNotificationHandler, FenleNex.Win.SharedDependencies.Utilities.JobProcessing.JobNotification>();
+            services.AddNotificationHandler<UI.Notifications.Jobs.ScanJobNotificationHandler, FenleNex.Win.SharedDependencies.Utilities.JobProcessing.JobNotification>();
+            services.AddNotificationHandler<UI.Notifications.Jobs.AddOrUpdateItemsJobNotificationHandler, FenleNex.Win.SharedDependencies.Utilities.JobProcessing.JobNotification>();
             services.AddNotificationHandler<MetadataJobNotificationHandler, FenleNex.Win.SharedDependencies.Utilities.JobProcessing.JobNotification>();
             services.AddNotificationHandler<GeneratePosterThumbnailJobNotificationHandler, FenleNex.Win.SharedDependencies.Utilities.JobProcessing.JobNotification>();
             services.AddNotificationHandler<GenerateThumbnailsJobNotificationHandler, FenleNex.Win.SharedDependencies.Utilities.JobProcessing.JobNotification>();
@@ -171,7 +171,7 @@ namespace UI.DependencyInjection
         /// Maps each dialog view to its view model so the provider can open a dialog by view model
         /// type; call once on the built provider.
         /// </summary>
-        public static void RegisterDialogs(IDialogProvider dialogProvider)
+        public static void RegisterDialogs(this IDialogProvider dialogProvider)
         {
             dialogProvider.RegisterDialog<SentryView, SentryViewModel>();
             dialogProvider.RegisterDialog<UpdateDialogView, UpdateDialogViewModel>();

@@ -45,7 +45,7 @@ namespace UI.DependencyInjection
         /// Must be called after building the service provider.
         /// </summary>
         public static void InitializeUpdateController(
-            ISettingsProvider settingsProvider,
+            this ISettingsProvider settingsProvider,
             IDialogProvider dialogProvider,
             IUpdateController updateController,
             NativeWebViewViewModelFactory nativeWebViewViewModelFactory,
@@ -57,7 +57,7 @@ namespace UI.DependencyInjection
             string appCastUrl = alternativeUpdateLocation ?? (settingsProvider.GetValue<bool>("BetaUpdatesEnabled") ? Constants.SPARKLE_APPCAST_BETA : Constants.SPARKLE_APPCAST);
             // Second feed follows the build's own release type instead of the user setting, so a
             // beta build points at the beta feed even with the setting off.
-            string appcastDevUrl = alternativeUpdateLocation ?? (AppInfo.AppReleaseType == ReleaseTypeEnum.Beta ? Constants.SPARKLE_APPCAST_BETA : Constants.SPARKLE_APPCAST);
+            string appcastDevUrl = alternativeUpdateLocation ?? (AppInfo.AppReleaseType == ReleaseTypeEnum.BETA ? Constants.SPARKLE_APPCAST_BETA : Constants.SPARKLE_APPCAST);
             // Null is passed as the second argument of the factory.
             var updateUIFactory = new AvaloniaUpdateUIFactory("Canopy", null, dialogProvider, nativeWebViewViewModelFactory);
             // Downloads are checked against the public key; OnlyVerifySoftwareDownloads checks the

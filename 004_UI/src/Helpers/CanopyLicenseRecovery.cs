@@ -34,7 +34,7 @@ public static class CanopyLicenseRecovery
         {
             quit();
         }
-        else if (result == TrialAlertResult.TrialStarted)
+        else if (result == TrialAlertResult.StartTrial)
         {
             // The retry is deferred, and the caller may have gone stale in the meantime, so
             // currency is checked again when it runs.

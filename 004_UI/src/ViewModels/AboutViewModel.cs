@@ -57,8 +57,8 @@ public partial class AboutViewModel : ViewModelBase
         // Only alpha and beta add a localized postfix; any other release type shows no postfix.
         var releaseType = AppInfo.AppReleaseType switch
         {
-            ReleaseTypeEnum.alpha => Localized.AboutWindowReleaseTypePostfixAlpha,
-            ReleaseTypeEnum.beta => Localized.AboutWindowReleaseTypePostfixBeta,
+            ReleaseTypeEnum.ALPHA => Localized.AboutWindowReleaseTypePostfixAlpha,
+            ReleaseTypeEnum.BETA => Localized.AboutWindowReleaseTypePostfixBeta,
             _ => string.Empty
         };
 
@@ -90,8 +90,8 @@ public partial class AboutViewModel : ViewModelBase
         // Greek letters, so it does not change with the UI language.
         var releaseType = AppInfo.AppReleaseType switch
         {
-            ReleaseTypeEnum.alpha => @"α",
-            ReleaseTypeEnum.beta => @"β",
+            ReleaseTypeEnum.ALPHA => @"α",
+            ReleaseTypeEnum.BETA => @"β",
             _ => string.Empty
         };
 

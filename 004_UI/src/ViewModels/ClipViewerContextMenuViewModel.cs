@@ -84,7 +84,7 @@ public partial class ClipViewerContextMenuViewModel : ViewModelBase,
             {
                 var itemViewModel = singleSelection[0];
 
-                if (itemViewModel.ItemModel.ProcessedJobs.HasFlag(ProcessedItemJobs.Video)
+                if (itemViewModel.ItemModel.ProcessedJobs.HasFlag(ProcessedItemJobs.GenerateThumbnailsJob)
                     && _posterThumbnailIndexOption is Option.Some<int>)
                 {
                     return true;
@@ -141,7 +141,7 @@ public partial class ClipViewerContextMenuViewModel : ViewModelBase,
         _collection = selectedListItem as CollectionViewModel;
         // A hidden scope exists only when the sidebar shows the Hidden media filter. Unhide
         // compares against this exact instance later.
-        _hiddenScope = selectedListItem is MediaFilterViewModel { FilterValue: MediaFilterType.Hidden } hidden ? hidden : null;
+        _hiddenScope = selectedListItem is MediaFilterViewModel { FilterValue: MediaFilterType.HIDDEN } hidden ? hidden : null;
         
         // Reprocess is never offered while viewing hidden items, even if the caller asks for it.
         ShowReprocessAction = !IsViewingHidden && showReprocessAction;

@@ -22,7 +22,7 @@ public partial class InspectorItemTagViewModel : ViewModelBase
 
     public ItemId ItemId => _itemTagModel?.ItemId ?? ItemId.Default;
 
-    public TagType Type => _itemTagModel?.Type ?? TagType.Default;
+    public TagType Type => _itemTagModel?.Type ?? TagType.USERCREATED;
 
     public string Text => _itemTagModel?.Tag.Value ?? string.Empty;
 
@@ -42,7 +42,7 @@ public partial class InspectorItemTagViewModel : ViewModelBase
         return new InspectorItemTagViewModel(new ItemTagModel(
             TagId.Default,
             ItemId.Default,
-            TagType.Default,
+            TagType.USERCREATED,
             new TagModel(TagId.Default, text)));
     }
 

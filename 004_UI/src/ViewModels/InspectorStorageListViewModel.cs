@@ -78,7 +78,7 @@ public partial class InspectorStorageListViewModel : ViewModelBase
             if (storageViewModel is null)
                 continue;
 
-            bool isMissing = storageItemModel.FileState == FileState.Missing;
+            bool isMissing = storageItemModel.FileState == FileState.MISSING;
 
             // The loop variable is captured in its own local so that each reveal delegate keeps
             // the occurrence of its own row.

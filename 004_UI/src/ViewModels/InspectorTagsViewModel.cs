@@ -66,7 +66,7 @@ namespace UI.ViewModels
             if (!string.IsNullOrWhiteSpace(trimmedText) && _itemViewModels is not null)
             {
                 // Default ids mark this model as display-only; it is never sent to the handler.
-                ItemTagModel itemTagModel = new(TagId.Default, ItemId.Default, Domain.Types.TagType.User, new TagModel(TagId.Default, trimmedText));
+                ItemTagModel itemTagModel = new(TagId.Default, ItemId.Default, Domain.Types.TagType.USERCREATED, new TagModel(TagId.Default, trimmedText));
                 InspectorItemTagViewModel optimisticInspectorItemTagViewModel = InspectorItemTagViewModel.CreateTag(itemTagModel);
 
                 // Case-insensitive match against the visible chips, so typing "work" when "Work"
@@ -95,7 +95,7 @@ namespace UI.ViewModels
                         continue;
                     }
 
-                    ItemTagModel itemTagToAdd = new(TagId.Default, itemViewModel.Id, Domain.Types.TagType.User, new TagModel(TagId.Default, trimmedText));
+                    ItemTagModel itemTagToAdd = new(TagId.Default, itemViewModel.Id, Domain.Types.TagType.USERCREATED, new TagModel(TagId.Default, trimmedText));
 
                     try
                     {
@@ -115,7 +115,7 @@ namespace UI.ViewModels
                             List<ItemTagModel> updatedItemTagModels = [.. itemViewModelToUpdate.ItemModel.ItemTags, .. addedItemTagModels];
                             updatedItemModel.ItemTags = new ReadOnlyCollection<ItemTagModel>(updatedItemTagModels);
                             itemViewModelToUpdate.ItemModel = updatedItemModel;
-                        }, persist: false);
+                        }, sendMessage: false);
 
                         addedAny = true;
                     }
@@ -247,7 +247,7 @@ namespace UI.ViewModels
                         List<ItemTagModel> updatedItemTagModels = [.. itemViewModelToUpdate.ItemModel.ItemTags.Except(itemTagsToRemove)];
                         updatedItemModel.ItemTags = new ReadOnlyCollection<ItemTagModel>(updatedItemTagModels);
                         itemViewModelToUpdate.ItemModel = updatedItemModel;
-                    }, persist: false);
+                    }, sendMessage: false);
 
                     removedAny = true;
                 }

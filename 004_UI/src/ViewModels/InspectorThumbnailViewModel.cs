@@ -27,9 +27,9 @@ public partial class InspectorThumbnailViewModel : ViewModelBase
                 .Map(posterThumbnailFilePath => new Bitmap(posterThumbnailFilePath))
                 .Reduce(_itemViewModels[0].Type switch
                 {
-                    ItemType.Video => UIDefines.VideoFallbackThumbnail,
-                    ItemType.Image => UIDefines.ImageFallbackThumbnail,
-                    ItemType.Audio => UIDefines.AudioThumbnail,
+                    ItemType.VIDEO_AUDIO => UIDefines.VideoFallbackThumbnail,
+                    ItemType.IMAGE => UIDefines.ImageFallbackThumbnail,
+                    ItemType.AUDIO => UIDefines.AudioThumbnail,
                     _ => UIDefines.VideoFallbackThumbnail
                 });
         else

@@ -209,7 +209,7 @@ public partial class ItemViewModel : ViewModelBase
         // The path counts as reachable whether it names a folder or a file.
         IsOnline = Directory.Exists(PlatformPath) || File.Exists(PlatformPath);
 
-        StorageItem.FileState = IsOnline ? FileState.Online : FileState.Missing;
+        StorageItem.FileState = IsOnline ? FileState.OK : FileState.MISSING;
 
         // Records are immutable, so a copy carries the new FileState.
         var updatedStorageItemModel = StorageItem.StorageItemModel with { FileState = StorageItem.FileState };

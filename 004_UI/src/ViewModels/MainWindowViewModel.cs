@@ -170,7 +170,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             bool result = await AlertDialog
                 .Create("Exit Canopy", "There are active tasks. Do you want to exit?")
                 .WithButtonWithReturnValue(AlertButtonStyle.Primary, "Exit", true)
-                .WithButtonWithReturnValue(AlertButtonStyle.Neutral, "Cancel", false)
+                .WithButtonWithReturnValue(AlertButtonStyle.Secondary, "Cancel", false)
                 .ShowDialog<bool>(window);
             if (!result)
             {

@@ -19,7 +19,7 @@ public partial class MediaFilterListViewModel : ViewModelBase
     public MediaFilterListViewModel()
     {
         // The list always starts with exactly one entry, the "all items" filter.
-        _mediaFilters = [new MediaFilterViewModel(Localized.MediaFilterItemAllItemsTitle, $"avares://{App.AssemblyName}/Assets/SVG/allItems.svg", MediaFilterType.AllMedia)];
+        _mediaFilters = [new MediaFilterViewModel(Localized.MediaFilterItemAllItemsTitle, $"avares://{App.AssemblyName}/Assets/SVG/allItems.svg", MediaFilterType.ALLITEMS)];
 
         // The list starts with nothing selected, and the change handler ignores null, so no
         // message is sent here.

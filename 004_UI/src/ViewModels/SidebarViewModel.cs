@@ -105,7 +105,7 @@ public void Receive(NavigateToLocationMessage message)
     {
         if (SelectedListItem == message.Value)
         {
-            MediaFilterListViewModel.Select(MediaFilterType.AllMedia);
+            MediaFilterListViewModel.Select(MediaFilterType.ALLITEMS);
         }
     }
     
@@ -114,7 +114,7 @@ public void Receive(NavigateToLocationMessage message)
     /// </summary>
     public void Receive(StorageDeletedMessage message)
     {
-        MediaFilterListViewModel.Select(MediaFilterType.AllMedia);
+        MediaFilterListViewModel.Select(MediaFilterType.ALLITEMS);
     }
 
     /// <summary>
@@ -197,7 +197,7 @@ public void Receive(NavigateToLocationMessage message)
         await StorageListViewModel.InitializeAsync();
         await CollectionsViewModel.InitializeAsync();
         
-        MediaFilterListViewModel.Select(MediaFilterType.AllMedia);
+        MediaFilterListViewModel.Select(MediaFilterType.ALLITEMS);
         
         IsInitialized = true;
     }

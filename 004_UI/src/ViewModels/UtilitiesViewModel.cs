@@ -22,7 +22,7 @@ namespace UI.ViewModels
                 new MediaFilterViewModel(
                     Localization.Localized.SidebarUtilityHiddenTitle,
                     "avares://" + App.AssemblyName + "/Assets/SVG/hideClip.svg",
-                    Domain.Types.MediaFilterType.Hidden)
+                    Domain.Types.MediaFilterType.HIDDEN)
             };
 
         // Deselects the active utility (used when another filter is applied)

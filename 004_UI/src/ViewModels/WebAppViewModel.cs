@@ -9,7 +9,6 @@ using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.JSInterop;
 using UI.Common;
 using UI.ViewModels.Interfaces;
 using UI.ViewModels.WebApp.Dtos;
-using UI.ViewModels.WebApp.JSMessages;
 using UI.ViewModels.WebApp.Mappings;
 using UI.ViewModels.WebApp.Models;
 

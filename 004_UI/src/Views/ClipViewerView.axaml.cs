@@ -137,7 +137,7 @@ namespace UI.Views
             if (settings != null)
             {
                 builder.WithOptOut(
-                    FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.AlertDialog.Types.AlertOptOutType.SuppressFuture,
+                    FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.AlertDialog.Types.AlertOptOutType.Permanent,
                     () => settings.SetSuppressOfflineDragAlert(true),
                     Localization.Localized.ConfirmationDontShowAgain);
             }

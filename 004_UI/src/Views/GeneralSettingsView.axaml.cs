@@ -4,7 +4,7 @@ using Avalonia;
 
 namespace UI.Views;
 
-public class GeneralSettingsView : UserControl
+public partial class GeneralSettingsView : UserControl
 {
 	public GeneralSettingsView()
 	{

@@ -9,9 +9,6 @@ namespace UI.Views;
 
 public partial class InspectorView : UserControl
 {
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.1.0")]
-    internal global::Avalonia.Controls.ItemsControl? TagItemsControl;
-
     public InspectorView()
     {
         InitializeComponent();
@@ -42,15 +39,5 @@ public partial class InspectorView : UserControl
     {
         if (sender is TextBox textBox && textBox.IsVisible)
             textBox.Focus();
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.1.0"), ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-        global::Avalonia.Controls.INameScope? nameScope = global::Avalonia.Controls.NameScopeExtensions.FindNameScope(this); TagItemsControl = nameScope?.Find<global::Avalonia.Controls.ItemsControl>("TagItemsControl");
     }
 }

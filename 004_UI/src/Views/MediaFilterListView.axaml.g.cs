@@ -4,7 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 namespace UI.Views
 {
-    public class MediaFilterListView : UserControl
+    public partial class MediaFilterListView : UserControl
     {
         public MediaFilterListView()
         {
@@ -14,16 +14,6 @@ namespace UI.Views
         private void InitializeComponent()
         {
             AvaloniaXamlLoader.Load(this);
-        }
-
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.1.0")] 
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }

@@ -15,7 +15,7 @@ namespace UI.Views;
 /// Bindings are reflection-based, so a DataContext lacking a named command leaves that item without
 /// a command instead of failing to build.
 /// </summary>
-public class NativeMenuView : UserControl
+public partial class NativeMenuView : UserControl
 {
     public NativeMenuView()
     {

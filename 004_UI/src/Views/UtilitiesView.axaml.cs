@@ -11,7 +11,7 @@ namespace UI.Views;
 /// Code-behind only loads the markup; selection and expansion state live in SidebarViewModel
 /// bindings.
 /// </summary>
-public class UtilitiesView : UserControl
+public partial class UtilitiesView : UserControl
 {
 	public UtilitiesView()
 	{

@@ -2,8 +2,6 @@ using Avalonia.Threading;
 using BusinessLogic.Features.Items;
 using CommunityToolkit.Mvvm.Messaging;
 using Domain.Constants;
-using Domain.Enums;
-using Domain.Extensions;
 using Domain.Models;
 using Domain.Types;
 using Microsoft.Extensions.Logging;
@@ -243,7 +241,7 @@ namespace UI.ViewModels.ClipViewer
             _displayedStorage = null;
             // Sorting applies only to the "all items" filter.
             // Receive(ClipViewerSortRequestedMessage) ignores requests while IsAllItems is false.
-            var isAllItems = sidebarListItem is MediaFilterViewModel { FilterValue: MediaFilterType.AllItems };
+            var isAllItems = sidebarListItem is MediaFilterViewModel { FilterValue: MediaFilterType.ALLITEMS };
             // Search state is saved only when leaving "all items". ApplyScopeSearchAsync can then
             // resume it with its revision on return, instead of applying the current browsing
             // state.
@@ -400,7 +398,7 @@ namespace UI.ViewModels.ClipViewer
             var navigationVersion = _navigationVersion;
             // With no media filter selected, showHiddenItems is false and only items that are not
             // hidden are shown. The Hidden filter shows hidden items only.
-            var showHiddenItems = _selectedMediaFilter?.FilterValue == MediaFilterType.Hidden;
+            var showHiddenItems = _selectedMediaFilter?.FilterValue == MediaFilterType.HIDDEN;
 
             // The view models are built on a thread-pool thread. CancellationToken.None means this
             // step always runs to the end, and the result is thrown away afterwards if the load
@@ -485,18 +483,18 @@ namespace UI.ViewModels.ClipViewer
             (_selectedMediaFilter is not null
                 ? _selectedMediaFilter.FilterValue switch
                 {
-                    MediaFilterType.AllItems => new SectionDescriptor(
+                    MediaFilterType.ALLITEMS => new SectionDescriptor(
                         new SectionId("mediaFilter:allItems"),
                         _selectedMediaFilter.Name,
                         SectionKind.AllItems,
-                        ShowHeader: true,
+                        isOnline: true,
                         """<svg width="28" height="20" viewBox="0 0 28 20" fill="none" xmlns="http://www.w3.org/2000/svg"><g transform="translate(1.2 -2.431224) scale(1.6)" clip-path="url(#clip0_2297_3494)"><path d="M5.73828 13.4297C5.23047 13.4297 4.85156 13.3008 4.60156 13.043C4.35156 12.7891 4.22656 12.3965 4.22656 11.8652L6.07812 10.2246C6.18359 10.1387 6.29102 10.0723 6.40039 10.0254C6.50977 9.97852 6.61914 9.95508 6.72852 9.95508C6.8457 9.95508 6.96094 9.97852 7.07422 10.0254C7.1875 10.0684 7.29688 10.1387 7.40234 10.2363L8.31055 11.0566L10.5723 9.04688C10.6855 8.94531 10.8047 8.87109 10.9297 8.82422C11.0547 8.77734 11.1855 8.75391 11.3223 8.75391C11.459 8.75391 11.5918 8.7793 11.7207 8.83008C11.8496 8.88086 11.9668 8.95508 12.0723 9.05273L14.791 11.6016V11.8945C14.791 12.4102 14.6641 12.7949 14.4102 13.0488C14.1562 13.3027 13.7773 13.4297 13.2734 13.4297H5.73828ZM7.94727 9.17578C7.60742 9.17578 7.31836 9.05469 7.08008 8.8125C6.8418 8.57031 6.72266 8.2793 6.72266 7.93945C6.72266 7.60742 6.8418 7.32227 7.08008 7.08398C7.31836 6.8418 7.60742 6.7207 7.94727 6.7207C8.16992 6.7207 8.37305 6.77734 8.55664 6.89062C8.74414 7 8.89258 7.14844 9.00195 7.33594C9.11133 7.51953 9.16602 7.7207 9.16602 7.93945C9.16602 8.2793 9.04492 8.57031 8.80273 8.8125C8.56445 9.05469 8.2793 9.17578 7.94727 9.17578ZM2.49805 11.1152C1.84961 11.1152 1.35547 10.9492 1.01562 10.6172C0.679688 10.2812 0.511719 9.79102 0.511719 9.14648V3.55078C0.511719 2.90625 0.679688 2.41797 1.01562 2.08594C1.35547 1.75 1.84961 1.58203 2.49805 1.58203H10.4902C11.1348 1.58203 11.625 1.75 11.9609 2.08594C12.3008 2.42188 12.4707 2.91016 12.4707 3.55078V4.91016H11.1699V3.68555C11.1699 3.41602 11.1016 3.21484 10.9648 3.08203C10.8281 2.94922 10.6328 2.88281 10.3789 2.88281H2.60352C2.3457 2.88281 2.14844 2.94922 2.01172 3.08203C1.87891 3.21484 1.8125 3.41602 1.8125 3.68555V9.01172C1.8125 9.28516 1.87891 9.48828 2.01172 9.62109C2.14844 9.75 2.3457 9.81445 2.60352 9.81445H4.10352V11.1152H2.49805ZM5.50977 13.957C4.86133 13.957 4.36719 13.7891 4.02734 13.4531C3.69141 13.1211 3.52344 12.6328 3.52344 11.9883V6.39258C3.52344 5.74805 3.69141 5.25977 4.02734 4.92773C4.36719 4.5918 4.86133 4.42383 5.50977 4.42383H13.502C14.1465 4.42383 14.6387 4.5918 14.9785 4.92773C15.3184 5.26367 15.4883 5.75195 15.4883 6.39258V11.9883C15.4883 12.6328 15.3184 13.1211 14.9785 13.4531C14.6387 13.7891 14.1465 13.957 13.502 13.957H5.50977ZM5.61523 12.6504H13.3906C13.6445 12.6504 13.8398 12.584 13.9766 12.4512C14.1133 12.3223 14.1816 12.123 14.1816 11.8535V6.52734C14.1816 6.25781 14.1133 6.05664 13.9766 5.92383C13.8398 5.79102 13.6445 5.72461 13.3906 5.72461H5.61523C5.36133 5.72461 5.16602 5.79102 5.0293 5.92383C4.89258 6.05664 4.82422 6.25781 4.82422 6.52734V11.8535C4.82422 12.123 4.89258 12.3223 5.0293 12.4512C5.16602 12.584 5.36133 12.6504 5.61523 12.6504Z" fill="currentColor"/></g><defs><clipPath id="clip0_2297_3494"><rect width="16" height="16" fill="white"/></clipPath></defs></svg>""",
                         SectionLayout.Flat),
-                    MediaFilterType.Hidden => new SectionDescriptor(
+                    MediaFilterType.HIDDEN => new SectionDescriptor(
                         new SectionId("utility:hidden"),
                         _selectedMediaFilter.Name,
                         SectionKind.Hidden,
-                        ShowHeader: true,
+                        isOnline: true,
                         SectionIcons.Hidden,
                         SectionLayout.Flat),
                     _ => null

@@ -38,10 +38,10 @@ public static class PdfReportDataMappingExtensions
 
     extension(ItemViewModel itemViewModel)
     {
-        // A report needs both proxies and thumbnails; either flag missing makes this false.
+        // A report needs both metadata and thumbnails; either flag missing makes this false.
         public bool HasRequiredPdfReportData =>
-            itemViewModel.ItemModel.ProcessedJobs.HasFlag(ProcessedItemJobs.ProxiesGenerated) &&
-            itemViewModel.ItemModel.ProcessedJobs.HasFlag(ProcessedItemJobs.ThumbnailsGenerated);
+            itemViewModel.ItemModel.ProcessedJobs.HasFlag(ProcessedItemJobs.MetadataJob) &&
+            itemViewModel.ItemModel.ProcessedJobs.HasFlag(ProcessedItemJobs.GenerateThumbnailsJob);
     }
 
     /// <summary>

@@ -23,7 +23,7 @@ public static class SectionMappingExtensions
     /// Storage sections use a grouped layout and carry the drive's live online flag. A null
     /// DisplayLabel becomes an empty name, so the name is never null.
     /// </summary>
-    public static SectionDescriptor ToSectionDescriptor(this Domain.ViewModels.StorageViewModel storageViewModel)
+    public static SectionDescriptor ToSectionDescriptor(this UI.ViewModels.StorageViewModel storageViewModel)
     {
         return new SectionDescriptor(
             id: SectionId.FromStorage(storageViewModel.Id),
@@ -35,7 +35,7 @@ public static class SectionMappingExtensions
         );
     }
 
-    public static SectionDescriptor ToSectionDescriptor(this Domain.ViewModels.CollectionViewModel collectionItemViewModel)
+    public static SectionDescriptor ToSectionDescriptor(this UI.ViewModels.CollectionViewModel collectionItemViewModel)
     {
         // A null Id falls back to CollectionId.Default. Every collection without an Id therefore
         // gets the section id built from that default.
@@ -70,7 +70,7 @@ public static class SectionMappingExtensions
     /// mapped under whichever section it is shown in.
     /// </summary>
     public static GroupDto ToGroupDto(
-        this Domain.ViewModels.WebAppGroupViewModel webAppGroupViewModel,
+        this UI.ViewModels.WebAppGroupViewModel webAppGroupViewModel,
         SectionId sectionId)
     {
         return new GroupDto(
