@@ -95,13 +95,13 @@ namespace UI.ViewModels
         private void SortAscending()
         {
             // Sets direction only; the key is left to the receiver.
-            _messenger.Send(new ClipViewerSortRequestedMessage(IsDescending: false));
+            _messenger.Send(new ClipViewerSortRequestedMessage(isDescending: false));
         }
 
         [RelayCommand]
         private void SortDescending()
         {
-            _messenger.Send(new ClipViewerSortRequestedMessage(IsDescending: true));
+            _messenger.Send(new ClipViewerSortRequestedMessage(isDescending: true));
         }
     }
 }
