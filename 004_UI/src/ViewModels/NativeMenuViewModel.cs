@@ -62,7 +62,7 @@ namespace UI.ViewModels
                 return;
             }
 
-            _dialogProvider.ShowWindow<AboutViewModel>(Localized.AboutWindowTitle, args: [_logger]);
+            _dialogProvider.ShowWindow<AboutViewModel>(Localized.AboutWindowTitle, UIDefines.AppIcon64, null, args: [_logger]);
         }
 
         [RelayCommand(CanExecute = nameof(CanUseApplication))]
@@ -91,7 +91,7 @@ namespace UI.ViewModels
             // The factory argument is the initial tab index. Licence opens on 1 and Settings on 0,
             // so these numbers must follow the tab order in the settings view.
             _dialogProvider.ShowWindow<SettingsViewModel>(
-                Localized.SettingsWindowTitle, 
+                Localized.SettingsWindowTitle, UIDefines.AppIcon64, null,
                 args: _settingsViewModelFactory(1));
         }
 
@@ -105,7 +105,7 @@ namespace UI.ViewModels
             }
 
             _dialogProvider.ShowWindow<SettingsViewModel>(
-                Localized.SettingsWindowTitle, 
+                Localized.SettingsWindowTitle, UIDefines.AppIcon64, null,
                 args: _settingsViewModelFactory(0));
         }
 
