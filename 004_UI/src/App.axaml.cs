@@ -9,6 +9,7 @@ using BusinessLogic.DependencyInjection;
 using BusinessLogic.Interfaces;
 using DataAccess.DependencyInjection;
 using Domain;
+using Constants = Domain.Constants;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;

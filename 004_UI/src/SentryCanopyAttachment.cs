@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Domain;
+using Constants = Domain.Constants;
 using FenleNex.Win.SharedDependencies.Utilities.SentryHelper;
 
 namespace UI;

@@ -12,6 +12,8 @@ namespace UI.Behaviors;
 /// </summary>
 public partial class ConfirmEditOnOutsideClickBehavior : Behavior<Control> {
 
+	private Control? _inputRoot;
+
 	public static readonly StyledProperty<ICommand> ConfirmCommandProperty = AvaloniaProperty.Register<ConfirmEditOnOutsideClickBehavior, ICommand>("ConfirmCommand");
 	public ICommand ConfirmCommand {
 		get => GetValue(ConfirmCommandProperty);

@@ -23,6 +23,7 @@ using UI.ViewModels;
 using UI.ViewModels.ClipViewer;
 using UI.ViewModels.ClipViewer.JsMessageHandlers;
 using UI.ViewModels.Interfaces;
+using UI.ViewModels.WebApp;
 using UI.Views;
 
 namespace UI.DependencyInjection

@@ -20,6 +20,7 @@ using UI.ViewModels.ExportPdfReport.Dtos;
 using UI.ViewModels.ExportPdfReport.Mappings;
 using UI.ViewModels.WebApp.Models;
 using UI.ViewModels.WebApp.Mappings;
+using UI.ViewModels.WebApp;
 
 namespace UI.ViewModels;
 

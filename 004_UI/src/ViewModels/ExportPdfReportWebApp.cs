@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform.Storage;
 using Domain;
+using Constants = Domain.Constants;
 using Microsoft.Extensions.Logging;
 using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Components.Browser;
 using UI.ViewModels.ExportPdfReport.Dtos;

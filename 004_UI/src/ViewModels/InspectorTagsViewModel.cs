@@ -104,16 +104,15 @@ namespace UI.ViewModels
                             CancellationToken.None);
 
                         // The handler's returned models are appended rather than the locally built
-                        // one, so the item keeps whatever ids the handler assigned. persist is
-                        // false because the handler call above already stored the change.
+                        // one, so the item keeps whatever ids the handler assigned. No change
+                        // message is sent for this update.
                         await _clipViewerService.UpdateItemViewModelsAsync(itemViewModel.Id, itemViewModelToUpdate =>
                         {
                             // A shallow record copy is assigned back, so ItemModel is replaced
                             // rather than mutated and change notification for that property can
                             // fire.
-                            ItemModel updatedItemModel = itemViewModelToUpdate.ItemModel with { };
                             List<ItemTagModel> updatedItemTagModels = [.. itemViewModelToUpdate.ItemModel.ItemTags, .. addedItemTagModels];
-                            updatedItemModel.ItemTags = new ReadOnlyCollection<ItemTagModel>(updatedItemTagModels);
+                            ItemModel updatedItemModel = itemViewModelToUpdate.ItemModel with { ItemTags = new ReadOnlyCollection<ItemTagModel>(updatedItemTagModels) };
                             itemViewModelToUpdate.ItemModel = updatedItemModel;
                         }, sendMessage: false);
 
@@ -241,11 +240,10 @@ namespace UI.ViewModels
 
                     await _clipViewerService.UpdateItemViewModelsAsync(itemViewModel.Id, itemViewModelToUpdate =>
                     {
-                        ItemModel updatedItemModel = itemViewModelToUpdate.ItemModel with { };
                         // Except relies on ItemTagModel equality; the removed models are the same
                         // instances taken from this item's list.
                         List<ItemTagModel> updatedItemTagModels = [.. itemViewModelToUpdate.ItemModel.ItemTags.Except(itemTagsToRemove)];
-                        updatedItemModel.ItemTags = new ReadOnlyCollection<ItemTagModel>(updatedItemTagModels);
+                        ItemModel updatedItemModel = itemViewModelToUpdate.ItemModel with { ItemTags = new ReadOnlyCollection<ItemTagModel>(updatedItemTagModels) };
                         itemViewModelToUpdate.ItemModel = updatedItemModel;
                     }, sendMessage: false);
 

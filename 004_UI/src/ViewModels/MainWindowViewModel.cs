@@ -155,7 +155,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         {
             // Enterprise validation is forced only on the initial launch pass. A pass triggered by
             // a license change skips it when the license is already fine.
-            await _licenseStartup.RunAsync(enterpriseValidationEvenIfOk: !licenseChanged);
+            await _licenseStartup.RunAsync(checkLicense: !licenseChanged);
         }
         finally
         {

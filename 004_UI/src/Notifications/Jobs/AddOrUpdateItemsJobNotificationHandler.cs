@@ -21,7 +21,7 @@ public sealed class AddOrUpdateItemsJobNotificationHandler(
         {
             // Passes the storage id with the items so the clip viewer can place them under the
             // right storage.
-            await _clipViewerService.AddOrUpdateItemViewModelsAsync(storageId, addedOrUpdatedItemModels, cancellationToken);
+            await _clipViewerService.AddOrUpdateItemViewModelsAsync([storageId], addedOrUpdatedItemModels, cancellationToken);
         }
     }
 }

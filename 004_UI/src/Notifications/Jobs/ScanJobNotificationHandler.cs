@@ -24,7 +24,7 @@ public sealed class ScanJobNotificationHandler : INotificationHandler<JobNotific
             completedJob is { JobDefinition: ScanJob scanJob, Payload: ScanJobPayload scanJobPayload })
         {
             // Items are added or updated under the scanned storage's id.
-            await _clipViewerService.AddOrUpdateItemViewModelsAsync(scanJob.StorageId, scanJobPayload.ItemsWithUpdatedFileState, cancellationToken);
+            await _clipViewerService.AddOrUpdateItemViewModelsAsync([scanJob.StorageId], scanJobPayload.ItemsWithUpdatedFileState, cancellationToken);
         }
     }
 }

@@ -378,7 +378,7 @@ namespace UI.ViewModels.ClipViewer
 
             return isAllItems && _allItemsSearch is { } allItemsSearch
                 ? _searchViewModel.ResumeBrowsingStateAsync(allItemsSearch.State, allItemsSearch.Revision)
-                : _searchViewModel.ApplyCurrentBrowsingStateAsync(preserveSelection: true);
+                : _searchViewModel.ApplyCurrentBrowsingStateAsync(force: true);
         }
 
         public Task AddOrUpdateItemViewModelsAsync(IEnumerable<StorageId> storageIds, IEnumerable<ItemModel> itemModels, CancellationToken cancellationToken = default)

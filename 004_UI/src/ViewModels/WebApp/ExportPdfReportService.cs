@@ -6,6 +6,7 @@ using BusinessLogic.Jobs;
 using Domain.Models;
 using Localization;
 using Microsoft.Extensions.Logging;
+using UI.ViewModels.Interfaces;
 using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs;
 using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.AlertDialog;
 using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.CustomDialog;
