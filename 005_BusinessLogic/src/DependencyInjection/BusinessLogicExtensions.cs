@@ -169,7 +169,7 @@ public static class BusinessLogicExtensions
         services.AddTransient(serviceProvider => new MetadataJobFactory((storageId, itemId, itemIdentifier, platformPath) =>
         {
             return new MetadataJob(
-                serviceProvider.GetRequiredKeyedService<IMetadataFieldValueRepository>(MetadataFieldValueRepositoryKey.IsEnabled),
+                serviceProvider.GetRequiredKeyedService<IMetadataFieldValueRepository>(MetadataFieldValueRepositoryKey.Default),
                 serviceProvider.GetRequiredService<IItemRepository>(),
                 serviceProvider.GetRequiredService<IHermesService>(),
                 serviceProvider.GetRequiredService<ILogger<MetadataJob>>(),
@@ -183,7 +183,7 @@ public static class BusinessLogicExtensions
             return new GenerateThumbnailsJob(
                 serviceProvider.GetRequiredService<IHermesService>(),
                 serviceProvider.GetRequiredService<IItemRepository>(),
-                serviceProvider.GetRequiredKeyedService<IMetadataFieldValueRepository>(MetadataFieldValueRepositoryKey.IsEnabled),
+                serviceProvider.GetRequiredKeyedService<IMetadataFieldValueRepository>(MetadataFieldValueRepositoryKey.Default),
                 serviceProvider.GetRequiredService<ILogger<GenerateThumbnailsJob>>(),
                 storageId,
                 itemId,

@@ -5,9 +5,9 @@ namespace BusinessLogic.Extensions;
 
 public static class ItemModelExtensions
 {
-    public static bool CanAddMetadataJob(this ItemModel itemModel) => itemModel.CanAdd(ProcessedItemJobs.MetadataExtraction);
+    public static bool CanAddMetadataJob(this ItemModel itemModel) => itemModel.CanAdd(ProcessedItemJobs.MetadataJob);
 
-    public static bool CanAddPosterThumbnailJob(this ItemModel itemModel) => itemModel.CanAdd(ProcessedItemJobs.PosterIntraframeThumbnail);
+    public static bool CanAddPosterThumbnailJob(this ItemModel itemModel) => itemModel.CanAdd(ProcessedItemJobs.GeneratePosterThumbnailJob);
 
     /// <summary>
     /// Sprite sheets also depend on metadata extraction and the poster thumbnail, so a failure in
@@ -15,11 +15,11 @@ public static class ItemModelExtensions
     /// </summary>
     public static bool CanAddThumbnailsJob(this ItemModel itemModel)
     {
-        var baseCanAdd = itemModel.CanAdd(ProcessedItemJobs.ThumbnailsSpriteSheet);
+        var baseCanAdd = itemModel.CanAdd(ProcessedItemJobs.GenerateThumbnailsJob);
 
         return baseCanAdd
-            && !itemModel.FailedJobs.HasFlag(ProcessedItemJobs.MetadataExtraction)
-            && !itemModel.FailedJobs.HasFlag(ProcessedItemJobs.PosterIntraframeThumbnail);
+            && !itemModel.FailedJobs.HasFlag(ProcessedItemJobs.MetadataJob)
+            && !itemModel.FailedJobs.HasFlag(ProcessedItemJobs.GeneratePosterThumbnailJob);
     }
 
     /// <summary>
@@ -27,12 +27,12 @@ public static class ItemModelExtensions
     /// </summary>
     public static bool CanAddImageEmbeddingJob(this ItemModel itemModel)
     {
-        var baseCanAdd = itemModel.CanAdd(ProcessedItemJobs.ImageEmbeddingCalculator);
+        var baseCanAdd = itemModel.CanAdd(ProcessedItemJobs.ImageEmbeddingJob);
 
         return baseCanAdd
-            && !itemModel.FailedJobs.HasFlag(ProcessedItemJobs.MetadataExtraction)
-            && !itemModel.FailedJobs.HasFlag(ProcessedItemJobs.PosterIntraframeThumbnail)
-            && !itemModel.FailedJobs.HasFlag(ProcessedItemJobs.ThumbnailsSpriteSheet);
+            && !itemModel.FailedJobs.HasFlag(ProcessedItemJobs.MetadataJob)
+            && !itemModel.FailedJobs.HasFlag(ProcessedItemJobs.GeneratePosterThumbnailJob)
+            && !itemModel.FailedJobs.HasFlag(ProcessedItemJobs.GenerateThumbnailsJob);
     }
 
     /// <summary>

@@ -67,11 +67,11 @@ public class GeneratePosterThumbnailJob : JobDefinition<IJobPayload, GeneratePos
         // Marking happens only after a thumbnail exists on disk, so a processed flag always
         // implies an extracted poster.
         await _itemRepository.MarkItemJobAsProcessedAsync(AppInfo.GetDataAccessSettings(), ItemId,
-            Domain.Types.ProcessedItemJobs.PosterThumbnailGenerated, cancellationToken);
+            Domain.Types.ProcessedItemJobs.GeneratePosterThumbnailJob, cancellationToken);
         _logger.LogDebug("Extracted poster thumbnail for {ItemIdentifier}", ItemIdentifier);
-        return Result<IJobPayload, GeneratePosterThumbnailJobFailure>.Success(new GeneratePosterThumbnailJobPayload(Domain.Types.ProcessedItemJobs.PosterThumbnailGenerated));
+        return Result<IJobPayload, GeneratePosterThumbnailJobFailure>.Success(new GeneratePosterThumbnailJobPayload(Domain.Types.ProcessedItemJobs.GeneratePosterThumbnailJob));
     }
 }
 
-public sealed record GeneratePosterThumbnailJobPayload(Domain.Types.ProcessedItemJobs ProcessedJob = Domain.Types.ProcessedItemJobs.PosterThumbnailGenerated) : IJobPayload;
+public sealed record GeneratePosterThumbnailJobPayload(Domain.Types.ProcessedItemJobs ProcessedJob = Domain.Types.ProcessedItemJobs.GeneratePosterThumbnailJob) : IJobPayload;
 public sealed record GeneratePosterThumbnailJobFailure(GeneratePosterThumbnailJobFailureReason Reason) : IJobFailure;

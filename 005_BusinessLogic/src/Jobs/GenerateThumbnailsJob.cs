@@ -32,7 +32,7 @@ public class GenerateThumbnailsJob : JobDefinition<IJobPayload, GenerateThumbnai
     private readonly System.Collections.Generic.IReadOnlyList<ThumbnailCountMapping> _thumbnailCountTable;
 
     public GenerateThumbnailsJob(IHermesService hermesService, IItemRepository itemRepository,
-        [FromKeyedServices(DataAccess.Repositories.MetadataFieldValueRepositoryKey.DefaultMetadataFieldValueRepositoryKey)] IMetadataFieldValueRepository defaultMetadataFieldValueRepository,
+        [FromKeyedServices(DataAccess.Repositories.MetadataFieldValueRepositoryKey.Default)] IMetadataFieldValueRepository defaultMetadataFieldValueRepository,
         ILogger<GenerateThumbnailsJob> logger,
         StorageId storageId, ItemId itemId, ItemIdentifier itemIdentifier, PlatformPath platformPath, SettingsSnapshot settingsSnapshot, int posterThumbnailIndex, params JobIdentifier[] jobIdentifierDependencies) : base(jobIdentifierDependencies)
     {
@@ -96,10 +96,10 @@ public class GenerateThumbnailsJob : JobDefinition<IJobPayload, GenerateThumbnai
         // Marked last, after the scrub count is saved, so a processed flag implies both files and
         // count were written.
         await _itemRepository.MarkItemJobAsProcessedAsync(AppInfo.GetDataAccessSettings(), ItemId,
-            Domain.Types.ProcessedItemJobs.ThumbnailsGenerated, cancellationToken);
+            Domain.Types.ProcessedItemJobs.GenerateThumbnailsJob, cancellationToken);
         _logger.LogDebug("Extract thumbnails for {ItemIdentifier} extracted {ThumbnailCount} thumbnail(s)",
             ItemIdentifier, thumbnailCount);
-        return Result<IJobPayload, GenerateThumbnailsJobFailure>.Success(new GenerateThumbnailsJobPayload(thumbnailCount, Domain.Types.ProcessedItemJobs.ThumbnailsGenerated));
+        return Result<IJobPayload, GenerateThumbnailsJobFailure>.Success(new GenerateThumbnailsJobPayload(thumbnailCount, Domain.Types.ProcessedItemJobs.GenerateThumbnailsJob));
     }
 }
 

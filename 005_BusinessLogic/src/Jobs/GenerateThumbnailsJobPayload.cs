@@ -7,5 +7,5 @@ namespace BusinessLogic.Jobs;
 /// Payload type for the thumbnail job; ProcessedJob defaults to GenerateThumbnails so callers
 /// normally pass only ScrubCount.
 /// </summary>
-public sealed record GenerateThumbnailsJobPayload(int ScrubCount, ProcessedItemJobs ProcessedJob = ProcessedItemJobs.GenerateThumbnails)
+public sealed record GenerateThumbnailsJobPayload(int ScrubCount, ProcessedItemJobs ProcessedJob = ProcessedItemJobs.GenerateThumbnailsJob)
     : IJobPayload;

@@ -49,7 +49,7 @@ public class ImageEmbeddingJob(
         // nothing is embedded from incomplete input.
         if (thumbnails.Count != scrubCount)
         {
-            return Result<ImageEmbeddingJobPayload, ImageEmbeddingJobFailure>.Failure(new ImageEmbeddingJobFailure(ProcessedItemJobs.None, ProcessedItemJobs.GenerateThumbnails, ImageEmbeddingJobFailureReason.NoThumbnailsFound));
+            return Result<ImageEmbeddingJobPayload, ImageEmbeddingJobFailure>.Failure(new ImageEmbeddingJobFailure(ProcessedItemJobs.None, ProcessedItemJobs.GenerateThumbnailsJob, ImageEmbeddingJobFailureReason.NoThumbnailsFound));
         }
 
         // The lease holds the shared model for the rest of the method, including the repository
@@ -77,10 +77,10 @@ public class ImageEmbeddingJob(
 
         // Marked processed only after all three upserts succeed, so a failed upsert leaves the job
         // unmarked.
-        await _itemRepository.MarkItemJobAsProcessedAsync(AppInfo.GetDataAccessSettings(), ItemId, ProcessedItemJobs.ImageEmbedding, cancellationToken);
+        await _itemRepository.MarkItemJobAsProcessedAsync(AppInfo.GetDataAccessSettings(), ItemId, ProcessedItemJobs.ImageEmbeddingJob, cancellationToken);
 
         _logger.LogDebug("Image embedding for {ItemIdentifier} embedded {ThumbnailCount} thumbnail(s) and store 3 pooled vectors", ItemIdentifier, thumbnails.Count);
 
-        return Result<ImageEmbeddingJobPayload, ImageEmbeddingJobFailure>.Success(new ImageEmbeddingJobPayload(ProcessedItemJobs.ImageEmbedding));
+        return Result<ImageEmbeddingJobPayload, ImageEmbeddingJobFailure>.Success(new ImageEmbeddingJobPayload(ProcessedItemJobs.ImageEmbeddingJob));
     }
 }

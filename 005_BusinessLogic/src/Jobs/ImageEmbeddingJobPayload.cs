@@ -6,5 +6,5 @@ namespace BusinessLogic.Jobs;
 /// <summary>
 /// ProcessedJob defaults to ImageEmbedding, the job this payload reports as done.
 /// </summary>
-public sealed record ImageEmbeddingJobPayload(ProcessedItemJobs ProcessedJob = ProcessedItemJobs.ImageEmbedding)
+public sealed record ImageEmbeddingJobPayload(ProcessedItemJobs ProcessedJob = ProcessedItemJobs.ImageEmbeddingJob)
     : IJobPayload;

@@ -1,5 +1,4 @@
 using Domain.Models;
-using Domain.Storages;
 using FenleNex.Win.SharedDependencies.Utilities.JobProcessing;
 using FenleNex.Win.SharedDependencies.Utilities.Option;
 

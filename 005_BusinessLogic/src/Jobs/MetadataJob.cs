@@ -61,7 +61,7 @@ public class MetadataJob(
             cancellationToken
         );
 
-        await itemRepository.MarkItemJobAsProcessedAsync(AppInfo.GetDataAccessSettings(), ItemId, ProcessedItemJobs.Metadata, cancellationToken);
+        await itemRepository.MarkItemJobAsProcessedAsync(AppInfo.GetDataAccessSettings(), ItemId, ProcessedItemJobs.MetadataJob, cancellationToken);
 
         // The count reflects what the repository returned as added or updated, which can differ
         // from the number extracted; a null result is logged as 0.
@@ -78,4 +78,4 @@ public sealed record MetadataJobFailure(MetadataJobFailureReason Reason) : IJobF
 /// ProcessedJob defaults to Metadata so consumers can tell which processed-item job this payload
 /// completed.
 /// </summary>
-public sealed record MetadataJobPayload(IReadOnlyCollection<MetadataFieldValueModel> DefaultMetadataFieldValues, ProcessedItemJobs ProcessedJob = ProcessedItemJobs.Metadata) : IJobPayload;
+public sealed record MetadataJobPayload(IReadOnlyCollection<MetadataFieldValueModel> DefaultMetadataFieldValues, ProcessedItemJobs ProcessedJob = ProcessedItemJobs.MetadataJob) : IJobPayload;

@@ -157,13 +157,13 @@ public class PostHogService : IPostHogService
         // server.
         switch (AppInfo.AppReleaseType)
         {
-            case ReleaseTypeEnum.Stg:
+            case ReleaseTypeEnum.ALPHA:
                 _server = "https://account-stg.example";
                 break;
-            case ReleaseTypeEnum.Test:
+            case ReleaseTypeEnum.BETA:
                 _server = "https://account.example";
                 break;
-            case ReleaseTypeEnum.Prod:
+            case ReleaseTypeEnum.PRODUCTION:
                 _server = "https://account.example";
                 break;
             default:

@@ -57,7 +57,7 @@ public sealed class AddJobsNotRequiringStorageCommandHandler(IItemRepository ite
                 return;
             }
 
-            var itemModels = await _itemRepository.GetItemsWithProcessedJobsAndUnprocessedJobsAsync(AppInfo.GetDataAccessSettings(), ProcessedItemJobs.ItemMetadataExtractionJob, ProcessedItemJobs.ImageEmbeddingJob, cancellationToken).ConfigureAwait(false);
+            var itemModels = await _itemRepository.GetItemsWithProcessedJobsAndUnprocessedJobsAsync(AppInfo.GetDataAccessSettings(), ProcessedItemJobs.MetadataJob, ProcessedItemJobs.ImageEmbeddingJob, cancellationToken).ConfigureAwait(false);
 
             // The active jobs are captured once, so the duplicate check below never sees jobs
             // created in this loop.

@@ -21,11 +21,11 @@ namespace BusinessLogic.Features.Metadata
         private readonly ILogger<AddOrUpdateMetadataFieldValuesCommandHandler> _logger;
 
         /// <summary>
-        /// The keyed attribute selects the repository registered under the Sqlite key, so that
+        /// The keyed attribute selects the repository registered under the Custom key, so that
         /// registration must exist in the container.
         /// </summary>
         public AddOrUpdateMetadataFieldValuesCommandHandler(
-            [FromKeyedServices(MetadataFieldValueRepositoryKey.Sqlite)]
+            [FromKeyedServices(MetadataFieldValueRepositoryKey.Custom)]
             IMetadataFieldValueRepository metadataFieldValueRepository,
             ILogger<AddOrUpdateMetadataFieldValuesCommandHandler> logger)
         {
@@ -46,7 +46,7 @@ namespace BusinessLogic.Features.Metadata
                     return await _metadataFieldValueRepository.AddOrUpdateMetadataFieldValuesAsync(
                         dataAccessSettings: AppInfo.GetDataAccessSettings(),
                         itemId: command.ItemId,
-                        metadataFieldValues: command.MetadataFieldValues,
+                        metadataFieldValueModels: command.MetadataFieldValues,
                         cancellationToken);
                 }, cancellationToken).ConfigureAwait(false);
             }

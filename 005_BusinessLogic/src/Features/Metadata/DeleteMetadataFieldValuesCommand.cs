@@ -21,11 +21,11 @@ namespace BusinessLogic.Features.Metadata
         private readonly ILogger<DeleteMetadataFieldValuesCommandHandler> _logger;
 
         /// <summary>
-        /// The keyed attribute selects the repository registered under the Sqlite key, so that
+        /// The keyed attribute selects the repository registered under the Custom key, so that
         /// registration must exist in the container.
         /// </summary>
         public DeleteMetadataFieldValuesCommandHandler(
-            [FromKeyedServices(MetadataFieldValueRepositoryKey.Sqlite)]
+            [FromKeyedServices(MetadataFieldValueRepositoryKey.Custom)]
             IMetadataFieldValueRepository metadataFieldValueRepository,
             ILogger<DeleteMetadataFieldValuesCommandHandler> logger)
         {
@@ -46,7 +46,7 @@ namespace BusinessLogic.Features.Metadata
                     await _metadataFieldValueRepository.DeleteMetadataFieldValuesForMetadataFieldsAsync(
                         dataAccessSettings: AppInfo.GetDataAccessSettings(),
                         itemId: command.ItemId,
-                        metadataFields: command.MetadataFields,
+                        metadataFieldModels: command.MetadataFields,
                         cancellationToken);
                 }, cancellationToken).ConfigureAwait(false);
             }

@@ -165,7 +165,7 @@ public sealed class DeleteStorageCommandHandler : ICommandHandler<DeleteStorageC
         var sharedItemsNeedingResume = await _itemRepository.GetSharedItemsNeedingResumeAsync(
                 AppInfo.GetDataAccessSettings(),
                 sharedItemIdList,
-                ProcessedItemJobs.IndexMedia | ProcessedItemJobs.DeduplicateItem | ProcessedItemJobs.GenerateEmbedding | ProcessedItemJobs.GenerateThumbnail,
+                ProcessedItemJobsDefinitions.RequiredProcessedJobs,
                 cancellationToken)
             .ConfigureAwait(false);
         var sharedItemsNeedingResumeList = sharedItemsNeedingResume.ToArray();
@@ -180,7 +180,7 @@ public sealed class DeleteStorageCommandHandler : ICommandHandler<DeleteStorageC
         await _itemRepository.ClearFailedItemJobsAsync(
             AppInfo.GetDataAccessSettings(),
             sharedItemsNeedingResumeList.Select(item => item.Id),
-            ProcessedItemJobs.IndexMedia | ProcessedItemJobs.DeduplicateItem | ProcessedItemJobs.GenerateEmbedding | ProcessedItemJobs.GenerateThumbnail,
+            ProcessedItemJobsDefinitions.RequiredProcessedJobs,
             cancellationToken).ConfigureAwait(false);
 
         // The in-memory copies are updated to match the database so EnsureJobs does not treat them
@@ -188,7 +188,7 @@ public sealed class DeleteStorageCommandHandler : ICommandHandler<DeleteStorageC
         sharedItemsNeedingResumeList = sharedItemsNeedingResumeList
             .Select(item => item with
             {
-                FailedJobs = item.FailedJobs & ~(ProcessedItemJobs.IndexMedia | ProcessedItemJobs.DeduplicateItem | ProcessedItemJobs.GenerateEmbedding | ProcessedItemJobs.GenerateThumbnail)
+                FailedJobs = item.FailedJobs & ~(ProcessedItemJobsDefinitions.RequiredProcessedJobs)
             })
             .ToArray();
 

@@ -29,13 +29,13 @@ public sealed class FailedItemJobNotificationHandler(IItemRepository itemReposit
         var (getItemIdOption, processedJob) = failedJob.JobDefinition switch
         {
             MetadataJob metadataJob =>
-                (Option.Some(metadataJob.ItemId), Domain.Types.ProcessedItemJobs.Metadata),
+                (Option.Some(metadataJob.ItemId), Domain.Types.ProcessedItemJobs.MetadataJob),
             GeneratePosterThumbnailJob generatePosterThumbnailJob =>
-                (Option.Some(generatePosterThumbnailJob.ItemId), Domain.Types.ProcessedItemJobs.Poster),
+                (Option.Some(generatePosterThumbnailJob.ItemId), Domain.Types.ProcessedItemJobs.GeneratePosterThumbnailJob),
             GenerateThumbnailsJob generateThumbnailsJob =>
-                (Option.Some(generateThumbnailsJob.ItemId), Domain.Types.ProcessedItemJobs.Thumbnails),
+                (Option.Some(generateThumbnailsJob.ItemId), Domain.Types.ProcessedItemJobs.GenerateThumbnailsJob),
             ImageEmbeddingJob imageEmbeddingJob =>
-                (Option.Some(imageEmbeddingJob.ItemId), Domain.Types.ProcessedItemJobs.Embedding),
+                (Option.Some(imageEmbeddingJob.ItemId), Domain.Types.ProcessedItemJobs.ImageEmbeddingJob),
             _ => (Option.None<Domain.Models.ItemId>(), Domain.Types.ProcessedItemJobs.None)
         };
 

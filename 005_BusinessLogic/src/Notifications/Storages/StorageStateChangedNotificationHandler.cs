@@ -74,8 +74,8 @@ public class StorageStateChangedNotificationHandler(IStorageRepository storageRe
         // missing from this mask would never be queued again on reconnect.
         var itemModels =
             await _itemRepository.GetItemsWithUnprocessedJobsAsync(AppInfo.GetDataAccessSettings(), [storageModel.Id],
-                Domain.Types.ProcessedItemJobs.Metadata | Domain.Types.ProcessedItemJobs.Poster |
-                Domain.Types.ProcessedItemJobs.Thumbnails | Domain.Types.ProcessedItemJobs.Embedding,
+                Domain.Types.ProcessedItemJobs.MetadataJob | Domain.Types.ProcessedItemJobs.GeneratePosterThumbnailJob |
+                Domain.Types.ProcessedItemJobs.GenerateThumbnailsJob | Domain.Types.ProcessedItemJobs.ImageEmbeddingJob,
                 cancellationToken).ConfigureAwait(false);
 
         await _itemJobsService.EnsureJobs(storageModel.Id, storageRoot, settingsSnapshot, itemModels,
