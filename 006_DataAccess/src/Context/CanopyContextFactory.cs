@@ -15,7 +15,7 @@ public class CanopyContextFactory : ICanopyContextFactory
     public CanopyContext Create(DataAccessSettings dataAccessSettings) =>
         dataAccessSettings.DataAccessType switch
         {
-            DataAccessType.Sqlite => CreateSqliteContext(dataAccessSettings.ConnectionString, dataAccessSettings.Password),
+            DataAccessType.SQLITE => CreateSqliteContext(dataAccessSettings.ConnectionString, dataAccessSettings.Password),
             _ => throw new ArgumentOutOfRangeException(nameof(dataAccessSettings.DataAccessType), dataAccessSettings.DataAccessType, null)
         };
 

@@ -16,6 +16,16 @@ public static class TagMappingExtensions
 
         return new(id, value);
     }
+
+    /// <summary>
+    /// Id is omitted, so the result is always inserted as a new tag.
+    /// </summary>
+    public static Tag ToEntity(
+        this TagModel tagModel) =>
+            new()
+            {
+                Value = tagModel.Value
+            };
     
     /// <summary>
     /// A null source yields an empty sequence.

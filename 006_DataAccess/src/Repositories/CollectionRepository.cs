@@ -48,14 +48,13 @@ public class CollectionRepository : Domain.Interfaces.Repositories.ICollectionRe
         {
             var collection = new Collection
             {
-                Id = CollectionId.New(),
+                Id = CollectionId.Default,
                 Name = name,
                 CollectionItems = new List<CollectionItem>()
             };
 
             context.Collections.Add(collection);
-            // Saving fills any database-generated values before the model is built; the Id itself
-            // is assigned on the client by CollectionId.New.
+            // Saving fills the database-generated Id before the model is built.
             await context.SaveChangesAsync(cancellationToken);
             await transaction.CommitAsync(cancellationToken);
 

@@ -98,7 +98,7 @@ public class DataAccessService : IDataAccessService
     {
         switch (dataAccessSettings.DataAccessType)
         {
-            case DataAccessType.Sqlite:
+            case DataAccessType.SQLITE:
                 await BackupSqliteDatabaseAsync(dataAccessSettings, cancellationToken);
                 break;
             default:

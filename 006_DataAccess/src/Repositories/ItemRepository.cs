@@ -317,7 +317,7 @@ public class ItemRepository : IItemRepository
 
             var currentEntities = await context.Items.AsNoTracking()
                 .Where(item => identityBatch.Any(identityCollection => identityCollection.All(identity =>
-                    item.Assets.Any(asset => asset.Hash == identity.Hash) || item.StorageItems.Any(storageItem => storageItem.Path == identity.Path)
+                    item.Assets.Any(asset => asset.FileName == identity.FileName && asset.FileSize == identity.FileSize)
                 )))
                 .Include(item => item.Assets)
                 .Include(item => item.CustomMetadataFieldValues)

@@ -63,7 +63,10 @@ public class ItemTagRepository(ICanopyContextFactory contextFactory) : IItemTagR
 					else
 					{
 						// Add new tag (if it doesn't already exist)
-						var itemTagEntity = new ItemTag(itemId, tagModel.ToEntity(), itemTagModel.Type);
+						var tagEntity = context.Tags.Local.FirstOrDefault(t => t.Value == tagModel.Value)
+							?? await context.Tags.FirstOrDefaultAsync(t => t.Value == tagModel.Value, cancellationToken)
+							?? tagModel.ToEntity();
+						var itemTagEntity = new ItemTag { ItemId = itemId, Tag = tagEntity, Type = itemTagModel.Type };
 						itemEntity.ItemTags.Add(itemTagEntity);
 					}
 				}

@@ -74,62 +74,39 @@ public class StorageRepository : IStorageRepository
         try
         {
             // This stays an unexecuted query and is re-evaluated inside each statement below. It
-            // only matches while the item rows still exist, so every statement using it must run
-            // before the Items delete.
+            // matches the items recorded only on this storage, and only while their storage item
+            // rows still exist, so every statement using it must run before those rows go.
             IQueryable<Item> itemEntitiesToDelete = context.Items
-                .Where(i => i.StorageId == storageId);
+                .Where(i => i.StorageItems.Any() && i.StorageItems.All(si => si.StorageId == storageId));
 
-            // Referenced ids are read before their join rows are deleted, since afterwards nothing
+            // Referenced ids are read before the items are deleted, since afterwards nothing
             // links them to this storage's items. Distinct keeps an id shared by several of these
             // items from being listed twice.
-            List<AssetId> assetIds = await context.ItemAssets
-                .Where(ia => itemEntitiesToDelete.Any(i => i.Id == ia.ItemId))
-                .Select(ia => ia.AssetId)
+            List<AssetId> assetIds = await itemEntitiesToDelete
+                .SelectMany(i => i.Assets.Select(a => a.Id))
+                .Distinct()
+                .ToListAsync(cancellationToken);
+
+            List<MetadataFieldValueId> metadataFieldValueIds = await itemEntitiesToDelete
+                .SelectMany(i => i.CustomMetadataFieldValues.Select(v => v.Id)
+                    .Concat(i.DefaultMetadataFieldValues.Select(v => v.Id)))
+                .Distinct()
+                .ToListAsync(cancellationToken);
+
+            List<TagId> tagIds = await itemEntitiesToDelete
+                .SelectMany(i => i.ItemTags.Select(it => it.TagId))
                 .Distinct()
                 .ToListAsync(cancellationToken);
 
             // ExecuteDeleteAsync runs straight against the database, skipping the change tracker.
-            // Its effect is still undone if the transaction rolls back.
-            await context.ItemAssets
-                .Where(ia => itemEntitiesToDelete.Any(i => i.Id == ia.ItemId))
-                .ExecuteDeleteAsync(cancellationToken);
+            // Its effect is still undone if the transaction rolls back. The items' join rows
+            // (assets, field values, tags, collections, storage items) go with them by cascade.
+            await itemEntitiesToDelete.ExecuteDeleteAsync(cancellationToken);
 
-            List<MetadataFieldValueId> metadataFieldValueIds = await context.ItemMetadataFieldValues
-                .Where(ifv => itemEntitiesToDelete.Any(i => i.Id == ifv.ItemId))
-                .Select(ifv => ifv.MetadataFieldValueId)
-                .Distinct()
-                .ToListAsync(cancellationToken);
-
-            await context.ItemMetadataFieldValues
-                .Where(ifv => itemEntitiesToDelete.Any(i => i.Id == ifv.ItemId))
-                .ExecuteDeleteAsync(cancellationToken);
-
-            List<TagId> tagIds = await context.ItemTags
-                .Where(it => itemEntitiesToDelete.Any(i => i.Id == it.ItemId))
-                .Select(it => it.TagId)
-                .Distinct()
-                .ToListAsync(cancellationToken);
-
-            await context.ItemTags
-                .Where(it => itemEntitiesToDelete.Any(i => i.Id == it.ItemId))
-                .ExecuteDeleteAsync(cancellationToken);
-
-            // Items are removed only after all their join rows are gone, and the storage row goes
-            // last, so no delete leaves rows pointing at a parent that is already gone.
-            await context.Items
-                .Where(i => i.StorageId == storageId)
-                .ExecuteDeleteAsync(cancellationToken);
-
-            await context.Boxes
-                .Where(b => b.StorageId == storageId)
-                .ExecuteDeleteAsync(cancellationToken);
-
-            await context.StorageMetadataFieldSettings
-                .Where(s => s.StorageId == storageId)
-                .ExecuteDeleteAsync(cancellationToken);
-
-            await context.StorageXDisplayLayouts
-                .Where(x => x.StorageId == storageId)
+            // Items also recorded on another storage stay; only their rows for this storage go.
+            // The storage row goes last, taking its locations with it by cascade.
+            await context.StorageItems
+                .Where(si => si.StorageId == storageId)
                 .ExecuteDeleteAsync(cancellationToken);
 
             await context.Storages
@@ -139,49 +116,25 @@ public class StorageRepository : IStorageRepository
             // These checks run after the join rows are deleted, so any reference still found
             // belongs to an item outside this storage. Chunking keeps each IN list within the
             // SQLite parameter limit.
-            foreach (AssetId[] chunk in assetIds.Distinct().Chunk(DataAccessConstants.MaxSqliteParameters))
+            foreach (AssetId[] chunk in assetIds.Chunk(DataAccessConstants.MaxSqliteParameters))
             {
-                List<AssetId> assetChunk = [.. chunk];
-
-                if (assetChunk.Count > 0)
-                {
-                    bool assetHasItemReferences = await context.ItemAssets.AnyAsync(x => assetChunk.Contains(x.AssetId), cancellationToken);
-
-                    if (!assetHasItemReferences)
-                    {
-                        await context.Assets.Where(a => assetChunk.Contains(a.Id)).ExecuteDeleteAsync(cancellationToken);
-                    }
-                }
+                await context.Assets
+                    .Where(a => chunk.Contains(a.Id) && !a.Items.Any())
+                    .ExecuteDeleteAsync(cancellationToken);
             }
 
-            foreach (MetadataFieldValueId[] chunk in metadataFieldValueIds.Distinct().Chunk(DataAccessConstants.MaxSqliteParameters))
+            foreach (MetadataFieldValueId[] chunk in metadataFieldValueIds.Chunk(DataAccessConstants.MaxSqliteParameters))
             {
-                List<MetadataFieldValueId> metadataChunk = [.. chunk];
-
-                if (metadataChunk.Count > 0)
-                {
-                    bool metadataFieldHasReferences = await context.ItemMetadataFieldValues.AnyAsync(x => metadataChunk.Contains(x.MetadataFieldValueId), cancellationToken);
-
-                    if (!metadataFieldHasReferences)
-                    {
-                        await context.MetadataFieldValues.Where(mfv => metadataChunk.Contains(mfv.Id)).ExecuteDeleteAsync(cancellationToken);
-                    }
-                }
+                await context.MetadataFieldValues
+                    .Where(mfv => chunk.Contains(mfv.Id) && !mfv.ItemsWithCustomMetadataFieldValue.Any() && !mfv.ItemsWithDefaultMetadataFieldValue.Any())
+                    .ExecuteDeleteAsync(cancellationToken);
             }
 
-            foreach (TagId[] chunk in tagIds.Distinct().Chunk(DataAccessConstants.MaxSqliteParameters))
+            foreach (TagId[] chunk in tagIds.Chunk(DataAccessConstants.MaxSqliteParameters))
             {
-                List<TagId> tagChunk = [.. chunk];
-
-                if (tagChunk.Count > 0)
-                {
-                    bool tagHasReferences = await context.ItemTags.AnyAsync(x => tagChunk.Contains(x.TagId), cancellationToken);
-
-                    if (!tagHasReferences)
-                    {
-                        await context.Tags.Where(t => tagChunk.Contains(t.Id)).ExecuteDeleteAsync(cancellationToken);
-                    }
-                }
+                await context.Tags
+                    .Where(t => chunk.Contains(t.Id) && !t.ItemTags.Any())
+                    .ExecuteDeleteAsync(cancellationToken);
             }
 
             // The cancellation token is also passed to rollback. If cancellation is what triggered
