@@ -76,13 +76,13 @@ public class DownloadSigLip2ModelJob : JobDefinition<NoJobPayload, NoJobFailure>
                 }
 
                 await _notificationBus.PublishAsync(new DownloadSigLip2ModelJobProgressNotification(
-                    CurrentFileName: fileName,
-                    CurrentBytesDownloaded: bytes,
+                    FileName: fileName,
+                    CurrentFileBytesDownloaded: bytes,
                     CurrentFileTotalBytes: file.ExpectedSizeBytes,
                     FileIndex: fileIndex,
-                    TotalFiles: _modelInfo.Files.Count,
-                    CombinedBytesDownloaded: completedPreviousFilesBytes + bytes,
-                    CombinedTotalBytes: cumulativeTotalBytes), ct).ConfigureAwait(false);
+                    FileCount: _modelInfo.Files.Count,
+                    CumulativeBytesDownloaded: completedPreviousFilesBytes + bytes,
+                    CumulativeTotalBytes: cumulativeTotalBytes), ct).ConfigureAwait(false);
             }, AppInfo.GetFileDownloadSettings(), cancellationToken).ConfigureAwait(false);
 
             // Added after the download completes, using the expected size, so the next file's

@@ -78,7 +78,7 @@ public sealed class InitializeCommandHandler(IDataAccessService dataAccessServic
           // only logged because the model can still load on demand.
           try
           {
-            using AcquiredResource<IImageTextEmbeddingModel> _ = imageTextEmbeddingModel.Acquire();
+            using SharedResourceLease<IImageTextEmbeddingModel> _ = imageTextEmbeddingModel.Acquire();
           }
           catch (Exception ex)
           {

@@ -80,7 +80,7 @@ namespace BusinessLogic.Features.Storages
                 var scanJob = _scanJobFactory(
                     storageRoot: storageRoot,
                     storageId: storageModel.Id,
-                    dirPath: new PlatformPath(locationPath));
+                    platformPath: new PlatformPath(locationPath));
 
                 // Jobs are added one at a time in location order; an exception from AddJob stops
                 // the loop and leaves earlier jobs queued.
