@@ -12,6 +12,6 @@ public class Asset
     public required int Type { get; set; }
     public required string FileName { get; set; }
     public required long FileSize { get; set; }
-    public Checksum Checksum { get; set; }
+    public Checksum? Checksum { get; set; }
     public virtual ICollection<Item> Items { get; set; }
 }

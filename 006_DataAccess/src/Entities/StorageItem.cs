@@ -11,7 +11,7 @@ public class StorageItem
     /// Together with StorageId, this identifies the row during merges.
     /// </summary>
     public required NormalizedPath Path { get; set; }
-    public Checksum Checksum { get; set; }
+    public Checksum? Checksum { get; set; }
     public DateTime CreationDate { get; set; }
     public DateTime ModificationDate { get; set; }
     public FileState FileState { get; set; }
