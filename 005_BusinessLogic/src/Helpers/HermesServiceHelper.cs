@@ -6,7 +6,7 @@ namespace BusinessLogic.Helpers;
 
 public static class HermesServiceHelper
 {
-    private static readonly IReadOnlyList<IBlackList> DefaultBlackListFilters = Array.AsReadOnly(
+    private static readonly IReadOnlyList<IBlackList> DefaultBlackListFilters = Array.AsReadOnly<IBlackList>(
     [
         new FolderName("$RECYCLE.BIN"),
         new FolderName("System Volume Information"),

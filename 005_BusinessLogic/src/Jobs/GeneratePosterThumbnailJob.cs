@@ -1,4 +1,5 @@
 using BusinessLogic.Interfaces;
+using Domain.Behaviours;
 using Domain.Constants;
 using Domain.Interfaces.Repositories;
 using Domain.Models;

@@ -71,7 +71,7 @@ public class ImageEmbeddingJob(
 
         var (ct, max, attention) = _embeddingPooler.Pool(embeddings);
         var vectorStoreSettings = AppInfo.GetVectorStoreSettings();
-        await _embeddingRepository.UpsertEmbeddingAsync(vectorStoreSettings, ItemIdentifier, PoolingType.Ct, ct, cancellationToken);
+        await _embeddingRepository.UpsertEmbeddingAsync(vectorStoreSettings, ItemIdentifier, PoolingType.Mean, ct, cancellationToken);
         await _embeddingRepository.UpsertEmbeddingAsync(vectorStoreSettings, ItemIdentifier, PoolingType.Max, max, cancellationToken);
         await _embeddingRepository.UpsertEmbeddingAsync(vectorStoreSettings, ItemIdentifier, PoolingType.Attention, attention, cancellationToken);
 

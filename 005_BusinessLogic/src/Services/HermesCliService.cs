@@ -131,7 +131,7 @@ public class HermesCliService : IHermesService
                 new NormalizedPath(relativePath),
                 creationTime,
                 lastWriteTime,
-                Domain.Types.FileState.Unknown,
+                Domain.Types.FileState.OK,
                 totalSize,
                 null);
             filteredPaths.Add(ItemModel.New(

@@ -214,7 +214,7 @@ public class HermesSdkService : IHermesService
                     new NormalizedPath(relativePath),
                     creationTime,
                     lastWriteTime,
-                    Domain.Types.FileState.Unknown,
+                    Domain.Types.FileState.OK,
                     totalSize,
                     null);
                 filteredPaths.Add(ItemModel.New(
