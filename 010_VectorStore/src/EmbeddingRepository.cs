@@ -79,7 +79,7 @@ public class EmbeddingRepository : IEmbeddingRepository
     public async Task<float[]?> GetEmbeddingAsync(VectorStoreSettings vectorStoreSettings, ItemIdentifier itemIdentifier, PoolingType poolingType, CancellationToken cancellationToken = default)
     {
         using VectorStoreCollection<string, ItemEmbeddingRecord> _vectorStoreCollection = _embeddingCollectionFactory.Create(vectorStoreSettings);
-        ItemEmbeddingRecord? embeddingData = await _vectorStoreCollection.GetAsync(ItemEmbeddingRecord.CreateKey(itemIdentifier, poolingType), null, cancellationToken);
+        ItemEmbeddingRecord? embeddingData = await _vectorStoreCollection.GetAsync(ItemEmbeddingRecord.CreateKey(itemIdentifier, poolingType), new RecordRetrievalOptions { IncludeVectors = true }, cancellationToken);
         // Returns null when no record exists for that item and pooling type.
         return embeddingData?.Embedding;
     }

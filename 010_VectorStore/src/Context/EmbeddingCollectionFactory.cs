@@ -15,7 +15,7 @@ public class EmbeddingCollectionFactory : IEmbeddingCollectionFactory
     public VectorStoreCollection<string, ItemEmbeddingRecord> Create(VectorStoreSettings vectorStoreSettings) =>
         vectorStoreSettings.VectorStoreType switch
         {
-            VectorStoreType.SqlVec => CreateSqliteCollection(vectorStoreSettings.ConnectionString, vectorStoreSettings.Dimensions),
+            VectorStoreType.SQLITE => CreateSqliteCollection(vectorStoreSettings.ConnectionString, vectorStoreSettings.Dimensions),
             _ => throw new ArgumentOutOfRangeException(nameof(vectorStoreSettings.VectorStoreType), vectorStoreSettings.VectorStoreType, null)
         };
 
