@@ -1922,5 +1922,140 @@ namespace Localization {
                 return ResourceManager.GetString("WebAppContextMenuUpdatePosterThumbnail", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to You are using a trial version and an update is available. Buy a license to keep all features, or install the update from the app menu..
+        /// </summary>
+        public static string RibbonTrialAndUpdateAvailable {
+            get {
+                return ResourceManager.GetString("RibbonTrialAndUpdateAvailable", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to You are using a trial version and an update is available. Buy a license to keep all features, or install the update from the Help menu..
+        /// </summary>
+        public static string RibbonTrialAndUpdateAvailableWindows {
+            get {
+                return ResourceManager.GetString("RibbonTrialAndUpdateAvailableWindows", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to This copy is not registered and an update is available. Buy a license to unlock all features, or install the update from the app menu..
+        /// </summary>
+        public static string RibbonUnregisteredAndUpdateAvailable {
+            get {
+                return ResourceManager.GetString("RibbonUnregisteredAndUpdateAvailable", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to This copy is not registered and an update is available. Buy a license to unlock all features, or install the update from the Help menu..
+        /// </summary>
+        public static string RibbonUnregisteredAndUpdateAvailableWindows {
+            get {
+                return ResourceManager.GetString("RibbonUnregisteredAndUpdateAvailableWindows", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to You are using a trial version. Buy a license to keep all features, or activate one from the app menu..
+        /// </summary>
+        public static string RibbonTrialActive {
+            get {
+                return ResourceManager.GetString("RibbonTrialActive", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to You are using a trial version. Buy a license to keep all features, or activate one from the Help menu..
+        /// </summary>
+        public static string RibbonTrialActiveWindows {
+            get {
+                return ResourceManager.GetString("RibbonTrialActiveWindows", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to This copy is not registered. Buy a license to unlock all features, or activate one from the app menu..
+        /// </summary>
+        public static string RibbonUnregistered {
+            get {
+                return ResourceManager.GetString("RibbonUnregistered", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to This copy is not registered. Buy a license to unlock all features, or activate one from the Help menu..
+        /// </summary>
+        public static string RibbonUnregisteredWindows {
+            get {
+                return ResourceManager.GetString("RibbonUnregisteredWindows", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A new version is available. Update now, or later from the app menu..
+        /// </summary>
+        public static string RibbonUpdateAvailable {
+            get {
+                return ResourceManager.GetString("RibbonUpdateAvailable", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A new version is available. Update now, or later from the Help menu..
+        /// </summary>
+        public static string RibbonUpdateAvailableWindows {
+            get {
+                return ResourceManager.GetString("RibbonUpdateAvailableWindows", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to We would love to hear what you think. Send us your feedback, now or later from the app menu..
+        /// </summary>
+        public static string RibbonFeedback {
+            get {
+                return ResourceManager.GetString("RibbonFeedback", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to We would love to hear what you think. Send us your feedback, now or later from the Help menu..
+        /// </summary>
+        public static string RibbonFeedbackWindows {
+            get {
+                return ResourceManager.GetString("RibbonFeedbackWindows", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Buy Now.
+        /// </summary>
+        public static string RibbonButtonBuyNow {
+            get {
+                return ResourceManager.GetString("RibbonButtonBuyNow", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Update Now.
+        /// </summary>
+        public static string RibbonButtonUpdateNow {
+            get {
+                return ResourceManager.GetString("RibbonButtonUpdateNow", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Send Feedback.
+        /// </summary>
+        public static string RibbonButtonSendFeedback {
+            get {
+                return ResourceManager.GetString("RibbonButtonSendFeedback", resourceCulture);
+            }
+        }
     }
 }
