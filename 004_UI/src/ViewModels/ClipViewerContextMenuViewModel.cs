@@ -85,7 +85,7 @@ public partial class ClipViewerContextMenuViewModel : ViewModelBase,
                 var itemViewModel = singleSelection[0];
 
                 if (itemViewModel.ItemModel.ProcessedJobs.HasFlag(ProcessedItemJobs.GenerateThumbnailsJob)
-                    && _posterThumbnailIndexOption is Option.Some<int>)
+                    && _posterThumbnailIndexOption is Some<int>)
                 {
                     return true;
                 }
@@ -306,7 +306,7 @@ public partial class ClipViewerContextMenuViewModel : ViewModelBase,
             // reprocessed.
             var response = _messenger.Send(new StorageByIdRequestMessage(storageId)).Response;
 
-            if (response is not Option.Some<StorageViewModel> { Value: var storageViewModel })
+            if (response is not Some<StorageViewModel> { Value: var storageViewModel })
             {
                 continue;
             }
@@ -429,7 +429,7 @@ public partial class ClipViewerContextMenuViewModel : ViewModelBase,
     {
         // The checks of _canUpdatePosterThumbnail are repeated here to bind the index and the
         // single item directly.
-        if (_itemViewModels is { Count: 1 } singleSelection && _posterThumbnailIndexOption is Option.Some<int> { Value: var posterThumbnailIndex })
+        if (_itemViewModels is { Count: 1 } singleSelection && _posterThumbnailIndexOption is Some<int> { Value: var posterThumbnailIndex })
         {
             var itemViewModel = singleSelection[0];
             

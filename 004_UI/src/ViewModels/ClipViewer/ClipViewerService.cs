@@ -523,7 +523,7 @@ namespace UI.ViewModels.ClipViewer
                         {
                             // If a storage cannot be resolved, the loop ends for all remaining
                             // matches, not only for this one.
-                            if (_messenger.Send(new StorageByIdRequestMessage(itemViewModel.StorageId)).Response is not Option.Some<StorageViewModel>(var storageViewModel))
+                            if (_messenger.Send(new StorageByIdRequestMessage(itemViewModel.StorageId)).Response is not FenleNex.Win.SharedDependencies.Utilities.Option.Some<StorageViewModel>(var storageViewModel))
                                 return;
 
                             sidebarSection = storageViewModel.ToSectionDescriptor();
