@@ -1,0 +1,6 @@
+// Stands in for the maker's Utilities library (FenleNex.Win.SharedDependencies.Utilities): namespaces the code imports but takes nothing from.
+namespace FenleNex.Win.SharedDependencies.Utilities.Guard { internal static class NamespacePlaceholder { } }
+namespace FenleNex.Win.SharedDependencies.Utilities.Collection { internal static class NamespacePlaceholder { } }
+namespace FenleNex.Win.SharedDependencies.Utilities.Extensions { internal static class NamespacePlaceholder { } }
+namespace FenleNex.Win.SharedDependencies.Utilities.ExtensionMethods.EnumerableThings { internal static class NamespacePlaceholder { } }
+namespace FenleNex.Utilities { internal static class NamespacePlaceholder { } }
