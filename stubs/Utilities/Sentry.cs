@@ -14,8 +14,9 @@ public class SentryAttachment
 }
 
 /// <summary>
-/// Asks the user about each event before it is sent. A fatal crash is saved in the crash reports folder and the
-/// application restarted; the next run sends it (asking again) through <see cref="SendSavedCrashReports"/>.
+/// Asks the user about each event before it is sent. A fatal crash is saved in the crash reports folder instead,
+/// and the next run sends it (asking then) through <see cref="SendSavedCrashReports"/>. This stand-in does not
+/// restart the application itself, so a crash at start cannot turn into a restart loop.
 /// </summary>
 public class SentryHelper
 {
@@ -68,7 +69,6 @@ public class SentryHelper
             using (var stream = File.Create(Path.Combine(crashReportsFolderPath, $"{sentryEvent.EventId}.json")))
             using (var writer = new Utf8JsonWriter(stream))
                 sentryEvent.WriteTo(writer, null);
-            restartApplication();
             return null;
         }
 

@@ -35,7 +35,7 @@ namespace FenleNex.Win.SharedDependencies.Utilities.Settings
 
         public void Initialize(string applicationName)
         {
-            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), applicationName, "settings.json");
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), applicationName, "settings.json");
             lock (Stores)
             {
                 if (!Stores.TryGetValue(path, out _store)) Stores[path] = _store = new Store(path);
