@@ -150,7 +150,7 @@ internal sealed class JobManager : IJobManager
 
             IReadOnlyCollection<IJob> states = added.Select(entry => entry.State).ToArray();
             Publish(new JobAddedNotification(states));
-            foreach (var entry in blocked.Distinct()) Finish(entry, new BlockedJob(entry.Definition));
+            foreach (var entry in blocked.Distinct().Where(entry => entry.State is WaitingJob)) Finish(entry, new BlockedJob(entry.Definition));
             Schedule();
         }
         await FlushAsync().ConfigureAwait(false);
