@@ -48,7 +48,6 @@ public class CollectionRepository : Domain.Interfaces.Repositories.ICollectionRe
         {
             var collection = new Collection
             {
-                Id = CollectionId.Default,
                 Name = name,
                 CollectionItems = new List<CollectionItem>()
             };

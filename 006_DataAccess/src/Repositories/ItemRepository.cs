@@ -315,10 +315,10 @@ public class ItemRepository : IItemRepository
         {
             cancellationToken.ThrowIfCancellationRequested();
 
+            // Each collection is matched through the stored hash of the item's asset names and sizes.
+            var identityHashes = identityBatch.Select(identityCollection => identityCollection.GetAssetIdentityCollectionHash()).ToList();
             var currentEntities = await context.Items.AsNoTracking()
-                .Where(item => identityBatch.Any(identityCollection => identityCollection.All(identity =>
-                    item.Assets.Any(asset => asset.FileName == identity.FileName && asset.FileSize == identity.FileSize)
-                )))
+                .Where(item => identityHashes.Contains(item.AssetIdentityCollectionHash))
                 .Include(item => item.Assets)
                 .Include(item => item.CustomMetadataFieldValues)
                 .ThenInclude(metadataFieldValue => metadataFieldValue.MetadataField)

@@ -80,21 +80,22 @@ public class StorageRepository : IStorageRepository
                 .Where(i => i.StorageItems.Any() && i.StorageItems.All(si => si.StorageId == storageId));
 
             // Referenced ids are read before the items are deleted, since afterwards nothing
-            // links them to this storage's items. Distinct keeps an id shared by several of these
-            // items from being listed twice.
-            List<AssetId> assetIds = await itemEntitiesToDelete
-                .SelectMany(i => i.Assets.Select(a => a.Id))
-                .Distinct()
+            // links them to this storage's items. Each id is listed once, even when several of
+            // these items share it.
+            List<AssetId> assetIds = await context.Assets
+                .Where(a => a.Items.Any(i => itemEntitiesToDelete.Any(d => d.Id == i.Id)))
+                .Select(a => a.Id)
                 .ToListAsync(cancellationToken);
 
-            List<MetadataFieldValueId> metadataFieldValueIds = await itemEntitiesToDelete
-                .SelectMany(i => i.CustomMetadataFieldValues.Select(v => v.Id)
-                    .Concat(i.DefaultMetadataFieldValues.Select(v => v.Id)))
-                .Distinct()
+            List<MetadataFieldValueId> metadataFieldValueIds = await context.MetadataFieldValues
+                .Where(mfv => mfv.ItemsWithCustomMetadataFieldValue.Any(i => itemEntitiesToDelete.Any(d => d.Id == i.Id))
+                    || mfv.ItemsWithDefaultMetadataFieldValue.Any(i => itemEntitiesToDelete.Any(d => d.Id == i.Id)))
+                .Select(mfv => mfv.Id)
                 .ToListAsync(cancellationToken);
 
-            List<TagId> tagIds = await itemEntitiesToDelete
-                .SelectMany(i => i.ItemTags.Select(it => it.TagId))
+            List<TagId> tagIds = await context.ItemTags
+                .Where(it => itemEntitiesToDelete.Any(i => i.Id == it.ItemId))
+                .Select(it => it.TagId)
                 .Distinct()
                 .ToListAsync(cancellationToken);
 
