@@ -39,10 +39,11 @@ public sealed class SigLip2Embeddings : IImageTextEmbeddingModel, IDisposable
     {
         using var sessionOptions = new SessionOptions();
         sessionOptions.GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL;
-        // Both sessions use the DirectML provider, added just below.
+        // On Windows both sessions use the DirectML provider, added just below.
         sessionOptions.EnableMemoryPattern = false;
         sessionOptions.ExecutionMode = ExecutionMode.ORT_SEQUENTIAL;
-        sessionOptions.AppendExecutionProvider_DML();
+        if (OperatingSystem.IsWindows())
+            sessionOptions.AppendExecutionProvider_DML();
 
         _tokenizer = new SigLip2Tokenizer(tokenizerModelPath);
         _visionSession = new InferenceSession(visionModelPath, sessionOptions);
