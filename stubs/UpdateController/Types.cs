@@ -7,3 +7,14 @@ public enum ReleaseTypeEnum
     ALPHA,
     BETA,
 }
+
+/// <summary>The stages the update dialog shows.</summary>
+public enum UpdateState
+{
+    Checking,
+    UpdateAvailable,
+    Downloading,
+    Installing,
+    ErrorMessage,
+    VersionUpToDate,
+}

@@ -308,7 +308,7 @@ public partial class LicenseSettingsViewModel : ObservableObject, IDisposable
 				Localized.DeactivateLicenseAlertError,
 				string.IsNullOrWhiteSpace(description) ? Localized.LicenseOperationFailed : description
 			)
-			.WithPrimaryButton(Localized.ButtonOk, isDefault: true)
+			.WithPrimaryButton(Localized.ButtonOk)
 			.ShowDialog(owner);
 	}
 

@@ -4,6 +4,7 @@ using Avalonia.Styling;
 using Avalonia.Controls.Primitives;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform;
 using FenleNex.UpdateController.Avalonia.RepositoryToRelease;

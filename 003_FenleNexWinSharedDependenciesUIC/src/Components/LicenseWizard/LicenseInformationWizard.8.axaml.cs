@@ -20,6 +20,13 @@ public partial class LicenseInformationWizard : ContentControl
 		AvaloniaProperty.Register<LicenseInformationWizard, bool>(
 			nameof(IsTrialVariant), true);
 
+	/// <summary>
+	/// Switches the hosting dialog to the transparent, borderless trial-alert look.
+	/// </summary>
+	public static readonly StyledProperty<bool> IsTrialAlertProperty =
+		AvaloniaProperty.Register<LicenseInformationWizard, bool>(
+			nameof(IsTrialAlert));
+
 	static LicenseInformationWizard()
 	{
 		// Wires handlers when a LicenseWizardContent becomes the Content. Handlers are added on
@@ -58,6 +65,12 @@ public partial class LicenseInformationWizard : ContentControl
 	{
 		get => GetValue(IsTrialVariantProperty);
 		set => SetValue(IsTrialVariantProperty, value);
+	}
+
+	public bool IsTrialAlert
+	{
+		get => GetValue(IsTrialAlertProperty);
+		set => SetValue(IsTrialAlertProperty, value);
 	}
 
 	public LicenseInformationWizard()

@@ -206,7 +206,7 @@ public partial class AlertDialog : Window
     /// </summary>
     public AlertDialog WithPrimaryButton(string text, Action actionOnClick = null, bool closeOnClick = true)
     {
-        ViewModel.AddButton(AlertButtonStyle.Primary, text, actionOnClick, closeOnClick);
+        ViewModel.AddButton(AlertButtonStyle.Primary, text, actionOnClick, closeOnClick, null);
         return this;
     }
 
@@ -215,7 +215,7 @@ public partial class AlertDialog : Window
     /// </summary>
     public AlertDialog WithSecondaryButton(string text, Action actionOnClick = null, bool closeOnClick = true)
     {
-        ViewModel.AddButton(AlertButtonStyle.Secondary, text, actionOnClick, closeOnClick);
+        ViewModel.AddButton(AlertButtonStyle.Secondary, text, actionOnClick, closeOnClick, null);
         return this;
     }
 
@@ -224,7 +224,7 @@ public partial class AlertDialog : Window
     /// </summary>
     public AlertDialog WithDestructiveButton(string text, Action actionOnClick = null, bool closeOnClick = true)
     {
-        ViewModel.AddButton(AlertButtonStyle.Destructive, text, actionOnClick, closeOnClick);
+        ViewModel.AddButton(AlertButtonStyle.Destructive, text, actionOnClick, closeOnClick, null);
         return this;
     }
 
@@ -233,7 +233,7 @@ public partial class AlertDialog : Window
     /// </summary>
     public AlertDialog WithTertiaryButton(string text, Action actionOnClick = null, bool closeOnClick = true)
     {
-        ViewModel.AddButton(AlertButtonStyle.Tertiary, text, actionOnClick, closeOnClick);
+        ViewModel.AddButton(AlertButtonStyle.Tertiary, text, actionOnClick, closeOnClick, null);
         return this;
     }
 

@@ -42,7 +42,7 @@ namespace FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.TrialAle
             // A plain Close() with no result yields null here, so closing the window without a
             // button counts as Dismissed.
             return await dialog.ShowDialog<TrialEmailResult>(owner) ??
-                   new TrialEmailResult(TrialAlertResult.Dismissed);
+                   new TrialEmailResult(TrialAlertResult.Dismissed, null);
         }
 
         protected override void OnOpened(EventArgs args)

@@ -18,7 +18,7 @@ namespace FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.TrialAle
         /// </summary>
         /// <param name="applicationName">The product display name that should appear in the message body.</param>
         /// <param name="supportEmailAddress">The mailbox to address support requests to.</param>
-        public static AlertDialog Create(string applicationName, string supportEmailAddress)
+        public static AlertDialog.AlertDialog Create(string applicationName, string supportEmailAddress)
         {
             // Both values are formatted into the message body, so blank text would render an
             // incomplete sentence; whitespace-only input throws as well as null.
@@ -29,7 +29,7 @@ namespace FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.TrialAle
             // support address as 1; the localized text must keep that order. No StartTrial button
             // is offered here, so an expired trial can only lead to activating, buying or
             // quitting.
-            AlertDialog dialog = AlertDialog.Create(
+            AlertDialog.AlertDialog dialog = AlertDialog.AlertDialog.Create(
                     Localized.TrialExpiredTitle,
                     string.Format(Localized.TrialExpiredDescription, applicationName, supportEmailAddress.Trim()))
                 .WithButtonWithReturnValue(AlertButtonStyle.Primary, Localized.TrialAlertActivate, TrialAlertResult.ActivateLicense)

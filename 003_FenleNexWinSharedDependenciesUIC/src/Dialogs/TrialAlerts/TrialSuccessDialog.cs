@@ -19,7 +19,7 @@ namespace FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.TrialAle
         /// </summary>
         /// <param name="trialDays">Trial duration in days; renders inside the message body.</param>
         /// <param name="supportEmailAddress">The mailbox to mention as the support contact.</param>
-        public static AlertDialog Create(int trialDays, string supportEmailAddress)
+        public static AlertDialog.AlertDialog Create(int trialDays, string supportEmailAddress)
         {
             // Zero or negative day counts throw, so the message never reports a trial of 0 days.
             ArgumentOutOfRangeException.ThrowIfNegativeOrZero(trialDays);
@@ -27,7 +27,7 @@ namespace FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.TrialAle
 
             // Placeholder 0 is the day count and 1 is the trimmed support address; with a single
             // Continue button, the only result a button click yields is Continue.
-            AlertDialog dialog = AlertDialog.Create(
+            AlertDialog.AlertDialog dialog = AlertDialog.AlertDialog.Create(
                     Localized.TrialSuccessTitle,
                     string.Format(Localized.TrialSuccessDescription, trialDays, supportEmailAddress.Trim()))
                 .WithButtonWithReturnValue(AlertButtonStyle.Primary, Localized.TrialSuccessContinue, TrialAlertResult.Continue);

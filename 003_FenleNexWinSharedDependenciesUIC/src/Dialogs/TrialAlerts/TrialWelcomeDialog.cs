@@ -19,7 +19,7 @@ namespace FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.TrialAle
         /// </summary>
         /// <param name="applicationName">The product display name that should appear in the message body.</param>
         /// <param name="trialDays">Trial duration in days; rendered in the primary action label and the message body.</param>
-        public static AlertDialog Create(string applicationName, int trialDays)
+        public static AlertDialog.AlertDialog Create(string applicationName, int trialDays)
         {
             ArgumentException.ThrowIfNullOrWhiteSpace(applicationName);
             // The count appears in both the button label and the body, so a non-positive value is
@@ -28,7 +28,7 @@ namespace FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.TrialAle
 
             // Argument order differs from the expired dialog: here placeholder 0 is the day count
             // and 1 the application name; the localized text must match this order.
-            AlertDialog dialog = AlertDialog.Create(
+            AlertDialog.AlertDialog dialog = AlertDialog.AlertDialog.Create(
                     Localized.TrialWelcomeTitle,
                     string.Format(Localized.TrialWelcomeDescription, trialDays, applicationName))
                 .WithButtonWithReturnValue(AlertButtonStyle.Primary, string.Format(Localized.TrialWelcomeStartTrial, trialDays), TrialAlertResult.StartTrial)
