@@ -38,7 +38,7 @@ public class DropTargetBehavior : Behavior<TextBox> {
 
 	private async void OnDrop(object sender, DragEventArgs e) {
 		if (AssociatedObject != null && e.DataTransfer.Contains(DataFormat.Text)) {
-			string text = await e.DataTransfer.TryGetTextAsync();
+			string text = e.DataTransfer.TryGetText();
 			if (!string.IsNullOrEmpty(text)) {
 				// New text is added after a space when the field already has text.
 				if (!string.IsNullOrEmpty(AssociatedObject.Text)) {

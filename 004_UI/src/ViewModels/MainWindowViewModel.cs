@@ -201,7 +201,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     {
         switch (ribbonState)
         {
-            case RibbonState.Trial:
+            case RibbonState.TRIAL:
+            case RibbonState.UNLICENSED:
             {
                 // The string argument is passed unchanged to the redirect helper to build the
                 // purchase link for this banner click.
@@ -212,10 +213,10 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 });
                 break;
             }
-            case RibbonState.Update:
+            case RibbonState.UPDATES:
                 _updateController.OpenUpdateDialog(false);
                 break;
-            case RibbonState.Feedback:
+            case RibbonState.BETA:
             {
                 // If no menu view model was injected, the app-level menu is used. If neither
                 // exists, the click does nothing.
@@ -250,13 +251,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         {
             return new RibbonInfo
             {
-                Text = Domain.Constants.AppInfo.PlatformString switch
-                {
-                    "Windows" => Localized.RibbonTrialAndUpdateAvailableWindows,
-                    _ => Localized.RibbonTrialAndUpdateAvailable
-                },
-                RibbonState = RibbonState.Both,
-                ButtonText = Localized.RibbonButtonBuyNow
+                Trial = true,
+                NumberOfDaysLeftInTrial = _licenseController.LicenseInformation.TrialDaysLeft,
+                NumberOfUpdates = 1
             };
         }
         
@@ -264,13 +261,13 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         {
             return new RibbonInfo
             {
-                Text = Domain.Constants.AppInfo.PlatformString switch
+                Licensed = false,
+                UnlicensedText = Domain.Constants.AppInfo.PlatformString switch
                 {
                     "Windows" => Localized.RibbonUnregisteredAndUpdateAvailableWindows,
                     _ => Localized.RibbonUnregisteredAndUpdateAvailable
                 },
-                RibbonState = RibbonState.Both,
-                ButtonText = Localized.RibbonButtonBuyNow
+                NumberOfUpdates = 1
             };
         }
 
@@ -278,65 +275,50 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         {
             return new RibbonInfo
             {
-                Text = Domain.Constants.AppInfo.PlatformString switch
-                {
-                    "Windows" => Localized.RibbonTrialActiveWindows,
-                    _ => Localized.RibbonTrialActive
-                },
-                RibbonState = RibbonState.Trial,
-                ButtonText = Localized.RibbonButtonBuyNow
+                Trial = true,
+                NumberOfDaysLeftInTrial = _licenseController.LicenseInformation.TrialDaysLeft
             };
         }
         
-        // An unregistered product reuses the Trial ribbon state, so its button opens the purchase
-        // page.
+        // An unregistered product shows the unlicensed banner, whose button opens the purchase
+        // page like the trial banner's.
         if (productUnregistered)
         {
             return new RibbonInfo
             {
-                Text = Domain.Constants.AppInfo.PlatformString switch
+                Licensed = false,
+                UnlicensedText = Domain.Constants.AppInfo.PlatformString switch
                 {
                     "Windows" => Localized.RibbonUnregisteredWindows,
                     _ => Localized.RibbonUnregistered
-                },
-                RibbonState = RibbonState.Trial,
-                ButtonText = Localized.RibbonButtonBuyNow
+                }
             };
         }
 
         if (hasUpdate)
         {
-            return new RibbonInfo
-            {
-                Text = Domain.Constants.AppInfo.PlatformString switch
-                {
-                    "Windows" => Localized.RibbonUpdateAvailableWindows,
-                    _ => Localized.RibbonUpdateAvailable
-                },
-                RibbonState = RibbonState.Update,
-                ButtonText = Localized.RibbonButtonUpdateNow
-            };
+            return new RibbonInfo { NumberOfUpdates = 1 };
         }
 
         // The feedback banner appears only in the Canopy edition, with license information
-        // present, and when nothing above applied.
+        // present, and when nothing above applied. It is the ribbon's beta banner with the
+        // feedback text in place of the version.
         if (Domain.Constants.AppInfo.Edition == Edition.Canopy &&
             _licenseController.LicenseInformation is not null)
         {
             return new RibbonInfo
             {
-                Text = Domain.Constants.AppInfo.PlatformString switch
+                RibbonReleaseType = RibbonReleaseType.BETA,
+                BetaOverrideText = Domain.Constants.AppInfo.PlatformString switch
                 {
                     "Windows" => Localized.RibbonFeedbackWindows,
                     _ => Localized.RibbonFeedback
-                },
-                RibbonState = RibbonState.Feedback,
-                ButtonText = Localized.RibbonButtonSendFeedback
+                }
             };
         }
 
-        // None means no banner is shown.
-        return new RibbonInfo { RibbonState = RibbonState.None };
+        // A release build that is licensed shows no banner.
+        return new RibbonInfo();
     }
     
     /// <summary>
