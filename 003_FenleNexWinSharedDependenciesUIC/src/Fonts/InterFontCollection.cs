@@ -9,7 +9,7 @@ namespace FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Fonts;
 /// </summary>
 public sealed class InterFontCollection : EmbeddedFontCollection
 {
-    public static FontFamily FontFamily { get; } = new("avares://FenleNex.UIComponents.Avalonia/Assets/Fonts/Inter#Inter");
+    public static FontFamily FontFamily { get; } = new("avares://Avalonia.Fonts.Inter/Assets#Inter");
 
     public static FontManagerOptions CreateFontManagerOptions() =>
         new FontManagerOptions
@@ -23,7 +23,7 @@ public sealed class InterFontCollection : EmbeddedFontCollection
 
     public InterFontCollection() : base(
         new Uri("fonts:Inter"),
-        new Uri("avares://FenleNex.UIComponents.Avalonia/Assets/Fonts/Inter"))
+        new Uri("avares://Avalonia.Fonts.Inter/Assets"))
     {
     }
 }
