@@ -280,7 +280,7 @@ public class App : Application
             // returning null drops the event.
             options.SetBeforeSend((e) =>
             {
-                Console.Error.WriteLine("DEBUGCRASH " + e.Exception); return e.ShowSentryCrashDialog();
+                return e.ShowSentryCrashDialog();
             });
         });
 
