@@ -36,7 +36,10 @@ public sealed class BusinessLogicCollection : ICollectionFixture<BusinessLogicHo
 /// </summary>
 public sealed class BusinessLogicHost : IAsyncLifetime
 {
-    /// <summary>Environment.SpecialFolder.ApplicationData is $XDG_CONFIG_HOME on Linux; AppInfo reads it once.</summary>
+    /// <summary>
+    /// Environment.SpecialFolder.ApplicationData is $XDG_CONFIG_HOME on Linux, and empty while that folder is missing;
+    /// AppInfo reads it once. App.Main creates the program's folder in it (single-instance lock) before anything else.
+    /// </summary>
     public static readonly string Root = Path.Combine(Path.GetTempPath(), $"catalogue-tests-{Environment.ProcessId}");
 
     [ModuleInitializer]
@@ -44,6 +47,7 @@ public sealed class BusinessLogicHost : IAsyncLifetime
     {
         if (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")?.StartsWith(Path.GetTempPath()) != true)
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, AppInfo.FOLDER_NAME));
     }
 
     public IHost Host { get; private set; } = null!;
@@ -61,7 +65,7 @@ public sealed class BusinessLogicHost : IAsyncLifetime
 
     /// <summary>
     /// A tiny SigLIP2-shaped model: the vision model maps a picture to its mean red, green and blue, the text model
-    /// sums one vector per token, with "red", "green" and "blue" pointing the way those colours do; both give a
+    /// sums one vector per token, with "red", "green" and "blue" (one piece each) pointing the way those colours do; both give a
     /// 768-wide pooler_output. The SentencePiece tokenizer has pad 0 and end-of-sentence 1, as SigLIP2's.
     /// </summary>
     private const string ModelScript = """
@@ -69,8 +73,8 @@ public sealed class BusinessLogicHost : IAsyncLifetime
         from onnx import helper, TensorProto, numpy_helper
         out = sys.argv[1]; os.makedirs(out, exist_ok=True); words = ["red", "green", "blue"]; D = 768
         buf = io.BytesIO()
-        spm.SentencePieceTrainer.train(sentence_iterator=iter(["a red clip", "a green clip", "a blue clip"] * 20), model_writer=buf,
-            vocab_size=12, model_type="unigram", pad_id=0, eos_id=1, unk_id=2, bos_id=-1, user_defined_symbols=words,
+        spm.SentencePieceTrainer.train(sentence_iterator=iter(["red green blue"] * 20), model_writer=buf,
+            vocab_size=24, model_type="bpe", pad_id=0, eos_id=1, bos_id=2, unk_id=3,
             normalization_rule_name="identity", minloglevel=2)
         open(os.path.join(out, "tokenizer.model"), "wb").write(buf.getvalue())
         sp = spm.SentencePieceProcessor(model_proto=buf.getvalue())
@@ -82,7 +86,7 @@ public sealed class BusinessLogicHost : IAsyncLifetime
         save([helper.make_node("ReduceMean", ["pixel_values"], ["m"], axes=[2, 3], keepdims=0), helper.make_node("MatMul", ["m", "w"], ["pooler_output"])],
             helper.make_tensor_value_info("pixel_values", TensorProto.FLOAT, [1, 3, 384, 384]), [numpy_helper.from_array(w, "w")], "vision_model.onnx")
         e = np.zeros((sp.get_piece_size(), D), np.float32)
-        for i, word in enumerate(words): e[sp.piece_to_id(word), :3] = -1; e[sp.piece_to_id(word), i] = 1
+        for i, word in enumerate(words): e[sp.piece_to_id("\u2581" + word), :3] = -1; e[sp.piece_to_id("\u2581" + word), i] = 1
         save([helper.make_node("Gather", ["e", "input_ids"], ["t"]), helper.make_node("ReduceSum", ["t", "axes"], ["pooler_output"], keepdims=0)],
             helper.make_tensor_value_info("input_ids", TensorProto.INT64, [1, 64]), [numpy_helper.from_array(e, "e"), numpy_helper.from_array(np.array([1], np.int64), "axes")], "text_model.onnx")
         """;
@@ -105,6 +109,7 @@ public sealed class BusinessLogicHost : IAsyncLifetime
                     hermes.InitializeHermesController(sp.GetRequiredService<ISettings>());
                     return hermes;
                 });
+                services.AddSingleton<BusinessLogic.Interfaces.IVolumeChangedNotifier, TempNoopNotifier>(); // TEMPHACK
                 configure?.Invoke(services);
             })
             .Build();
@@ -149,7 +154,12 @@ public sealed class BusinessLogicHost : IAsyncLifetime
         throw new TimeoutException("Jobs still active: " + string.Join(", ", Jobs.GetAllJobs().GetActiveJobs().Select(j => j.JobType.Name)));
     }
 
-    /// <summary>A new folder with short solid-colour clips made by ffmpeg, named after their colour.</summary>
+    private static int _clips;
+
+    /// <summary>
+    /// A new folder with short solid-colour clips made by ffmpeg, named after their colour. Each clip gets a comment of
+    /// its own length, so no two share name and size, which the program takes for one clip in two places.
+    /// </summary>
     public static string MakeClips(string name, params string[] colours)
     {
         var folder = Path.Combine(Root, "clips", name);
@@ -160,7 +170,7 @@ public sealed class BusinessLogicHost : IAsyncLifetime
 
     public static void MakeClip(string path, string colour, int seconds = 2) =>
         Exec("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", $"color=c={colour}:s=160x120:d={seconds}:r=10",
-            "-c:v", "libx264", "-pix_fmt", "yuv420p", path);
+            "-c:v", "libx264", "-pix_fmt", "yuv420p", "-metadata", "comment=" + new string('c', Interlocked.Increment(ref _clips)), path);
 
     public static void Exec(string file, params string[] args)
     {

@@ -160,7 +160,7 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
         Assert.Equal("Road trip", (await host.Run<RenameCollectionCommand, CollectionModel>(new RenameCollectionCommand(trip.Id, "Road trip"))).Name);
         await Assert.ThrowsAnyAsync<Exception>(() => host.Run<RenameCollectionCommand, CollectionModel>(new RenameCollectionCommand(other.Id, "ROAD TRIP")));
 
-        Assert.Equal(ids.Order(), (await host.Run<AddItemsToCollectionCommand, CollectionModel>(new AddItemsToCollectionCommand(trip.Id, [.. ids, ids[0]]))).ItemIds.Order());
+        Assert.Equivalent(ids, (await host.Run<AddItemsToCollectionCommand, CollectionModel>(new AddItemsToCollectionCommand(trip.Id, [.. ids, ids[0]]))).ItemIds);
         Assert.Equal([ids[1]], (await host.Run<RemoveItemsFromCollectionCommand, CollectionModel>(new RemoveItemsFromCollectionCommand(trip.Id, [ids[0]]))).ItemIds);
 
         await host.Run(new DeleteCollectionCommand(trip.Id));
