@@ -109,7 +109,6 @@ public sealed class BusinessLogicHost : IAsyncLifetime
                     hermes.InitializeHermesController(sp.GetRequiredService<ISettings>());
                     return hermes;
                 });
-                services.AddSingleton<BusinessLogic.Interfaces.IVolumeChangedNotifier, TempNoopNotifier>(); // TEMPHACK
                 configure?.Invoke(services);
             })
             .Build();
