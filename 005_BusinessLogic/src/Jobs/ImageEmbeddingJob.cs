@@ -49,7 +49,7 @@ public class ImageEmbeddingJob(
         // nothing is embedded from incomplete input.
         if (thumbnails.Count != scrubCount)
         {
-            return Result<ImageEmbeddingJobPayload, ImageEmbeddingJobFailure>.Failure(new ImageEmbeddingJobFailure(ProcessedItemJobs.None, ProcessedItemJobs.GenerateThumbnails, ImageEmbeddingJobFailureReason.NoThumbnailsFound));
+            return Result<ImageEmbeddingJobPayload, ImageEmbeddingJobFailure>.Failure(new ImageEmbeddingJobFailure(ProcessedItemJobs.None, ProcessedItemJobs.GenerateThumbnailsJob, ImageEmbeddingJobFailureReason.NoThumbnailsFound));
         }
 
         // The lease holds the shared model for the rest of the method, including the repository
@@ -71,16 +71,16 @@ public class ImageEmbeddingJob(
 
         var (ct, max, attention) = _embeddingPooler.Pool(embeddings);
         var vectorStoreSettings = AppInfo.GetVectorStoreSettings();
-        await _embeddingRepository.UpsertEmbeddingAsync(vectorStoreSettings, ItemIdentifier, PoolingType.Ct, ct, cancellationToken);
+        await _embeddingRepository.UpsertEmbeddingAsync(vectorStoreSettings, ItemIdentifier, PoolingType.Mean, ct, cancellationToken);
         await _embeddingRepository.UpsertEmbeddingAsync(vectorStoreSettings, ItemIdentifier, PoolingType.Max, max, cancellationToken);
         await _embeddingRepository.UpsertEmbeddingAsync(vectorStoreSettings, ItemIdentifier, PoolingType.Attention, attention, cancellationToken);
 
         // Marked processed only after all three upserts succeed, so a failed upsert leaves the job
         // unmarked.
-        await _itemRepository.MarkItemJobAsProcessedAsync(AppInfo.GetDataAccessSettings(), ItemId, ProcessedItemJobs.ImageEmbedding, cancellationToken);
+        await _itemRepository.MarkItemJobAsProcessedAsync(AppInfo.GetDataAccessSettings(), ItemId, ProcessedItemJobs.ImageEmbeddingJob, cancellationToken);
 
         _logger.LogDebug("Image embedding for {ItemIdentifier} embedded {ThumbnailCount} thumbnail(s) and store 3 pooled vectors", ItemIdentifier, thumbnails.Count);
 
-        return Result<ImageEmbeddingJobPayload, ImageEmbeddingJobFailure>.Success(new ImageEmbeddingJobPayload(ProcessedItemJobs.ImageEmbedding));
+        return Result<ImageEmbeddingJobPayload, ImageEmbeddingJobFailure>.Success(new ImageEmbeddingJobPayload(ProcessedItemJobs.ImageEmbeddingJob));
     }
 }
