@@ -1,6 +1,5 @@
 using BusinessLogic.Features.Storages;
 using BusinessLogic.Interfaces;
-using BusinessLogic.VolumeChangedNotifiers;
 using Domain.Constants;
 using Domain.Interfaces.Repositories;
 using Domain.Models;
@@ -10,7 +9,7 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// WindowsVolumeChangedNotifier over the System.Management stand-in (stubs/Management), which watches
+/// The program's WindowsVolumeChangedNotifier over the System.Management stand-in (stubs/Management), which watches
 /// the Linux mount table: mounting a volume that carries a storage's marker takes the storage online,
 /// unmounting it takes it offline. Where mounting is refused, the mount table is a file the test edits.
 /// </summary>
@@ -49,8 +48,7 @@ public sealed class NativeVolumeNotifierTests(BusinessLogicHost host)
             }
         }
 
-        var notifier = ActivatorUtilities.CreateInstance<WindowsVolumeChangedNotifier>(host.Services);
-        notifier.Initialize();
+        // The program's notifier, started by InitializeCommand, polls the mount table every five seconds.
         try
         {
             var state = () => host.Ask<GetStorageStateCommand, bool>(new GetStorageStateCommand(identifier)).Result;
@@ -62,7 +60,6 @@ public sealed class NativeVolumeNotifierTests(BusinessLogicHost host)
         }
         finally
         {
-            notifier.Deinitialize();
             Environment.SetEnvironmentVariable("MANAGEMENT_MOUNT_TABLE", null);
             if (canMount) TryRun("umount", mountPoint);
         }
