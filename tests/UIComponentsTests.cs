@@ -1,0 +1,191 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using CommunityToolkit.Mvvm.Input;
+using FenleNex.Win.SharedDependencies.LicenseController.License;
+using FenleNex.Win.SharedDependencies.LicenseController.License.Types;
+using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Components.Browser;
+using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Components.LicenseWizard;
+using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.AlertDialog;
+using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.CustomDialog;
+using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.UpdateDialog;
+using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.UpdateDialog.ViewModels;
+using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.UpdateDialog.Views;
+using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.JSInterop;
+using FenleNex.Win.SharedDependencies.UpdateController.Types;
+using NetSparkleUpdater.Enums;
+using Xunit;
+using ComponentText = FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Localization.Localized;
+using UpdateText = FenleNex.Win.SharedDependencies.UpdateController.Localization.Localized;
+
+[assembly: AvaloniaTestApplication(typeof(Tests.UIComponentsTestApp))]
+
+namespace Tests;
+
+/// <summary>The headless test application: Fluent theme, as the program's App has.</summary>
+public class UIComponentsTestApp : Avalonia.Application
+{
+    public static Avalonia.AppBuilder BuildAvaloniaApp() => Avalonia.AppBuilder.Configure<UIComponentsTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    public override void Initialize() => Styles.Add(new Avalonia.Themes.Fluent.FluentTheme());
+}
+
+/// <summary>
+/// The component library's licence wizard over the refusing licence stand-in, and its update dialog
+/// over appcasts served on this machine.
+/// </summary>
+public class UIComponentsTests
+{
+    static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(UIComponentsTests).Assembly);
+
+    static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(25);
+        Assert.True(condition());
+    }
+
+    [Fact]
+    public Task LicenseWizard_RefusesTrialAndActivation_QuitCancels() => Session.Dispatch(async () =>
+    {
+        var controller = new LicenseController(null!);
+        var flow = new LicenseInformationWizardViewModel(controller, new LicenseWizardPolicy(true, false, _ => false), LicenseWizardDialog.Dispatch);
+        var presentation = new LicenseWizardPresentation(flow, null, "Canopy", 10);
+        var owner = new Window();
+        owner.Show();
+        var view = new LicenseInformationWizard();
+        var shown = LicenseWizardDialog.ShowAsync(presentation, "Canopy", owner, view);
+        await Until(() => TopLevel.GetTopLevel(view) is Window { IsVisible: true });
+        var dialog = (Window)TopLevel.GetTopLevel(view)!;
+        Assert.Null(flow.Outcome);
+        Assert.True(flow.CanStartTrial);
+
+        flow.TrialEmail = "someone@example.com";
+        flow.Trial.Execute(null);
+        await Until(() => dialog.OwnedWindows.OfType<AlertDialog>().Any(a => !string.IsNullOrEmpty(a.Description)));
+        var alert = dialog.OwnedWindows.OfType<AlertDialog>().Single();
+        Assert.Equal(LicenseWizardOperation.Trial, flow.Error!.Operation);
+        Assert.Equal(ComponentText.LicenseWizardErrorTitle, alert.Title);
+        Assert.Equal(controller.LicenseInformation.ErrorDescription, alert.Description);
+        alert.Close();
+
+        flow.LicenseKey = "ABCD-EFGH-IJKL";
+        flow.Activate.Execute(null);
+        await Until(() => dialog.OwnedWindows.OfType<AlertDialog>().Any(a => !string.IsNullOrEmpty(a.Description)));
+        Assert.Equal(LicenseWizardOperation.Activation, flow.Error!.Operation);
+        Assert.Equal("ABCD-EFGH-IJKL", flow.Error.ActivationKey);
+        Assert.Null(flow.Outcome);
+        Assert.False(controller.LicenseInformation.LicenseActive);
+        dialog.OwnedWindows.OfType<AlertDialog>().Single().Close();
+
+        flow.Quit.Execute(null);
+        Assert.Equal(LicenseWizardOutcome.Canceled, await shown);
+        Assert.False(dialog.IsVisible);
+        owner.Close();
+        return true;
+    }, CancellationToken.None);
+
+    const string Item = """<item><title>{0}</title><sparkle:channel>{2}</sparkle:channel><enclosure url="{3}" sparkle:version="{0}" sparkle:os="{1}" length="{4}" type="application/octet-stream"/></item>""";
+
+    static string AppCast(params string[] items) =>
+        $"""<?xml version="1.0"?><rss version="2.0" xmlns:sparkle="http://www.andymatuschak.org/xml-namespaces/sparkle"><channel>{string.Concat(items)}</channel></rss>""";
+
+    static string AppCastItem(string version, string os = "linux", string channel = "", string url = "http://127.0.0.1/none", int length = 0) =>
+        string.Format(Item, version, os, channel, url, length).Replace("<sparkle:channel></sparkle:channel>", "");
+
+    /// <summary>Serves the given paths on 127.0.0.1 and returns the base address.</summary>
+    static (HttpListener, string) Serve(Dictionary<string, byte[]> files)
+    {
+        var port = FreePort();
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                var found = files.TryGetValue(context.Request.Url!.AbsolutePath, out var body);
+                context.Response.StatusCode = found ? 200 : 404;
+                if (found) await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            }
+        });
+        return (listener, $"http://127.0.0.1:{port}");
+    }
+
+    static int FreePort()
+    {
+        var socket = new TcpListener(IPAddress.Loopback, 0);
+        socket.Start();
+        var port = ((IPEndPoint)socket.LocalEndpoint).Port;
+        socket.Stop();
+        return port;
+    }
+
+    /// <summary>The update controller set up as the program sets it up (appcast from AlternativeUpdateLocation), then "Check for updates".</summary>
+    static async Task<(UpdateDialogViewModel, DialogProvider)> CheckForUpdates(string appCastUrl)
+    {
+        var dialogs = new DialogProvider();
+        dialogs.RegisterDialog<UpdateDialogView, UpdateDialogViewModel>();
+        var webViews = new NativeWebViewViewModelFactory((_, _) => null!, new DotNetObjectReferenceTracker(), []);
+        var controller = new FenleNex.Win.SharedDependencies.UpdateController.UpdateController(null!);
+        controller.Initialize(appName: "Canopy", appReleaseType: ReleaseTypeEnum.PRODUCTION, appCastUrl: appCastUrl,
+            appCastDevUrl: appCastUrl, publicKey: null, currentVersion: new Version(25, 1, 0, 0), settingsProvider: null!,
+            updateUIFactory: new AvaloniaUpdateUIFactory("Canopy", null!, dialogs, webViews),
+            securityMode: SecurityMode.OnlyVerifySoftwareDownloads, windowsWebView2UserDataFolder: null!);
+        await controller.OpenUpdateDialog(showNoUpdatesAlert: true);
+        return (dialogs.GetViewModelForExistingWindow<UpdateDialogViewModel>()!, dialogs);
+    }
+
+    [Fact]
+    public Task UpdateDialog_NewerVersion_IsOfferedAndDownloaded() => Session.Dispatch(async () =>
+    {
+        var installer = new byte[300_000];
+        var files = new Dictionary<string, byte[]> { ["/canopy.deb"] = installer };
+        var (listener, root) = Serve(files);
+        files["/appcast.xml"] = Encoding.UTF8.GetBytes(AppCast(
+            AppCastItem("24.0.0.0"),
+            AppCastItem("26.1.0.0", url: root + "/canopy.deb", length: installer.Length),
+            AppCastItem("26.2.0.0", url: root + "/canopy.deb", length: installer.Length),
+            AppCastItem("27.0.0.0", os: "windows"),
+            AppCastItem("26.5.0.0", channel: "beta")));
+        var (dialog, _) = await CheckForUpdates(root + "/appcast.xml");
+
+        Assert.Equal(UpdateState.UpdateAvailable, dialog.CurrentUpdateState);
+        Assert.Equal(string.Format(UpdateText.UpdateAvailable, "Canopy"), dialog.Title);
+        Assert.Equal("26.2.0.0", dialog.CurrentItem.Version);
+
+        dialog.DownloadUpdateCommand.Execute(null);
+        await Until(() => dialog.DownloadProgress == 100 && dialog.Description == "The downloaded update could not be verified.");
+        Assert.Equal(UpdateState.Downloading, dialog.CurrentUpdateState);
+        dialog.CancelUpdateCommand.Execute(null);
+        listener.Stop();
+        return true;
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task UpdateDialog_NoNewerVersion_IsUpToDate() => Session.Dispatch(async () =>
+    {
+        var files = new Dictionary<string, byte[]> { ["/appcast.xml"] = Encoding.UTF8.GetBytes(AppCast(AppCastItem("25.1.0.0"), AppCastItem("24.0.0.0"), AppCastItem("30.0.0.0", os: "windows"))) };
+        var (listener, root) = Serve(files);
+        var (dialog, dialogs) = await CheckForUpdates(root + "/appcast.xml");
+        Assert.Equal(UpdateState.VersionUpToDate, dialog.CurrentUpdateState);
+        Assert.Equal(UpdateText.VersionIsUpToDateTitle, dialog.Title);
+        dialog.CancelUpdateCommand.Execute(null);
+        Assert.Null(dialogs.GetWindow<UpdateDialogViewModel>());
+        listener.Stop();
+        return true;
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task UpdateDialog_UnreachableAppCast_CannotDownload() => Session.Dispatch(async () =>
+    {
+        var (dialog, _) = await CheckForUpdates($"http://127.0.0.1:{FreePort()}/appcast.xml");
+        Assert.Equal(UpdateState.ErrorMessage, dialog.CurrentUpdateState);
+        Assert.Equal(UpdateText.ErrorGeneralError, dialog.Title);
+        Assert.Equal(string.Format(UpdateText.CannotDownloadAppcast, "canopy"), dialog.Description);
+        return true;
+    }, CancellationToken.None);
+}
