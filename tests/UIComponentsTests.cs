@@ -3,11 +3,12 @@ using System.Net.Sockets;
 using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless;
-using CommunityToolkit.Mvvm.Input;
 using FenleNex.Win.SharedDependencies.LicenseController.License;
 using FenleNex.Win.SharedDependencies.LicenseController.License.Types;
 using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Components.Browser;
+using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Components.LicenseSettings;
 using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Components.LicenseWizard;
+using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.ActivateLicense;
 using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.AlertDialog;
 using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.CustomDialog;
 using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.UpdateDialog;
@@ -82,6 +83,38 @@ public class UIComponentsTests
         flow.Quit.Execute(null);
         Assert.Equal(LicenseWizardOutcome.Canceled, await shown);
         Assert.False(dialog.IsVisible);
+        owner.Close();
+        return true;
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task LicenseSettings_ActivationWithAnyKey_IsRefused() => Session.Dispatch(async () =>
+    {
+        var dialogs = new DialogProvider();
+        dialogs.RegisterDialog<ActivateLicenseView, ActivateLicenseViewModel>();
+        var owner = new Window();
+        owner.Show();
+        var controller = new LicenseController(null!);
+        var pane = new LicenseSettingsViewModel(controller, dialogs, "Canopy", null, () => owner);
+        Assert.False(pane.IsLicensed);
+        var activation = pane.ActivateLicenseCommand.ExecuteAsync(null);
+        await Until(() => dialogs.GetViewModelForExistingWindow<ActivateLicenseViewModel>() != null);
+        var window = dialogs.GetWindow<ActivateLicenseViewModel>()!;
+        var dialog = dialogs.GetViewModelForExistingWindow<ActivateLicenseViewModel>()!;
+
+        dialog.InputData = "ABCD-EFGH-IJKL";
+        dialog.ActivateCommand.Execute(null);
+        AlertDialog[] Alerts() => window.OwnedWindows.SelectMany(w => w.OwnedWindows).OfType<AlertDialog>().ToArray();
+        await Until(() => Alerts().Any(a => !string.IsNullOrEmpty(a.Description)));
+        Assert.Equal(ComponentText.ActivateLicenseAlertError, Alerts()[0].Title);
+        Assert.Equal(controller.LicenseInformation.ErrorDescription, Alerts()[0].Description);
+        Assert.False(dialog.Activated);
+        Alerts()[0].Close();
+
+        await Until(() => !dialog.IsBusy);
+        dialog.CloseCommand.Execute(null);
+        await activation;
+        Assert.False(pane.IsLicensed);
         owner.Close();
         return true;
     }, CancellationToken.None);
