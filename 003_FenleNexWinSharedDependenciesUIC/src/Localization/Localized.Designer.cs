@@ -637,7 +637,7 @@ namespace FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Localization {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to An unexpected error occurred. Sending a report helps us fix it..
+        ///   Looks up a localized string similar to {0} ran into an unexpected error. Sending a report helps us fix it..
         /// </summary>
         public static string SentryUnexpectedErrorDescription {
             get {
@@ -646,7 +646,7 @@ namespace FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Localization {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to An unexpected error occurred and the application has to restart. Sending a report helps us fix it..
+        ///   Looks up a localized string similar to {0} ran into an unexpected error and has to restart. Sending a report helps us fix it..
         /// </summary>
         public static string SentryUnexpectedErrorDescriptionRestart {
             get {
@@ -664,7 +664,7 @@ namespace FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Localization {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to An unexpected error occurred..
+        ///   Looks up a localized string similar to {0} ran into an unexpected error..
         /// </summary>
         public static string SentryWhiteLabelUnexpectedErrorDescription {
             get {
@@ -673,7 +673,7 @@ namespace FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Localization {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to An unexpected error occurred and the application has to restart..
+        ///   Looks up a localized string similar to {0} ran into an unexpected error and has to restart..
         /// </summary>
         public static string SentryWhiteLabelUnexpectedErrorDescriptionRestart {
             get {
