@@ -41,6 +41,9 @@ public class UIComponentsTests
 {
     static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(UIComponentsTests).Assembly);
 
+    static FenleNex.Win.SharedDependencies.Utilities.Logging.IAbstractLogger Logger<T>() =>
+        FenleNex.Win.SharedDependencies.Utilities.Logging.AbstractLoggerFactory.Create(Microsoft.Extensions.Logging.Abstractions.NullLogger<T>.Instance);
+
     static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(25);
@@ -50,7 +53,7 @@ public class UIComponentsTests
     [Fact]
     public Task LicenseWizard_RefusesTrialAndActivation_QuitCancels() => Session.Dispatch(async () =>
     {
-        var controller = new LicenseController(null!);
+        var controller = new LicenseController(Logger<LicenseController>());
         var flow = new LicenseInformationWizardViewModel(controller, new LicenseWizardPolicy(true, false, _ => false), LicenseWizardDialog.Dispatch);
         var presentation = new LicenseWizardPresentation(flow, null, "Canopy", 10);
         var owner = new Window();
@@ -94,7 +97,7 @@ public class UIComponentsTests
         dialogs.RegisterDialog<ActivateLicenseView, ActivateLicenseViewModel>();
         var owner = new Window();
         owner.Show();
-        var controller = new LicenseController(null!);
+        var controller = new LicenseController(Logger<LicenseController>());
         var pane = new LicenseSettingsViewModel(controller, dialogs, "Canopy", null, () => owner);
         Assert.False(pane.IsLicensed);
         var activation = pane.ActivateLicenseCommand.ExecuteAsync(null);
@@ -163,7 +166,7 @@ public class UIComponentsTests
         var dialogs = new DialogProvider();
         dialogs.RegisterDialog<UpdateDialogView, UpdateDialogViewModel>();
         var webViews = new NativeWebViewViewModelFactory((_, _) => null!, new DotNetObjectReferenceTracker(), []);
-        var controller = new FenleNex.Win.SharedDependencies.UpdateController.UpdateController(null!);
+        var controller = new FenleNex.Win.SharedDependencies.UpdateController.UpdateController(Logger<UIComponentsTests>());
         controller.Initialize(appName: "Canopy", appReleaseType: ReleaseTypeEnum.PRODUCTION, appCastUrl: appCastUrl,
             appCastDevUrl: appCastUrl, publicKey: null, currentVersion: new Version(25, 1, 0, 0), settingsProvider: null!,
             updateUIFactory: new AvaloniaUpdateUIFactory("Canopy", null!, dialogs, webViews),

@@ -36,6 +36,7 @@ public class LicenseController(IAbstractLogger logger)
 
     Task<bool> Refuse()
     {
+        logger.LogWarning(Refused);
         LicenseInformation.ErrorDescription = Refused;
         return Task.FromResult(false);
     }

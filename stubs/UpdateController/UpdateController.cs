@@ -92,8 +92,9 @@ public class UpdateController(IAbstractLogger logger) : IUpdateController
             return items.Where(i => Version.TryParse(i.Version, out var v) && v > _currentVersion)
                 .OrderByDescending(i => Version.Parse(i.Version!)).ToList();
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            logger.LogError(e, "The appcast {0} could not be read.", FeedUrl ?? "(none)");
             return null;
         }
     }
@@ -182,6 +183,7 @@ public class UpdateController(IAbstractLogger logger) : IUpdateController
         }
         catch (Exception e)
         {
+            logger.LogError(e, "The update {0} could not be downloaded.", item.DownloadLink ?? "(none)");
             error = e.Message;
         }
         await factory.InvokeOnUIThreadAsync(() =>
