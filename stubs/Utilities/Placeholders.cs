@@ -1,6 +1,12 @@
 // Stands in for the maker's Utilities library (FenleNex.Win.SharedDependencies.Utilities): namespaces the code imports but takes nothing from.
 namespace FenleNex.Win.SharedDependencies.Utilities.Guard { internal static class NamespacePlaceholder { } }
-namespace FenleNex.Win.SharedDependencies.Utilities.Collection { internal static class NamespacePlaceholder { } }
+namespace FenleNex.Win.SharedDependencies.Utilities.Collection
+{
+    public static class CollectionExtensions
+    {
+        public static bool In<T>(this T value, params T[] values) => values.Contains(value);
+    }
+}
 namespace FenleNex.Win.SharedDependencies.Utilities.Extensions { internal static class NamespacePlaceholder { } }
 namespace FenleNex.Win.SharedDependencies.Utilities.ExtensionMethods.EnumerableThings { internal static class NamespacePlaceholder { } }
 namespace FenleNex.Utilities { internal static class NamespacePlaceholder { } }
