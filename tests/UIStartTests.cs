@@ -84,7 +84,6 @@ public class UIStartTests
             var store = services.GetRequiredService<IClipViewerStore>();
             await Until(() => store.ItemViewModels.Any(item => item.StorageId == storages.SelectedStorage!.Id && item.Name.StartsWith("clip")));
 
-            await main.DeinitializeAsync(window);
             await app.Host!.StopAsync();
             return true;
         }, CancellationToken.None);
