@@ -1,4 +1,4 @@
-// Stands in for the maker's Utilities library (FenleNex.Win.SharedDependencies.Utilities): namespaces the code imports but takes nothing from.
+// Stands in for the maker's Utilities library (FenleNex.Win.SharedDependencies.Utilities): namespaces the code imports, and the one member it takes from them (In).
 namespace FenleNex.Win.SharedDependencies.Utilities.Guard { internal static class NamespacePlaceholder { } }
 namespace FenleNex.Win.SharedDependencies.Utilities.Collection
 {
