@@ -67,8 +67,8 @@ internal sealed class WindowsVolumeChangedNotifier : IVolumeChangedNotifier
 			return;
 		}
 
-		// Trimming first keeps exactly one trailing backslash, so "E:" and "E:\" both become
-		// "E:\".
-		await _notificationBus.PublishAsync(notificationFactory(new StorageRoot(name.TrimEnd('\\') + '\\')));
+		// The root is taken as StorageService lists drives, so "E:" and "E:\" both become "E:\" (on
+		// Linux a mount point stays as it is).
+		await _notificationBus.PublishAsync(notificationFactory(new StorageRoot(new DriveInfo(name).RootDirectory.FullName)));
 	}
 }
