@@ -19,6 +19,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Settings;
 using Settings.DependencyInjection;
+using UI.DependencyInjection;
 using VectorStore.DependencyInjection;
 
 namespace Tests;
@@ -31,7 +32,7 @@ public sealed class BusinessLogicCollection : ICollectionFixture<BusinessLogicHo
 
 /// <summary>
 /// The program's host as App.axaml.cs builds it (settings, data access, vector store, business logic, the settings
-/// provider and the Hermes controller), over an app-data folder of its own, initialised with InitializeCommand:
+/// provider and AddHermesController), over an app-data folder of its own, initialised with InitializeCommand:
 /// the tests begin where the licence gate lets the program through.
 /// </summary>
 public sealed class BusinessLogicHost : IAsyncLifetime
@@ -59,6 +60,8 @@ public sealed class BusinessLogicHost : IAsyncLifetime
     {
         Exec(File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3", "-c", ModelScript, SigLip2.ModelDirectoryPath);
         Host = Build();
+        // What App.InitializeHermes does for the command-line mode when the host has started.
+        Host.Services.GetRequiredService<HermesController>().InitializeHermesController(Host.Services.GetRequiredService<ISettings>());
         await Host.StartAsync();
         await Run(new InitializeCommand());
     }
@@ -101,14 +104,7 @@ public sealed class BusinessLogicHost : IAsyncLifetime
                 services.AddVectorStore();
                 services.AddBusinessLogic(new Settings.Settings(CreateSettingsProvider()));
                 services.AddSingleton<ISettingsProvider>(_ => CreateSettingsProvider());
-                // What UI's AddHermesController registers for the command-line mode the settings choose.
-                services.AddSingleton<HermesController>();
-                services.AddSingleton<IHermesController>(sp =>
-                {
-                    var hermes = sp.GetRequiredService<HermesController>();
-                    hermes.InitializeHermesController(sp.GetRequiredService<ISettings>());
-                    return hermes;
-                });
+                services.AddHermesController();
                 configure?.Invoke(services);
             })
             .Build();
@@ -170,6 +166,10 @@ public sealed class BusinessLogicHost : IAsyncLifetime
     public static void MakeClip(string path, string colour, int seconds = 2) =>
         Exec("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", $"color=c={colour}:s=160x120:d={seconds}:r=10",
             "-c:v", "libx264", "-pix_fmt", "yuv420p", "-metadata", "comment=" + new string('c', Interlocked.Increment(ref _clips)), path);
+
+    /// <summary>A file the scan takes for a clip (by its extension) that ffprobe cannot read.</summary>
+    public static void MakeBroken(string folder) =>
+        File.WriteAllText(Path.Combine(folder, "broken.mp4"), "not a clip" + new string('!', Interlocked.Increment(ref _clips)));
 
     public static void Exec(string file, params string[] args)
     {

@@ -60,7 +60,7 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
     public async Task Adding_a_folder_catalogues_its_clips_and_records_failed_item_jobs()
     {
         var folder = BusinessLogicHost.MakeClips("add", "red", "green");
-        File.WriteAllText(Path.Combine(folder, "broken.mp4"), "not a clip");
+        BusinessLogicHost.MakeBroken(folder);
 
         var (storage, items) = await host.AddFolder(folder);
 

@@ -36,7 +36,7 @@ public sealed class BusinessLogicRulesTests(BusinessLogicHost host)
     public async Task A_failed_item_job_blocks_the_jobs_after_it_and_is_not_queued_again()
     {
         var folder = BusinessLogicHost.MakeClips("failed");
-        File.WriteAllText(Path.Combine(folder, "broken.mp4"), "not a clip");
+        BusinessLogicHost.MakeBroken(folder);
         var (storage, items) = await host.AddFolder(folder);
         var jobsOf = () => host.Jobs.GetAllJobs().Where(job => job.TryGetItemId() is Some<ItemId>(var id) && id == items[0].Id).ToList();
 

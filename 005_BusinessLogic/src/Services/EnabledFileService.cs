@@ -78,10 +78,9 @@ public class EnabledFileService : IEnabledFileService
                     // Auto-Heal: Overwrite the bad file with a valid one
                     try
                     {
-                        // The rewrite uses indented output without StorageIdentifierConverter,
-                        // unlike WriteAsync, so the repaired file may not match what WriteAsync
-                        // would produce.
-                        jsonContent = JsonConvert.SerializeObject(recovered, Formatting.Indented);
+                        // The rewrite uses indented output, with StorageIdentifierConverter as
+                        // WriteAsync, so the repaired file reads back.
+                        jsonContent = JsonConvert.SerializeObject(recovered, Formatting.Indented, new StorageIdentifierConverter());
                         await File.WriteAllTextAsync(filePath, jsonContent, cancellationToken);
                     }
                     catch (Exception writeEx)
