@@ -143,7 +143,7 @@ public sealed class BusinessLogicHost : IAsyncLifetime
         {
             if (Jobs.GetAllJobs().GetActiveJobs().Any()) idleSince = TimeSpan.MaxValue;
             else if (idleSince == TimeSpan.MaxValue) idleSince = watch.Elapsed;
-            else if (watch.Elapsed - idleSince > TimeSpan.FromMilliseconds(600)) return;
+            else if (watch.Elapsed - idleSince > TimeSpan.FromSeconds(1)) return;
             await Task.Delay(100);
         }
         throw new TimeoutException("Jobs still active: " + string.Join(", ", Jobs.GetAllJobs().GetActiveJobs().Select(j => j.JobType.Name)));

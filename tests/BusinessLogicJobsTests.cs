@@ -158,7 +158,7 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
         var trip = await host.Run<CreateCollectionCommand, CollectionModel>(new CreateCollectionCommand("Trip"));
         var other = await host.Run<CreateCollectionCommand, CollectionModel>(new CreateCollectionCommand("Other"));
         Assert.Equal("Road trip", (await host.Run<RenameCollectionCommand, CollectionModel>(new RenameCollectionCommand(trip.Id, "Road trip"))).Name);
-        await Assert.ThrowsAnyAsync<Exception>(() => host.Run<RenameCollectionCommand, CollectionModel>(new RenameCollectionCommand(other.Id, "ROAD TRIP")));
+        await Assert.ThrowsAsync<DbUpdateException>(() => host.Run<RenameCollectionCommand, CollectionModel>(new RenameCollectionCommand(other.Id, "ROAD TRIP")));
 
         Assert.Equivalent(ids, (await host.Run<AddItemsToCollectionCommand, CollectionModel>(new AddItemsToCollectionCommand(trip.Id, [.. ids, ids[0]]))).ItemIds);
         Assert.Equal([ids[1]], (await host.Run<RemoveItemsFromCollectionCommand, CollectionModel>(new RemoveItemsFromCollectionCommand(trip.Id, [ids[0]]))).ItemIds);
@@ -208,12 +208,10 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
     [Fact]
     public async Task The_model_download_fails_for_an_unreachable_source_and_for_a_wrong_hash()
     {
-        var closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        var closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
+        var listeners = new[] { new TcpListener(IPAddress.Loopback, 0), new TcpListener(IPAddress.Loopback, 0) };
+        var (closedPort, port) = (Port(listeners[0]), Port(listeners[1]));
+        foreach (var listener in listeners) listener.Stop();
         using var server = new HttpListener();
-        var port = closedPort + 1;
         server.Prefixes.Add($"http://127.0.0.1:{port}/");
         server.Start();
         _ = Task.Run(async () =>
@@ -264,9 +262,9 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
         finally { selector.Resume(); }
 
         await bus.PublishAsync(new VolumeMountedNotification(new StorageRoot("/")));
-        await Until(() => host.Ask<GetStorageStateCommand, bool>(new GetStorageStateCommand(storage.Identifier)).Result);
+        await Until(() => host.ItemsIn(storage, folder).Result.All(item => item.ProcessedJobs == All), 120);
+        Assert.True(await host.Ask<GetStorageStateCommand, bool>(new GetStorageStateCommand(storage.Identifier)));
         await host.WaitIdle();
-        Assert.All(await host.ItemsIn(storage, folder), item => Assert.Equal(All, item.ProcessedJobs));
     }
 
     [Fact]
@@ -280,6 +278,12 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
         var item = await host.Reload(storage, items[0]);
         Assert.NotNull(item.StorageItems.Single().Checksum);
         Assert.NotNull(item.Assets.Single().Checksum);
+    }
+
+    private static int Port(TcpListener listener)
+    {
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
     internal static async Task Until(Func<bool> condition, int seconds = 30)
