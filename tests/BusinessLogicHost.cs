@@ -209,5 +209,6 @@ public sealed class BusinessLogicHost : IAsyncLifetime
     {
         await Host.StopAsync();
         Host.Dispose();
+        Directory.Delete(Path.Combine(Root, "clips"), true);
     }
 }

@@ -226,7 +226,7 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
 
         foreach (var url in new[] { $"http://127.0.0.1:{closedPort}/vision_model.onnx", $"http://127.0.0.1:{port}/vision_model.onnx" })
         {
-            var target = Path.Combine(BusinessLogicHost.Root, "download", Guid.NewGuid().ToString(), "vision_model.onnx");
+            var target = Path.Combine(BusinessLogicHost.Root, "clips", "download", Guid.NewGuid().ToString(), "vision_model.onnx");
             var info = new TestDownload([new RequiredDownloadFile(new Uri(url), new string('0', 64), target, 13)], Path.GetDirectoryName(target)!);
             using var downloads = BusinessLogicHost.Build(s => s.AddKeyedSingleton<IRequiredDownloadInfo>(RequiredDownloadInfoKey.SigLip2, info));
             await downloads.StartAsync();

@@ -104,7 +104,7 @@ public sealed class BusinessLogicRulesTests(BusinessLogicHost host)
         Assert.Contains(storage.Identifier.ToString(), File.ReadAllText("/.CanopyEnabled/CanopyEnabled.json"));
 
         var enabledFiles = host.Services.GetRequiredService<IEnabledFileService>();
-        var root = Directory.CreateTempSubdirectory("marker-").FullName;
+        var root = BusinessLogicHost.MakeClips("marker-root");
         Directory.CreateDirectory(Path.Combine(root, ".CanopyEnabled"));
         var marker = Path.Combine(root, ".CanopyEnabled", "CanopyEnabled.json");
         File.WriteAllText(marker, "{ \"StorageIdentifier\": \"local-abc\", oops");
