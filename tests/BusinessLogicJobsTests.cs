@@ -60,7 +60,7 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
     public async Task Adding_a_folder_catalogues_its_clips_and_records_failed_item_jobs()
     {
         var folder = BusinessLogicHost.MakeClips("add", "red", "green");
-        File.WriteAllText(Path.Combine(folder, "broken.mp4"), "not a clip");
+        BusinessLogicHost.MakeBroken(folder);
 
         var (storage, items) = await host.AddFolder(folder);
 
@@ -158,7 +158,7 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
         var trip = await host.Run<CreateCollectionCommand, CollectionModel>(new CreateCollectionCommand("Trip"));
         var other = await host.Run<CreateCollectionCommand, CollectionModel>(new CreateCollectionCommand("Other"));
         Assert.Equal("Road trip", (await host.Run<RenameCollectionCommand, CollectionModel>(new RenameCollectionCommand(trip.Id, "Road trip"))).Name);
-        await Assert.ThrowsAnyAsync<Exception>(() => host.Run<RenameCollectionCommand, CollectionModel>(new RenameCollectionCommand(other.Id, "ROAD TRIP")));
+        await Assert.ThrowsAsync<DbUpdateException>(() => host.Run<RenameCollectionCommand, CollectionModel>(new RenameCollectionCommand(other.Id, "ROAD TRIP")));
 
         Assert.Equivalent(ids, (await host.Run<AddItemsToCollectionCommand, CollectionModel>(new AddItemsToCollectionCommand(trip.Id, [.. ids, ids[0]]))).ItemIds);
         Assert.Equal([ids[1]], (await host.Run<RemoveItemsFromCollectionCommand, CollectionModel>(new RemoveItemsFromCollectionCommand(trip.Id, [ids[0]]))).ItemIds);
@@ -208,12 +208,10 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
     [Fact]
     public async Task The_model_download_fails_for_an_unreachable_source_and_for_a_wrong_hash()
     {
-        var closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        var closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
+        var listeners = new[] { new TcpListener(IPAddress.Loopback, 0), new TcpListener(IPAddress.Loopback, 0) };
+        var (closedPort, port) = (Port(listeners[0]), Port(listeners[1]));
+        foreach (var listener in listeners) listener.Stop();
         using var server = new HttpListener();
-        var port = closedPort + 1;
         server.Prefixes.Add($"http://127.0.0.1:{port}/");
         server.Start();
         _ = Task.Run(async () =>
@@ -228,7 +226,7 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
 
         foreach (var url in new[] { $"http://127.0.0.1:{closedPort}/vision_model.onnx", $"http://127.0.0.1:{port}/vision_model.onnx" })
         {
-            var target = Path.Combine(BusinessLogicHost.Root, "download", Guid.NewGuid().ToString(), "vision_model.onnx");
+            var target = Path.Combine(BusinessLogicHost.Root, "clips", "download", Guid.NewGuid().ToString(), "vision_model.onnx");
             var info = new TestDownload([new RequiredDownloadFile(new Uri(url), new string('0', 64), target, 13)], Path.GetDirectoryName(target)!);
             using var downloads = BusinessLogicHost.Build(s => s.AddKeyedSingleton<IRequiredDownloadInfo>(RequiredDownloadInfoKey.SigLip2, info));
             await downloads.StartAsync();
@@ -264,9 +262,9 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
         finally { selector.Resume(); }
 
         await bus.PublishAsync(new VolumeMountedNotification(new StorageRoot("/")));
-        await Until(() => host.Ask<GetStorageStateCommand, bool>(new GetStorageStateCommand(storage.Identifier)).Result);
+        await Until(() => host.ItemsIn(storage, folder).Result.All(item => item.ProcessedJobs == All), 120);
+        Assert.True(await host.Ask<GetStorageStateCommand, bool>(new GetStorageStateCommand(storage.Identifier)));
         await host.WaitIdle();
-        Assert.All(await host.ItemsIn(storage, folder), item => Assert.Equal(All, item.ProcessedJobs));
     }
 
     [Fact]
@@ -280,6 +278,12 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
         var item = await host.Reload(storage, items[0]);
         Assert.NotNull(item.StorageItems.Single().Checksum);
         Assert.NotNull(item.Assets.Single().Checksum);
+    }
+
+    private static int Port(TcpListener listener)
+    {
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
     internal static async Task Until(Func<bool> condition, int seconds = 30)

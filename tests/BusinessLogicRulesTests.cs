@@ -36,7 +36,7 @@ public sealed class BusinessLogicRulesTests(BusinessLogicHost host)
     public async Task A_failed_item_job_blocks_the_jobs_after_it_and_is_not_queued_again()
     {
         var folder = BusinessLogicHost.MakeClips("failed");
-        File.WriteAllText(Path.Combine(folder, "broken.mp4"), "not a clip");
+        BusinessLogicHost.MakeBroken(folder);
         var (storage, items) = await host.AddFolder(folder);
         var jobsOf = () => host.Jobs.GetAllJobs().Where(job => job.TryGetItemId() is Some<ItemId>(var id) && id == items[0].Id).ToList();
 
@@ -104,7 +104,7 @@ public sealed class BusinessLogicRulesTests(BusinessLogicHost host)
         Assert.Contains(storage.Identifier.ToString(), File.ReadAllText("/.CanopyEnabled/CanopyEnabled.json"));
 
         var enabledFiles = host.Services.GetRequiredService<IEnabledFileService>();
-        var root = Directory.CreateTempSubdirectory("marker-").FullName;
+        var root = BusinessLogicHost.MakeClips("marker-root");
         Directory.CreateDirectory(Path.Combine(root, ".CanopyEnabled"));
         var marker = Path.Combine(root, ".CanopyEnabled", "CanopyEnabled.json");
         File.WriteAllText(marker, "{ \"StorageIdentifier\": \"local-abc\", oops");
