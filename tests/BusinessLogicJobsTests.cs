@@ -84,7 +84,7 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
     public async Task Scanning_for_changes_adds_new_clips_and_marks_removed_ones_missing_and_deleting_the_storage_removes_all()
     {
         var folder = BusinessLogicHost.MakeClips("scan", "red");
-        var (storage, before) = await host.AddFolder(folder);
+        var (storage, _) = await host.AddFolder(folder);
         File.Delete(Path.Combine(folder, "red.mp4"));
         BusinessLogicHost.MakeClip(Path.Combine(folder, "blue.mp4"), "blue");
 
@@ -106,7 +106,7 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
     }
 
     [Fact]
-    public async Task Deleting_a_storage_cancels_its_jobs()
+    public async Task Deleting_a_storage_cancels_and_removes_its_jobs()
     {
         var folder = BusinessLogicHost.MakeClips("delete-busy", "red", "green");
         var selector = host.Services.GetRequiredService<IJobSelector<MetadataJob>>();
@@ -118,7 +118,8 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
 
             await host.Run(new DeleteStorageCommand(storage.Id));
 
-            Assert.Empty(host.Jobs.GetActiveCancellableJobsForStorage(storage.Id));
+            // The cancelled metadata jobs are removed; the jobs after them are left blocked, none runs.
+            Assert.DoesNotContain(host.Jobs.GetAllJobs(), job => job.GetRelatedStorageIds().Contains(storage.Id) && (job.IsActive || job.JobDefinition is MetadataJob));
         }
         finally { selector.Resume(); }
         await host.WaitIdle();
