@@ -197,8 +197,10 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
         var (_, items) = await host.AddFolder(BusinessLogicHost.MakeClips("search", "blue", "green", "red"));
 
         var found = await host.Ask<SearchEmbeddingsQuery, IReadOnlyList<ItemIdentifier>>(new SearchEmbeddingsQuery("red", 200, host.Settings.SearchPoolingType));
-        Assert.Equal(items.Single(i => i.Name == "red").Identifier, found[0]);
+        // Red clips of other tests score the same; green and blue ones fall under the threshold.
+        Assert.Contains(items.Single(i => i.Name == "red").Identifier, found);
         Assert.DoesNotContain(items.Single(i => i.Name == "green").Identifier, found);
+        Assert.DoesNotContain(items.Single(i => i.Name == "blue").Identifier, found);
 
         var moved = SigLip2.ModelDirectoryPath + ".away";
         Directory.Move(SigLip2.ModelDirectoryPath, moved);
