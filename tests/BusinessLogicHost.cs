@@ -109,19 +109,11 @@ public sealed class BusinessLogicHost : IAsyncLifetime
             })
             .Build();
 
-    /// <summary>The file-backed settings provider with the defaults UI's InitializeSettingsProvider registers.</summary>
+    /// <summary>The file-backed settings provider, initialised as the program does (UI's InitializeSettingsProvider).</summary>
     private static ISettingsProvider CreateSettingsProvider()
     {
         var provider = new RegistrySettings();
-        provider.Initialize("Canopy");
-        foreach (var (key, value) in new (string, object?)[]
-                 {
-                     ("HermesSDKEnabled", false), ("HermesCliParsingTimeout", 600), ("HermesCliProcessingTimeout", 30),
-                     ("HermesMetadataJobConcurrency", 1), ("HermesGenerateThumbnailsJobConcurrency", 1),
-                     ("HermesGeneratePosterThumbnailJobConcurrency", 1), ("GeneralSettingsThumbnailOffset", 0),
-                     ("GeneralSettingsThumbnailSize", 512), ("ImageTextEmbeddingsSearchPoolingType", 1),
-                 })
-            provider.AddSupportedSetting(key, value);
+        provider.InitializeSettingsProvider();
         return provider;
     }
 

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using BusinessLogic.DependencyInjection;
 using BusinessLogic.Interfaces;
 using BusinessLogic.Jobs;
@@ -28,19 +27,9 @@ namespace Tests;
 /// A storage folder through the Hermes jobs as the program chains them: scan, then (through the job notifications)
 /// add-or-update, metadata, poster and scrub thumbnails, on the ffprobe/ffmpeg stand-in, in CLI and SDK mode.
 /// </summary>
+[Collection(BusinessLogicCollection.Name)]
 public sealed class HermesJobsTests
 {
-    /// <summary>
-    /// Keeps the program's database, settings and thumbnails (under the application data folder) out of the user's; the
-    /// program creates that folder first thing at start (SingleInstanceLock).
-    /// </summary>
-    [ModuleInitializer]
-    internal static void UseTemporaryApplicationData()
-    {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("canopy-tests-").FullName);
-        Directory.CreateDirectory(AppInfo.AppDataFolder);
-    }
-
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
@@ -55,11 +44,8 @@ public sealed class HermesJobsTests
         File.WriteAllText(Path.Combine(folder, "notes.txt"), "not a clip");
 
         var settingsProvider = new RegistrySettings();
-        settingsProvider.Initialize("Canopy");
-        settingsProvider.AddSupportedSetting("HermesSDKEnabled", sdk);
-        settingsProvider.AddSupportedSetting("HermesCliParsingTimeout", 600);
-        settingsProvider.AddSupportedSetting("HermesCliProcessingTimeout", 30);
-        settingsProvider.AddSupportedSetting("GeneralSettingsThumbnailSize", 512);
+        settingsProvider.InitializeSettingsProvider();
+        settingsProvider.SetValue("HermesSDKEnabled", sdk);
         using var host = Host.CreateDefaultBuilder().ConfigureServices(services => services
                 .AddSettings().AddDataAccess().AddVectorStore().AddBusinessLogic(new Settings.Settings(settingsProvider))
                 .AddSingleton<ISettingsProvider>(settingsProvider).AddHermesController())
@@ -67,6 +53,8 @@ public sealed class HermesJobsTests
         await host.StartAsync();
         var services = host.Services;
         Assert.IsType(sdk ? typeof(HermesSdkService) : typeof(HermesCliService), services.GetRequiredService<IHermesService>());
+        // The mode is fixed once the service is made; the stored value goes again so that other hosts get the default.
+        settingsProvider.DeleteValue("HermesSDKEnabled");
         if (!sdk)
             services.GetRequiredService<HermesController>().InitializeHermesController(services.GetRequiredService<ISettings>());
         var dataAccessSettings = AppInfo.GetDataAccessSettings();

@@ -43,8 +43,8 @@ public static class AppInfo
     /// <summary>
     /// Both database files sit in the per-user application data folder, beside other app data.
     /// </summary>
-    private static string _dataAccessFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Canopy", "Canopy.db");
-    private static readonly string _embeddingsFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Canopy", "Canopy.Embeddings.db");
+    private static string _dataAccessFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Canopy", "Canopy.db");
+    private static readonly string _embeddingsFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Canopy", "Canopy.Embeddings.db");
 
     /// <summary>
     /// Must match the embedding width the vector model produces, or stored vectors will not fit the
@@ -61,7 +61,7 @@ public static class AppInfo
 
     // File Paths and Locations
 
-    public static string AppDataFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), FOLDER_NAME); // ~/Library/Application Support/Canopy/ or %APPDATA%/Canopy/
+    public static string AppDataFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), FOLDER_NAME); // ~/Library/Application Support/Canopy/ or %APPDATA%/Canopy/
 
     /// <summary>
     /// Bundled assets are found beside the entry assembly, so moving the executable moves where
