@@ -64,6 +64,7 @@ public static class LicenseWizardDialog
 
             host ??= new LicenseInformationWizard();
             host.DataContext = presentation;
+            host.Content = presentation;
             window = new DialogWindow(new UserControl { Content = host })
             {
                 DataContext = new DialogWindowViewModel(title, presentation.Icon),

@@ -1,3 +1,4 @@
+using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 
 namespace FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.CustomDialog.ViewModels;
@@ -8,7 +9,7 @@ namespace FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.CustomDi
 public class DialogWindowViewModel
 {
     public string Title { get; private set; }
-    public Bitmap? Icon { get; private set; }
+    public WindowIcon? Icon { get; private set; }
     /// <summary>
     /// Parameterless form gives an empty title and no icon.
     /// </summary>
@@ -20,6 +21,6 @@ public class DialogWindowViewModel
     public DialogWindowViewModel(string title, Bitmap? icon)
     {
         Title = title;
-        Icon = icon;
+        Icon = icon is null ? null : new WindowIcon(icon);
     }
 }
