@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.VisualTree;
 using FenleNex.Win.SharedDependencies.LicenseController.License;
 using FenleNex.Win.SharedDependencies.LicenseController.License.Types;
 using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Components.Browser;
@@ -64,9 +65,10 @@ public class UIComponentsTests
         var dialog = (Window)TopLevel.GetTopLevel(view)!;
         Assert.Null(flow.Outcome);
         Assert.True(flow.CanStartTrial);
+        // The wizard shows the presentation: the choice card's buttons and the key entry, driven as a user does.
+        Button Shown(string text) => view.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, text) && b.IsEffectivelyVisible);
 
-        flow.TrialEmail = "someone@example.com";
-        flow.Trial.Execute(null);
+        Shown(ComponentText.TrialEmailStartTrial).Command!.Execute(null);
         await Until(() => dialog.OwnedWindows.OfType<AlertDialog>().Any(a => !string.IsNullOrEmpty(a.Description)));
         var alert = dialog.OwnedWindows.OfType<AlertDialog>().Single();
         Assert.Equal(LicenseWizardOperation.Trial, flow.Error!.Operation);
@@ -74,8 +76,8 @@ public class UIComponentsTests
         Assert.Equal(controller.LicenseInformation.ErrorDescription, alert.Description);
         alert.Close();
 
-        flow.LicenseKey = "ABCD-EFGH-IJKL";
-        flow.Activate.Execute(null);
+        view.GetVisualDescendants().OfType<TextBox>().Single().Text = "ABCD-EFGH-IJKL";
+        Shown(ComponentText.ActivateLicenseAlertActivate).Command!.Execute(null);
         await Until(() => dialog.OwnedWindows.OfType<AlertDialog>().Any(a => !string.IsNullOrEmpty(a.Description)));
         Assert.Equal(LicenseWizardOperation.Activation, flow.Error!.Operation);
         Assert.Equal("ABCD-EFGH-IJKL", flow.Error.ActivationKey);
@@ -83,7 +85,7 @@ public class UIComponentsTests
         Assert.False(controller.LicenseInformation.LicenseActive);
         dialog.OwnedWindows.OfType<AlertDialog>().Single().Close();
 
-        flow.Quit.Execute(null);
+        Shown(ComponentText.TrialAlertQuit).Command!.Execute(null);
         Assert.Equal(LicenseWizardOutcome.Canceled, await shown);
         Assert.False(dialog.IsVisible);
         owner.Close();
