@@ -83,9 +83,9 @@ public sealed class JSRuntime : IDisposable
 
             _logger.LogTrace("JS function '{Identifier}' completed successfully", identifier);
 
-            // An empty result, from a void function or undefined, yields default instead of a JSON
-            // parse failure.
-            return string.IsNullOrEmpty(scriptResult)
+            // An empty result, from a void function or undefined (WebKitGTK gives the text
+            // "undefined"), yields default instead of a JSON parse failure.
+            return string.IsNullOrEmpty(scriptResult) || scriptResult == "undefined"
                 ? default
                 : JsonSerializer.Deserialize<TValue?>(scriptResult, _jsonSerializerOptions);
         }
