@@ -65,6 +65,9 @@ public class WebAppContractTests
     {
         var folder = BusinessLogicHost.MakeClips("web-app", "olive");
         typeof(NativeWebView).Assembly.GetType("Avalonia.Controls.WebViewAdapter")!.GetProperty("UseHeadless")!.SetValue(null, true);
+        // The program registers its view models with the static WeakReferenceMessenger.Default; another App session
+        // of this process (UIStartTests) leaves its registrations there.
+        WeakReferenceMessenger.Default.Reset();
         using var session = HeadlessUnitTestSession.StartNew(typeof(UIStartTests));
         await session.Dispatch(async () =>
         {
@@ -141,6 +144,7 @@ public class WebAppContractTests
             await Until(() => filter.GetValue(metadataJobs) is not null);
 
             await ((App)Application.Current!).Host!.StopAsync();
+            WeakReferenceMessenger.Default.Reset();
             return true;
         }, CancellationToken.None);
     }
