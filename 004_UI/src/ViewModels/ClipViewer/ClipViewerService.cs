@@ -103,12 +103,12 @@ namespace UI.ViewModels.ClipViewer
         {
             try
             {
-                // Sort requests are honoured only while "all items" is shown. A request missing
-                // either the key or the direction, or with an undefined key, is ignored.
+                // Sort requests are honoured only while "all items" is shown. A request with an
+                // undefined key is ignored; a missing key or direction keeps the current one.
                 if (_isDisposed || !_sortState.IsAllItems)
                     return;
 
-                if (message.Value is not { } key || !Enum.IsDefined(key) || message.IsDescending is not { } isDescending)
+                if (message.Value is { } key && !Enum.IsDefined(key))
                     return;
 
                 var sortState = _sortState with
