@@ -97,7 +97,8 @@ namespace FenleNex.Win.SharedDependencies.Utilities.Settings
             public Store(string path)
             {
                 _path = path;
-                if (!File.Exists(path)) return;
+                // As a registry key is created when the application opens it, the file is made at once.
+                if (!File.Exists(path)) { Save(); return; }
                 foreach (var (key, element) in JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(path)) ?? [])
                 {
                     Values[key] = element.ValueKind switch
