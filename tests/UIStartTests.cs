@@ -55,6 +55,9 @@ public class UIStartTests
         Process.Start("ffmpeg", ["-loglevel", "error", "-f", "lavfi", "-i", "testsrc=duration=2:size=320x180:rate=25",
             "-pix_fmt", "yuv420p", Path.Combine(folder, "clip.mp4")])!.WaitForExit();
 
+        // The program's view models register with the static WeakReferenceMessenger.Default; another App session of
+        // this process may have left its registrations there.
+        CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default.Reset();
         using var session = HeadlessUnitTestSession.StartNew(typeof(UIStartTests));
         await session.Dispatch(async () =>
         {

@@ -94,6 +94,8 @@ public class WebAppContractTests
             var store = services.GetRequiredService<IClipViewerStore>();
             await Until(() => store.ItemViewModels.Any(item => item.Name.StartsWith("olive")));
             await Until(() => scripts.Any(s => s.Contains("handleMessage") && s.Contains("olive")));
+            // The clip's own jobs (metadata, thumbnails) update the store; the page messages below come after them.
+            await Until(() => !services.GetRequiredService<IJobManager>().GetAllJobs().GetActiveJobs().Any());
             var messages = scripts.Where(s => s.Contains("handleMessage")).ToArray();
             var itemScript = messages.Last(s => s.Contains("olive"));
             Assert.Contains("\"setSections\"", string.Concat(messages));
