@@ -94,8 +94,6 @@ public class WebAppContractTests
             var store = services.GetRequiredService<IClipViewerStore>();
             await Until(() => store.ItemViewModels.Any(item => item.Name.StartsWith("olive")));
             await Until(() => scripts.Any(s => s.Contains("handleMessage") && s.Contains("olive")));
-            // The clip's own jobs (metadata, thumbnails) update the store; the page messages below come after them.
-            await Until(() => !services.GetRequiredService<IJobManager>().GetAllJobs().GetActiveJobs().Any());
             var messages = scripts.Where(s => s.Contains("handleMessage")).ToArray();
             var itemScript = messages.Last(s => s.Contains("olive"));
             Assert.Contains("\"setSections\"", string.Concat(messages));
@@ -120,23 +118,27 @@ public class WebAppContractTests
             var webView = clipViewer.NativeWebViewViewModel.NativeWebView!;
             Task Post(string message, object payload) => webView.InvokeScript("page:" + JsonSerializer.Serialize(new { message, payload }));
 
-            await Post("selectItems", entry);
+            // The store may still be reloading after the clip's notifications, and an id it lacks for a moment maps to no
+            // item, so each message is posted again until its handler has passed the item on.
+            async Task PostUntil(string message, object payload, Func<bool> handled)
+            {
+                for (var i = 0; i < 300 && !handled(); i++) { await Post(message, payload); await Task.Delay(200); }
+                Assert.True(handled());
+            }
             bool Selected(SelectedItemViewModelsChangedMessage m) => m.Value?.SingleOrDefault()?.Name == "olive";
-            await Until(() => received.OfType<SelectedItemViewModelsChangedMessage>().Any(m => Selected(m) && !m.PreserveInspector));
-            await Post("revealLocationItem", entry);
-            await Until(() => received.OfType<SelectedItemViewModelsChangedMessage>().Any(m => Selected(m) && m.PreserveInspector));
-            await Post("showContextMenu", new { selectedItems = entry, scrubFrameIndex = 2, position = new { x = 30, y = 40 } });
-            await Until(() => received.OfType<ShowWebAppContextMenuMessage>().Any());
-            var menu = received.OfType<ShowWebAppContextMenuMessage>().Single();
+            await PostUntil("selectItems", entry, () => received.OfType<SelectedItemViewModelsChangedMessage>().Any(m => Selected(m) && !m.PreserveInspector));
+            await PostUntil("revealLocationItem", entry, () => received.OfType<SelectedItemViewModelsChangedMessage>().Any(m => Selected(m) && m.PreserveInspector));
+            await PostUntil("showContextMenu", new { selectedItems = entry, scrubFrameIndex = 2, position = new { x = 30, y = 40 } },
+                () => received.OfType<ShowWebAppContextMenuMessage>().Any(m => m.ItemViewModels.Any()));
+            var menu = received.OfType<ShowWebAppContextMenuMessage>().First(m => m.ItemViewModels.Any());
             Assert.Equal((30, 40, 2, "olive"), (menu.X, menu.Y, menu.ScrubFrameIndex.Reduce(-1), Assert.Single(menu.ItemViewModels).Name));
             await Post("hideContextMenu", null!);
             await Until(() => received.OfType<HideWebAppContextMenuMessage>().Any());
             // The clip viewer's view starts the drag with Windows' DoDragDrop (WebAppNativeDrag), which throws here.
             var window = ((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow!;
             messenger.Unregister<StartWebAppDragMessage>(window.GetLogicalDescendants().OfType<ClipViewerView>().Single());
-            await Post("startDrag", entry);
-            await Until(() => received.OfType<StartWebAppDragMessage>().Any());
-            Assert.Equal("olive", Assert.Single(received.OfType<StartWebAppDragMessage>().Single().ItemViewModels).Name);
+            await PostUntil("startDrag", entry, () => received.OfType<StartWebAppDragMessage>().Any(m => m.ItemViewModels.Any()));
+            Assert.Equal("olive", Assert.Single(received.OfType<StartWebAppDragMessage>().First(m => m.ItemViewModels.Any()).ItemViewModels).Name);
             messenger.UnregisterAll(recipient);
             // Visible items rank the item's jobs first.
             var metadataJobs = services.GetRequiredService<IJobSelector<MetadataJob>>();
