@@ -17,7 +17,9 @@ using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.UpdateDialog
 using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.UpdateDialog.Views;
 using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.JSInterop;
 using FenleNex.Win.SharedDependencies.UpdateController.Types;
+using FenleNex.Win.SharedDependencies.Utilities.Settings;
 using NetSparkleUpdater.Enums;
+using UI.DependencyInjection;
 using Xunit;
 using ComponentText = FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Localization.Localized;
 using UpdateText = FenleNex.Win.SharedDependencies.UpdateController.Localization.Localized;
@@ -169,11 +171,15 @@ public class UIComponentsTests
         dialogs.RegisterDialog<UpdateDialogView, UpdateDialogViewModel>();
         var webViews = new NativeWebViewViewModelFactory((_, _) => null!, new DotNetObjectReferenceTracker(), []);
         var controller = new FenleNex.Win.SharedDependencies.UpdateController.UpdateController(Logger<UIComponentsTests>());
-        controller.Initialize(appName: "Canopy", appReleaseType: ReleaseTypeEnum.PRODUCTION, appCastUrl: appCastUrl,
-            appCastDevUrl: appCastUrl, publicKey: null, currentVersion: new Version(25, 1, 0, 0), settingsProvider: null!,
-            updateUIFactory: new AvaloniaUpdateUIFactory("Canopy", null!, dialogs, webViews),
-            securityMode: SecurityMode.OnlyVerifySoftwareDownloads, windowsWebView2UserDataFolder: null!);
+        var settings = new RegistrySettings();
+        settings.InitializeSettingsProvider();
+        settings.SetValue("AlternativeUpdateLocation", appCastUrl);
+        settings.SetValue("BetaUpdatesEnabled", false);
+        settings.InitializeUpdateController(dialogs, controller, webViews, Path.GetTempPath());
         await controller.OpenUpdateDialog(showNoUpdatesAlert: true);
+        // The stored values go again so that other hosts get the defaults.
+        settings.DeleteValue("AlternativeUpdateLocation");
+        settings.DeleteValue("BetaUpdatesEnabled");
         return (dialogs.GetViewModelForExistingWindow<UpdateDialogViewModel>()!, dialogs);
     }
 
