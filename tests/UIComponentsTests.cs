@@ -195,7 +195,7 @@ public class UIComponentsTests
             AppCastItem("26.2.0.0", url: root + "/canopy.deb", length: installer.Length),
             AppCastItem("27.0.0.0", os: "windows"),
             AppCastItem("26.5.0.0", channel: "beta")));
-        var (dialog, _) = await CheckForUpdates(root + "/appcast.xml");
+        var (dialog, dialogs) = await CheckForUpdates(root + "/appcast.xml");
 
         Assert.Equal(UpdateState.UpdateAvailable, dialog.CurrentUpdateState);
         Assert.Equal(string.Format(UpdateText.UpdateAvailable, "Canopy"), dialog.Title);
@@ -205,6 +205,7 @@ public class UIComponentsTests
         await Until(() => dialog.DownloadProgress == 100 && dialog.Description == "The downloaded update could not be verified.");
         Assert.Equal(UpdateState.Downloading, dialog.CurrentUpdateState);
         dialog.CancelUpdateCommand.Execute(null);
+        Assert.Null(dialogs.GetWindow<UpdateDialogViewModel>());
         listener.Stop();
         return true;
     }, CancellationToken.None);

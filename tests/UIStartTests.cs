@@ -5,11 +5,15 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Platform;
 using Avalonia.Headless;
+using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
 using BusinessLogic.Features.Initialize;
+using CommunityToolkit.Mvvm.Messaging;
+using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.CustomDialog;
 using FenleNex.Win.SharedDependencies.Utilities.CQRS;
 using Microsoft.Extensions.DependencyInjection;
 using UI;
+using UI.Messages.Items;
 using UI.ViewModels;
 using UI.ViewModels.Interfaces;
 using UI.Views;
@@ -87,7 +91,86 @@ public class UIStartTests
             var store = services.GetRequiredService<IClipViewerStore>();
             await Until(() => store.ItemViewModels.Any(item => item.StorageId == storages.SelectedStorage!.Id && item.Name.StartsWith("clip")));
 
+            // Selecting the clip, as the page's selectItems handler passes it on, shows its technical metadata in the inspector
+            // of the main window, shown as the desktop lifetime shows it.
+            window.Show();
+            await Until(() => store.ItemViewModels.Any(item => item.Name.StartsWith("clip") && item.Resolution is not null));
+            services.GetRequiredService<IMessenger>().Send(new SelectedItemViewModelsChangedMessage([store.ItemViewModels.First(item => item.Name.StartsWith("clip"))]));
+            var inspector = window.GetLogicalDescendants().OfType<InspectorView>().Single();
+            string?[] Row(string label) => inspector.GetLogicalDescendants().OfType<Grid>()
+                .Select(row => row.Children.OfType<TextBlock>().Select(text => text.Text).ToArray()).FirstOrDefault(texts => texts[0] == label) ?? [];
+            await Until(() => Row(Localization.Localized.ItemPropertyResolutionTitle).Contains("320x180"));
+            Assert.Equal([Localization.Localized.ItemPropertyFPSTitle, "25"], Row(Localization.Localized.ItemPropertyFPSTitle));
+
             await app.Host!.StopAsync();
+            return true;
+        }, CancellationToken.None);
+    }
+
+    /// <summary>Menu → Settings: the General page's boxes and button reach their view model and the stored settings.</summary>
+    [Fact]
+    public async Task MenuSettings_GeneralPage_StoresThumbnailSizeAndResetsAlerts()
+    {
+        WeakReferenceMessenger.Default.Reset();
+        using var session = HeadlessUnitTestSession.StartNew(typeof(UIStartTests));
+        await session.Dispatch(async () =>
+        {
+            var services = ((App)Application.Current!).Services!;
+            var settings = services.GetRequiredService<Settings.ISettings>();
+            var dialogs = services.GetRequiredService<IDialogProvider>();
+            var menu = services.GetRequiredService<NativeMenuViewModel>();
+            async Task<TextBox[]> OpenGeneralPage()
+            {
+                menu.SettingsCommand.Execute(null);
+                var window = dialogs.GetWindow<SettingsViewModel>()!;
+                await Until(() => window.GetLogicalDescendants().OfType<GeneralSettingsView>().Any(page => page.GetLogicalDescendants().OfType<TextBox>().Count() == 2));
+                return window.GetLogicalDescendants().OfType<GeneralSettingsView>().Single().GetLogicalDescendants().OfType<TextBox>().ToArray();
+            }
+            void Type(TextBox box, string text)
+            {
+                box.Focus();
+                box.SelectAll();
+                TopLevel.GetTopLevel(box)!.KeyTextInput(text);
+            }
+
+            var boxes = await OpenGeneralPage();
+            Assert.Equal(["0", "512"], boxes.Select(box => box.PlaceholderText));
+            Type(boxes[1], "1024");
+            Assert.Equal(1024, settings.GeneralSettingsThumbnailSize);
+            Type(boxes[1], "100");
+            Assert.Equal(1024, settings.GeneralSettingsThumbnailSize);
+            settings.SetSuppressRemoveStorageConfirmation(true);
+            var reset = dialogs.GetWindow<SettingsViewModel>()!.GetLogicalDescendants().OfType<GeneralSettingsView>().Single().GetLogicalDescendants().OfType<Button>().Single();
+            reset.Command!.Execute(reset.CommandParameter);
+            Assert.False(settings.SuppressRemoveStorageConfirmation);
+
+            dialogs.GetWindow<SettingsViewModel>()!.Close();
+            Assert.Equal("1024", (await OpenGeneralPage())[1].Text);
+            (await OpenGeneralPage())[1].Clear();
+            Assert.Equal(512, settings.GeneralSettingsThumbnailSize);
+            await ((App)Application.Current!).Host!.StopAsync();
+            return true;
+        }, CancellationToken.None);
+    }
+
+    /// <summary>Menu → About: the window shows the application's name and version, and Acknowledgements is bound.</summary>
+    [Fact]
+    public async Task MenuAbout_ShowsNameAndVersion()
+    {
+        WeakReferenceMessenger.Default.Reset();
+        using var session = HeadlessUnitTestSession.StartNew(typeof(UIStartTests));
+        await session.Dispatch(async () =>
+        {
+            var services = ((App)Application.Current!).Services!;
+            var dialogs = services.GetRequiredService<IDialogProvider>();
+            services.GetRequiredService<NativeMenuViewModel>().AboutCommand.Execute(null);
+            var about = dialogs.GetViewModelForExistingWindow<AboutViewModel>()!;
+            var view = dialogs.GetWindow<AboutViewModel>()!.GetLogicalDescendants().OfType<AboutView>().Single();
+            var texts = view.GetLogicalDescendants().OfType<TextBlock>().Select(text => text.Text).ToArray();
+            Assert.Equal(["Canopy", about.ApplicationVersion], texts[..2]);
+            Assert.StartsWith("Version ", about.ApplicationVersion);
+            Assert.Same(about.AcknowledgementsCommand, view.GetLogicalDescendants().OfType<Button>().Last().Command);
+            await ((App)Application.Current!).Host!.StopAsync();
             return true;
         }, CancellationToken.None);
     }

@@ -148,8 +148,8 @@ public class UpdateController(IAbstractLogger logger) : IUpdateController
             progress = ui.CreateProgressWindow(item.Title ?? _appName, "Install and Relaunch");
             progress.DownloadProcessCompleted += (_, e) =>
             {
-                // Installing is not done by this stand-in: nothing is run. Not installing cancels the download.
-                if (!e.IsNowUpdating) _download?.Cancel();
+                // Installing is not done by this stand-in: nothing is run. Not installing cancels the download and closes the window.
+                if (!e.IsNowUpdating) { _download?.Cancel(); progress!.Close(); }
             };
             progress.Show();
             return Task.CompletedTask;

@@ -326,11 +326,12 @@ public partial class ClipViewerContextMenuViewModel : ViewModelBase,
         var owner = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
         // The stored setting skips the dialog entirely. The singular or plural text depends on the
         // number of distinct item ids, not on how many view models are selected.
+        var itemCount = _itemViewModels.Select(item => item.ItemModel.Id).Distinct().Count();
         var confirmed = _settings.SuppressHideClipConfirmation || await RemovalConfirmation.ShowAsync(
             Localized.HideClipConfirmationTitle,
-            _itemViewModels.Select(item => item.ItemModel.Id).Distinct().Count() == 1
-                ? Localized.HideClipConfirmationDescription
-                : Localized.HideClipsConfirmationDescription,
+            itemCount == 1
+                ? string.Format(Localized.HideClipConfirmationDescription, _itemViewModels[0].Name)
+                : string.Format(Localized.HideClipsConfirmationDescription, itemCount, "items"),
             () =>_settings.SetSuppressHideClipConfirmation(true),
             owner,
             Localized.ConfirmationHide);

@@ -355,7 +355,7 @@ public partial class CollectionsViewModel : ViewModelBase
         {
             await ShowAlertAsync(
                 Localized.CollectionNameAlreadyExistsAlertTitle,
-                Localized.CollectionNameAlreadyExistsAlertDescription);
+                string.Format(Localized.CollectionNameAlreadyExistsAlertDescription, name));
             return false;
         }
         catch (Exception ex)
