@@ -159,7 +159,9 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
         var trip = await host.Run<CreateCollectionCommand, CollectionModel>(new CreateCollectionCommand("Trip"));
         var other = await host.Run<CreateCollectionCommand, CollectionModel>(new CreateCollectionCommand("Other"));
         Assert.Equal("Road trip", (await host.Run<RenameCollectionCommand, CollectionModel>(new RenameCollectionCommand(trip.Id, "Road trip"))).Name);
-        await Assert.ThrowsAsync<DbUpdateException>(() => host.Run<RenameCollectionCommand, CollectionModel>(new RenameCollectionCommand(other.Id, "ROAD TRIP")));
+        // A name taken already, in any case, is refused as the collections view expects it: an ArgumentException.
+        await Assert.ThrowsAsync<ArgumentException>(() => host.Run<RenameCollectionCommand, CollectionModel>(new RenameCollectionCommand(other.Id, "ROAD TRIP")));
+        await Assert.ThrowsAsync<ArgumentException>(() => host.Run<CreateCollectionCommand, CollectionModel>(new CreateCollectionCommand("other")));
 
         Assert.Equivalent(ids, (await host.Run<AddItemsToCollectionCommand, CollectionModel>(new AddItemsToCollectionCommand(trip.Id, [.. ids, ids[0]]))).ItemIds);
         Assert.Equal([ids[1]], (await host.Run<RemoveItemsFromCollectionCommand, CollectionModel>(new RemoveItemsFromCollectionCommand(trip.Id, [ids[0]]))).ItemIds);

@@ -59,6 +59,12 @@ public class CollectionRepository : Domain.Interfaces.Repositories.ICollectionRe
 
             return collection.ToModel();
         }
+        catch (DbUpdateException exception)
+        {
+            // The unique index on the name refuses a second collection of the same name.
+            await transaction.RollbackAsync(cancellationToken);
+            throw new ArgumentException($"A collection named '{name}' already exists", nameof(name), exception);
+        }
         catch
         {
             // Rollback uses the same token, so a cancelled request can also cancel the rollback;
@@ -103,6 +109,11 @@ public class CollectionRepository : Domain.Interfaces.Repositories.ICollectionRe
             await transaction.CommitAsync(cancellationToken);
 
             return collection.ToModel();
+        }
+        catch (DbUpdateException exception)
+        {
+            await transaction.RollbackAsync(cancellationToken);
+            throw new ArgumentException($"A collection named '{name}' already exists", nameof(name), exception);
         }
         catch
         {
