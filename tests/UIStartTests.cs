@@ -92,8 +92,10 @@ public class UIStartTests
             await Until(() => store.ItemViewModels.Any(item => item.StorageId == storages.SelectedStorage!.Id && item.Name.StartsWith("clip")));
 
             // Selecting the clip, as the page's selectItems handler passes it on, shows its technical metadata in the inspector
-            // of the main window, shown as the desktop lifetime shows it.
-            window.Show();
+            // of the main window, laid out (so that its templates hold their content) but not rendered, as the program's static
+            // brushes belong to the session that made them.
+            window.Measure(Size.Infinity);
+            window.Arrange(new Rect(window.DesiredSize));
             await Until(() => store.ItemViewModels.Any(item => item.Name.StartsWith("clip") && item.Resolution is not null));
             services.GetRequiredService<IMessenger>().Send(new SelectedItemViewModelsChangedMessage([store.ItemViewModels.First(item => item.Name.StartsWith("clip"))]));
             var inspector = window.GetLogicalDescendants().OfType<InspectorView>().Single();
