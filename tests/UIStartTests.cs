@@ -52,6 +52,22 @@ public class UIStartTests
         Assert.True(condition());
     }
 
+    /// <summary>App's own start in a headless session: the body runs on its UI thread, then the host stops.</summary>
+    static async Task RunApp(Func<App, IServiceProvider, Task> body)
+    {
+        // The program's view models register with the static WeakReferenceMessenger.Default; another App session of
+        // this process may have left its registrations there.
+        WeakReferenceMessenger.Default.Reset();
+        using var session = HeadlessUnitTestSession.StartNew(typeof(UIStartTests));
+        await session.Dispatch(async () =>
+        {
+            var app = (App)Application.Current!;
+            await body(app, app.Services!);
+            await app.Host!.StopAsync();
+            return true;
+        }, CancellationToken.None);
+    }
+
     [Fact]
     public async Task LicensedStart_StorageAddedInTheSidebar_BringsItsClipsToTheClipViewer()
     {
@@ -59,17 +75,11 @@ public class UIStartTests
         Process.Start("ffmpeg", ["-loglevel", "error", "-f", "lavfi", "-i", "testsrc=duration=2:size=320x180:rate=25",
             "-pix_fmt", "yuv420p", Path.Combine(folder, "clip.mp4")])!.WaitForExit();
 
-        // The program's view models register with the static WeakReferenceMessenger.Default; another App session of
-        // this process may have left its registrations there.
-        CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default.Reset();
-        using var session = HeadlessUnitTestSession.StartNew(typeof(UIStartTests));
-        await session.Dispatch(async () =>
+        await RunApp(async (app, services) =>
         {
             // The user's answer to the folder picker that adding a storage opens.
             dynamic locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null)!;
             locator.Bind<IStorageProviderFactory>().ToConstant(new PickedFolder(folder));
-            var app = (App)Application.Current!;
-            var services = app.Services!;
             var main = services.GetRequiredService<MainWindowViewModel>();
             var window = Assert.IsType<MainWindowView>(((IClassicDesktopStyleApplicationLifetime)app.ApplicationLifetime).MainWindow);
             Assert.Same(main, window.DataContext);
@@ -103,79 +113,64 @@ public class UIStartTests
                 .Select(row => row.Children.OfType<TextBlock>().Select(text => text.Text).ToArray()).FirstOrDefault(texts => texts[0] == label) ?? [];
             await Until(() => Row(Localization.Localized.ItemPropertyResolutionTitle).Contains("320x180"));
             Assert.Equal([Localization.Localized.ItemPropertyFPSTitle, "25"], Row(Localization.Localized.ItemPropertyFPSTitle));
-
-            await app.Host!.StopAsync();
-            return true;
-        }, CancellationToken.None);
+        });
     }
 
     /// <summary>Menu → Settings: the General page's boxes and button reach their view model and the stored settings.</summary>
     [Fact]
-    public async Task MenuSettings_GeneralPage_StoresThumbnailSizeAndResetsAlerts()
+    public Task MenuSettings_GeneralPage_StoresThumbnailSizeAndResetsAlerts() => RunApp(async (_, services) =>
     {
-        WeakReferenceMessenger.Default.Reset();
-        using var session = HeadlessUnitTestSession.StartNew(typeof(UIStartTests));
-        await session.Dispatch(async () =>
+        var settings = services.GetRequiredService<Settings.ISettings>();
+        var dialogs = services.GetRequiredService<IDialogProvider>();
+        var menu = services.GetRequiredService<NativeMenuViewModel>();
+        // The size box of the General page, once the settings window holds the page.
+        async Task<TextBox> OpenGeneralPage()
         {
-            var services = ((App)Application.Current!).Services!;
-            var settings = services.GetRequiredService<Settings.ISettings>();
-            var dialogs = services.GetRequiredService<IDialogProvider>();
-            var menu = services.GetRequiredService<NativeMenuViewModel>();
-            async Task<TextBox[]> OpenGeneralPage()
-            {
-                menu.SettingsCommand.Execute(null);
-                var window = dialogs.GetWindow<SettingsViewModel>()!;
-                await Until(() => window.GetLogicalDescendants().OfType<GeneralSettingsView>().Any(page => page.GetLogicalDescendants().OfType<TextBox>().Count() == 2));
-                return window.GetLogicalDescendants().OfType<GeneralSettingsView>().Single().GetLogicalDescendants().OfType<TextBox>().ToArray();
-            }
-            void Type(TextBox box, string text)
-            {
-                box.Focus();
-                box.SelectAll();
-                TopLevel.GetTopLevel(box)!.KeyTextInput(text);
-            }
+            menu.SettingsCommand.Execute(null);
+            var window = dialogs.GetWindow<SettingsViewModel>()!;
+            await Until(() => window.GetLogicalDescendants().OfType<GeneralSettingsView>().Any(page => page.GetLogicalDescendants().OfType<TextBox>().Count() == 2));
+            return window.GetLogicalDescendants().OfType<GeneralSettingsView>().Single().GetLogicalDescendants().OfType<TextBox>().Last();
+        }
+        void Type(TextBox box, string text)
+        {
+            box.Focus();
+            box.SelectAll();
+            TopLevel.GetTopLevel(box)!.KeyTextInput(text);
+        }
 
-            var boxes = await OpenGeneralPage();
-            Assert.Equal(["0", "512"], boxes.Select(box => box.PlaceholderText));
-            Type(boxes[1], "1024");
-            Assert.Equal(1024, settings.GeneralSettingsThumbnailSize);
-            Type(boxes[1], "100");
-            Assert.Equal(1024, settings.GeneralSettingsThumbnailSize);
-            settings.SetSuppressRemoveStorageConfirmation(true);
-            var reset = dialogs.GetWindow<SettingsViewModel>()!.GetLogicalDescendants().OfType<GeneralSettingsView>().Single().GetLogicalDescendants().OfType<Button>().Single();
-            reset.Command!.Execute(reset.CommandParameter);
-            Assert.False(settings.SuppressRemoveStorageConfirmation);
+        var size = await OpenGeneralPage();
+        var page = size.FindLogicalAncestorOfType<GeneralSettingsView>()!;
+        Assert.Equal(["0", "512"], page.GetLogicalDescendants().OfType<TextBox>().Select(box => box.PlaceholderText));
+        Type(size, "1024");
+        Assert.Equal(1024, settings.GeneralSettingsThumbnailSize);
+        Type(size, "100");
+        Assert.Equal(1024, settings.GeneralSettingsThumbnailSize);
+        settings.SetSuppressRemoveStorageConfirmation(true);
+        var reset = page.GetLogicalDescendants().OfType<Button>().Single();
+        reset.Command!.Execute(reset.CommandParameter);
+        Assert.False(settings.SuppressRemoveStorageConfirmation);
 
-            dialogs.GetWindow<SettingsViewModel>()!.Close();
-            Assert.Equal("1024", (await OpenGeneralPage())[1].Text);
-            (await OpenGeneralPage())[1].Clear();
-            Assert.Equal(512, settings.GeneralSettingsThumbnailSize);
-            await ((App)Application.Current!).Host!.StopAsync();
-            return true;
-        }, CancellationToken.None);
-    }
+        dialogs.GetWindow<SettingsViewModel>()!.Close();
+        var reopened = await OpenGeneralPage();
+        Assert.Equal("1024", reopened.Text);
+        reopened.Clear();
+        Assert.Equal(512, settings.GeneralSettingsThumbnailSize);
+    });
 
     /// <summary>Menu → About: the window shows the application's name and version, and Acknowledgements is bound.</summary>
     [Fact]
-    public async Task MenuAbout_ShowsNameAndVersion()
+    public Task MenuAbout_ShowsNameAndVersion() => RunApp((_, services) =>
     {
-        WeakReferenceMessenger.Default.Reset();
-        using var session = HeadlessUnitTestSession.StartNew(typeof(UIStartTests));
-        await session.Dispatch(async () =>
-        {
-            var services = ((App)Application.Current!).Services!;
-            var dialogs = services.GetRequiredService<IDialogProvider>();
-            services.GetRequiredService<NativeMenuViewModel>().AboutCommand.Execute(null);
-            var about = dialogs.GetViewModelForExistingWindow<AboutViewModel>()!;
-            var view = dialogs.GetWindow<AboutViewModel>()!.GetLogicalDescendants().OfType<AboutView>().Single();
-            var texts = view.GetLogicalDescendants().OfType<TextBlock>().Select(text => text.Text).ToArray();
-            Assert.Equal(["Canopy", about.ApplicationVersion], texts[..2]);
-            Assert.StartsWith("Version ", about.ApplicationVersion);
-            Assert.Same(about.AcknowledgementsCommand, view.GetLogicalDescendants().OfType<Button>().Last().Command);
-            await ((App)Application.Current!).Host!.StopAsync();
-            return true;
-        }, CancellationToken.None);
-    }
+        var dialogs = services.GetRequiredService<IDialogProvider>();
+        services.GetRequiredService<NativeMenuViewModel>().AboutCommand.Execute(null);
+        var about = dialogs.GetViewModelForExistingWindow<AboutViewModel>()!;
+        var view = dialogs.GetWindow<AboutViewModel>()!.GetLogicalDescendants().OfType<AboutView>().Single();
+        var texts = view.GetLogicalDescendants().OfType<TextBlock>().Select(text => text.Text).ToArray();
+        Assert.Equal(["Canopy", about.ApplicationVersion], texts[..2]);
+        Assert.StartsWith("Version ", about.ApplicationVersion);
+        Assert.Same(about.AcknowledgementsCommand, view.GetLogicalDescendants().OfType<Button>().Last().Command);
+        return Task.CompletedTask;
+    });
 
     /// <summary>Answers the folder picker with one folder; nothing else of the storage provider is used.</summary>
     sealed class PickedFolder(string path) : IStorageProviderFactory
