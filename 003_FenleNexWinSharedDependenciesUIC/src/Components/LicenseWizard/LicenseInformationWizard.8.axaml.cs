@@ -59,7 +59,11 @@ public partial class LicenseInformationWizard : ContentControl
 
 	public event EventHandler? OpenTrialActivationPage;
 
-	public Func<Task>? QuitApplicationCommand { get; set; }
+	public Func<Task>? QuitApplicationCommand
+	{
+		get => GetValue(QuitApplicationCommandProperty);
+		set => SetValue(QuitApplicationCommandProperty, value);
+	}
 
 	public bool IsTrialVariant
 	{
