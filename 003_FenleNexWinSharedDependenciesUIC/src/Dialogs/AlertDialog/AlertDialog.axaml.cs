@@ -464,7 +464,7 @@ public partial class AlertDialog : Window
     {
         // A timeout is armed only for a positive duration with a non-null action. Otherwise
         // WithTimeout has no effect here.
-        if (_timeout.HasValue && _timeout.Value.duration > TimeSpan.Zero && _timeout.Value.actionOnTimeout != null)
+        if (_timeoutCancellationSource == null && _timeout.HasValue && _timeout.Value.duration > TimeSpan.Zero && _timeout.Value.actionOnTimeout != null)
         {
             _timeoutCancellationSource = new CancellationTokenSource();
             var cancellationToken = _timeoutCancellationSource.Token;
