@@ -23,7 +23,6 @@ public class DialogProvider : IDialogProvider
     private object? _result;
     private DialogWindow? _dialog;
     private Window? _window;
-    private ManualResetEvent? _resetEvent;
 
     public void RegisterDialog<TView, TViewModel>()
     {
@@ -87,15 +86,15 @@ public class DialogProvider : IDialogProvider
         if (dialogWindow != null)
         {
             _dialog = dialogWindow;
+            var resetEvent = owner == null ? new ManualResetEvent(false) : null;
             if (viewModel != null)
             {
                 _dialog.Closed += (s, e) =>
                 {
                     _activeWindows.RemoveAll(windowInfo => windowInfo.ViewModel == viewModel);
-                    // The event is only created on the ownerless path; on the owner path it stays
-                    // null or refers to an earlier, already closed event.
-                    _resetEvent?.Set();
-                    _resetEvent?.Close();
+                    // The event is only created on the ownerless path; on the owner path it is
+                    // null.
+                    resetEvent?.Set();
                 };
             }
 
@@ -108,9 +107,9 @@ public class DialogProvider : IDialogProvider
                 // the close.
                 await Task.Run(() =>
                 {
-                    _resetEvent = new ManualResetEvent(false);
-                    Dispatcher.UIThread.InvokeAsync(() => _dialog.Show());
-                    _resetEvent.WaitOne();
+                    Dispatcher.UIThread.InvokeAsync(() => dialogWindow.Show());
+                    resetEvent!.WaitOne();
+                    resetEvent.Close();
                 });
             }
             else
