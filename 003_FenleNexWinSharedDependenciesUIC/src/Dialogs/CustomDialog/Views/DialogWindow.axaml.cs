@@ -79,8 +79,8 @@ public partial class DialogWindow : Window
         // NaN, so the centre is captured only once a real size exists.
         if (Width > 0 && Height > 0)
         {
-            _centerX = Position.X + (Width / 2);
-            _centerY = Position.Y + (Height / 2);
+            _centerX = Position.X + (Width * RenderScaling / 2);
+            _centerY = Position.Y + (Height * RenderScaling / 2);
             _centerCalculated = true;
         }
     }
@@ -90,8 +90,8 @@ public partial class DialogWindow : Window
         if (_centerCalculated && Width > 0 && Height > 0)
         {
             // Example: centre 500 and new width 300 puts the left edge at 350.
-            var newX = _centerX - (Width / 2);
-            var newY = _centerY - (Height / 2);
+            var newX = _centerX - (Width * RenderScaling / 2);
+            var newY = _centerY - (Height * RenderScaling / 2);
         
             // Truncated to whole pixels, so odd sizes can shift the window by one pixel.
             Position = new PixelPoint((int)newX, (int)newY);
