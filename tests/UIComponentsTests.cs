@@ -203,7 +203,9 @@ public class UIComponentsTests
 
         dialog.DownloadUpdateCommand.Execute(null);
         await Until(() => dialog.DownloadProgress == 100 && dialog.Description == "The downloaded update could not be verified.");
-        Assert.Equal(UpdateState.Downloading, dialog.CurrentUpdateState);
+        Assert.Equal(UpdateState.ErrorMessage, dialog.CurrentUpdateState);
+        Assert.Equal(UpdateText.ErrorGeneralError, dialog.Title);
+        Assert.False(dialog.InstallUpdateVisible);
         dialog.CancelUpdateCommand.Execute(null);
         Assert.Null(dialogs.GetWindow<UpdateDialogViewModel>());
         listener.Stop();

@@ -155,6 +155,7 @@ public class UpdateController(IAbstractLogger logger) : IUpdateController
             return Task.CompletedTask;
         });
         string? error = null;
+        var downloaded = false;
         try
         {
             using var response = await Http.GetAsync(item.DownloadLink, HttpCompletionOption.ResponseHeadersRead, token);
@@ -173,6 +174,7 @@ public class UpdateController(IAbstractLogger logger) : IUpdateController
                 var args = new ItemDownloadProgressEventArgs(total > 0 ? (int)(received * 100 / total) : 0, null, received, total);
                 await factory.InvokeOnUIThreadAsync(() => { progress!.OnDownloadProgressChanged(this, args); return Task.CompletedTask; });
             }
+            downloaded = true;
             // No Ed25519 verifier is at hand and this build has no public key: a mode that verifies downloads refuses them.
             if (_securityMode is not (SecurityMode.Unsafe or SecurityMode.OnlyVerifyAppCast))
                 error = "The downloaded update could not be verified.";
@@ -188,8 +190,9 @@ public class UpdateController(IAbstractLogger logger) : IUpdateController
         }
         await factory.InvokeOnUIThreadAsync(() =>
         {
-            if (error == null) progress!.FinishedDownloadingFile(true);
-            else progress!.DisplayErrorMessage(error);
+            // A finished download reports whether it passed verification; any error is shown after.
+            if (downloaded) progress!.FinishedDownloadingFile(error == null);
+            if (error != null) progress!.DisplayErrorMessage(error);
             return Task.CompletedTask;
         });
     }

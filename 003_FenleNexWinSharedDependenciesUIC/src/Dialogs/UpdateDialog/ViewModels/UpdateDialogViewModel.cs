@@ -362,6 +362,12 @@ public partial class UpdateDialogViewModel :
     {
         // Progress is forced to 100 in case the last progress event reported less.
         DownloadProgress = 100;
+        if (!isDownloadedFileValid)
+        {
+            Title              = Localized.ErrorGeneralError;
+            CurrentUpdateState = UpdateState.ErrorMessage;
+            return;
+        }
         // Installing shows the install button, which raises DownloadProcessCompleted with
         // isNowUpdating true.
         CurrentUpdateState = UpdateState.Installing;
