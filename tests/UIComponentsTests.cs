@@ -4,6 +4,7 @@ using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.VisualTree;
+using Domain.Constants;
 using FenleNex.Win.SharedDependencies.LicenseController.License;
 using FenleNex.Win.SharedDependencies.LicenseController.License.Types;
 using FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Components.Browser;
@@ -189,17 +190,18 @@ public class UIComponentsTests
         var installer = new byte[300_000];
         var files = new Dictionary<string, byte[]> { ["/canopy.deb"] = installer };
         var (listener, root) = Serve(files);
+        var next = AppInfo.ApplicationVersion.Major + 1;
         files["/appcast.xml"] = Encoding.UTF8.GetBytes(AppCast(
-            AppCastItem("24.0.0.0"),
-            AppCastItem("26.1.0.0", url: root + "/canopy.deb", length: installer.Length),
-            AppCastItem("26.2.0.0", url: root + "/canopy.deb", length: installer.Length),
-            AppCastItem("27.0.0.0", os: "windows"),
-            AppCastItem("26.5.0.0", channel: "beta")));
+            AppCastItem("0.1.0.0"),
+            AppCastItem($"{next}.1.0.0", url: root + "/canopy.deb", length: installer.Length),
+            AppCastItem($"{next}.2.0.0", url: root + "/canopy.deb", length: installer.Length),
+            AppCastItem($"{next + 1}.0.0.0", os: "windows"),
+            AppCastItem($"{next}.5.0.0", channel: "beta")));
         var (dialog, dialogs) = await CheckForUpdates(root + "/appcast.xml");
 
         Assert.Equal(UpdateState.UpdateAvailable, dialog.CurrentUpdateState);
         Assert.Equal(string.Format(UpdateText.UpdateAvailable, "Canopy"), dialog.Title);
-        Assert.Equal("26.2.0.0", dialog.CurrentItem.Version);
+        Assert.Equal($"{next}.2.0.0", dialog.CurrentItem.Version);
 
         dialog.DownloadUpdateCommand.Execute(null);
         await Until(() => dialog.DownloadProgress == 100 && dialog.Description == "The downloaded update could not be verified.");
@@ -215,7 +217,7 @@ public class UIComponentsTests
     [Fact]
     public Task UpdateDialog_NoNewerVersion_IsUpToDate() => Session.Dispatch(async () =>
     {
-        var files = new Dictionary<string, byte[]> { ["/appcast.xml"] = Encoding.UTF8.GetBytes(AppCast(AppCastItem("25.1.0.0"), AppCastItem("24.0.0.0"), AppCastItem("30.0.0.0", os: "windows"))) };
+        var files = new Dictionary<string, byte[]> { ["/appcast.xml"] = Encoding.UTF8.GetBytes(AppCast(AppCastItem(AppInfo.ApplicationVersion.ToString()), AppCastItem("0.1.0.0"), AppCastItem("30.0.0.0", os: "windows"))) };
         var (listener, root) = Serve(files);
         var (dialog, dialogs) = await CheckForUpdates(root + "/appcast.xml");
         Assert.Equal(UpdateState.VersionUpToDate, dialog.CurrentUpdateState);

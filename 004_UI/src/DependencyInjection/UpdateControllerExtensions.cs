@@ -68,7 +68,7 @@ namespace UI.DependencyInjection
                 appCastUrl: appCastUrl,
                 appCastDevUrl: appcastDevUrl,
                 publicKey: Constants.SPARKLE_PUB_KEY,
-                currentVersion: new Version(25, 1, 0, 0),
+                currentVersion: AppInfo.ApplicationVersion,
                 settingsProvider: settingsProvider,
                 updateUIFactory: updateUIFactory,
                 securityMode: SecurityMode.OnlyVerifySoftwareDownloads,
