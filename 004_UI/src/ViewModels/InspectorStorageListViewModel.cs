@@ -46,7 +46,7 @@ public partial class InspectorStorageListViewModel : ViewModelBase
 
         // Empty selection, or a first item with no storage entries, or no known storages, all
         // clear the list to empty rather than null. Only the first item's StorageItems is checked
-        // here, so the rest of the selection is assumed to have theirs.
+        // here; for the rest of the selection a missing list counts as empty.
         if (_itemViewModels is not { Count: > 0 } ||
            _itemViewModels[0].ItemModel.StorageItems == null ||
            _storageListViewModel.Storages == null)
@@ -64,7 +64,7 @@ public partial class InspectorStorageListViewModel : ViewModelBase
         // kept. So three items spread over two storages give two rows.
         var storageItemModelsToAdd = isSingleItemSelection
             ? _itemViewModels[0].ItemModel.StorageItems!
-            : _itemViewModels.SelectMany(itemViewModel => itemViewModel.ItemModel.StorageItems!)
+            : _itemViewModels.SelectMany(itemViewModel => itemViewModel.ItemModel.StorageItems ?? Enumerable.Empty<StorageItemModel>())
                                           .GroupBy(storageItemModel => storageItemModel.StorageId)
                                           .Select(group => group.First());
 
