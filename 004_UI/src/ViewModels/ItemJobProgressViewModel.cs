@@ -129,7 +129,7 @@ public abstract partial class ItemJobProgressViewModel : ViewModelBase
                     {
                         _activeItemJobs.Remove(job.Identifier);
 
-                        if (job.TryGetItemId() is Some<ItemId>(var itemId))
+                        if (job.TryGetItemId() is Some<ItemId>(var itemId) && !_activeItemJobs.ContainsValue(itemId))
                         {
                             _batchItemIds.Remove(itemId);
                         }
