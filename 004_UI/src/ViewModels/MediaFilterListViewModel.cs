@@ -34,8 +34,9 @@ public partial class MediaFilterListViewModel : ViewModelBase
         // A filter type that is not in the list is ignored and leaves the selection unchanged.
         if (match == null) return;
 
+        var unchanged = Equals(SelectedMediaFilter, match);
         SelectedMediaFilter = match;
-        WeakReferenceMessenger.Default.Send(new SelectedMediaFilterChangedMessage(SelectedMediaFilter));
+        if (unchanged) WeakReferenceMessenger.Default.Send(new SelectedMediaFilterChangedMessage(SelectedMediaFilter));
     }
 
     public void Deinitialize() => Deselect();
