@@ -211,7 +211,7 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
     }
 
     [Fact]
-    public async Task The_model_download_fails_for_an_unreachable_source_and_for_a_wrong_hash()
+    public async Task The_model_download_fails_for_an_unreachable_source_and_for_a_wrong_hash_and_keeps_a_complete_partial_file()
     {
         var listeners = new[] { new TcpListener(IPAddress.Loopback, 0), new TcpListener(IPAddress.Loopback, 0) };
         var (closedPort, port) = (Port(listeners[0]), Port(listeners[1]));
@@ -224,26 +224,41 @@ public sealed class BusinessLogicJobsTests(BusinessLogicHost host)
             while (server.IsListening)
             {
                 var context = await server.GetContextAsync();
-                await context.Response.OutputStream.WriteAsync("not the model"u8.ToArray());
+                // The file is 13 bytes long, so any range asked for starts past its end.
+                if (context.Request.Headers["Range"] != null) context.Response.StatusCode = (int)HttpStatusCode.RequestedRangeNotSatisfiable;
+                else await context.Response.OutputStream.WriteAsync("not the model"u8.ToArray());
                 context.Response.Close();
             }
         });
 
-        foreach (var url in new[] { $"http://127.0.0.1:{closedPort}/vision_model.onnx", $"http://127.0.0.1:{port}/vision_model.onnx" })
+        async Task<(IJob Job, string Target)> Download(string url, string sha256, string? partial = null)
         {
             var target = Path.Combine(BusinessLogicHost.Root, "clips", "download", Guid.NewGuid().ToString(), "vision_model.onnx");
-            var info = new TestDownload([new RequiredDownloadFile(new Uri(url), new string('0', 64), target, 13)], Path.GetDirectoryName(target)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            if (partial != null) File.WriteAllText(target + ".partial", partial);
+            var info = new TestDownload([new RequiredDownloadFile(new Uri(url), sha256, target, 13)], Path.GetDirectoryName(target)!);
             using var downloads = BusinessLogicHost.Build(s => s.AddKeyedSingleton<IRequiredDownloadInfo>(RequiredDownloadInfoKey.SigLip2, info));
             await downloads.StartAsync();
             var jobs = downloads.Services.GetRequiredService<IJobManager>();
             var id = await jobs.AddJob(downloads.Services.GetRequiredService<DownloadSigLip2ModelJobFactory>()());
 
             await Until(() => !jobs.GetAllJobs().Single(j => j.Identifier == id).IsActive, 60);
-
-            Assert.IsType<FaultedJob>(jobs.GetAllJobs().Single(j => j.Identifier == id));
-            Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(target)!));
             await downloads.StopAsync();
+            return (jobs.GetAllJobs().Single(j => j.Identifier == id), target);
         }
+
+        foreach (var url in new[] { $"http://127.0.0.1:{closedPort}/vision_model.onnx", $"http://127.0.0.1:{port}/vision_model.onnx" })
+        {
+            var (job, target) = await Download(url, new string('0', 64));
+            Assert.IsType<FaultedJob>(job);
+            Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(target)!));
+        }
+
+        // A call stopped after the last byte but before the move leaves the whole file as the partial one.
+        var sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData("not the model"u8)).ToLowerInvariant();
+        var (completed, model) = await Download($"http://127.0.0.1:{port}/vision_model.onnx", sha256, "not the model");
+        Assert.IsType<CompletedJob>(completed);
+        Assert.Equal("not the model", File.ReadAllText(model));
         server.Stop();
     }
 

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using Domain.Models;
@@ -99,6 +100,13 @@ public sealed class FileDownloader : IFileDownloader
         // A server that ignores Range and answers 200 with the whole file would have that file
         // appended after the resumed bytes. The checksum check then fails and the partial file is
         // deleted, so the next attempt starts from zero.
+        // A range past the end means the partial file is already complete; the checksum check
+        // decides whether it is kept or deleted.
+        if (resumeFromBytes > 0 && response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
+        {
+            return;
+        }
+
         response.EnsureSuccessStatusCode();
 
         await using Stream httpStream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
