@@ -1,15 +1,23 @@
 using System;
-using System.Threading.Tasks;
 using Domain.Models;
-using UI.Models.Toolbar;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 
-namespace UI.ViewModels.Interfaces;
-
-public interface IClipViewerService
+namespace UI.ViewModels.Interfaces
 {
-    /// <summary>
-    /// By default the change is also saved; pass false when the model is already saved.
-    /// </summary>
-    Task UpdateItemViewModelsAsync(ItemId id, Action<ItemViewModel> itemViewModelAction, bool saveToDb = true);
-    Task SortSelectedListItemContentsAsync(SortOption? restoredSortOption = null);
+    public interface IClipViewerService : IDisposable
+    {
+        /// <summary>
+        /// Adds items or refreshes existing ones for the given storages; cancellable.
+        /// </summary>
+        Task AddOrUpdateItemViewModelsAsync(
+            IEnumerable<StorageId> storageIds,
+            IEnumerable<ItemModel> itemModels,
+            System.Threading.CancellationToken cancellationToken = default);
+        /// <summary>
+        /// Runs the update on the matching item view models; sendMessage controls notification.
+        /// </summary>
+        Task UpdateItemViewModelsAsync(ItemId itemId, Action<ItemViewModel> update, bool sendMessage = true);
+        Task DeinitializeAsync();
+    }
 }
