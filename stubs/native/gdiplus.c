@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Windows gdiplus.dll (009_ImageTextEmbeddings Imaging/NativeImageLoader). Built on
+ * Stand-in for the Windows gdiplus.dll (ImageTextEmbeddings Imaging/NativeImageLoader). Built on
  * Linux by stubs/native/Native.targets as libgdiplus.dll.so, the name the .NET runtime probes for
  * DllImport("gdiplus.dll"). It needs Debian's libgdiplus, so every GDI+ function is found through it
  * there, except the two below: libgdiplus's BitmapData is longer than Windows' (fields follow

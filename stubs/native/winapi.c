@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Windows user32.dll, ole32.dll and kernel32.dll functions that the program
- * imports (004_UI: ClipViewerView GetAsyncKeyState, FocusAndSelectWhenVisibleBehavior SetFocus,
+ * imports (UI: ClipViewerView GetAsyncKeyState, FocusAndSelectWhenVisibleBehavior SetFocus,
  * NativeDrag/WindowsWebAppDrag). Built on Linux by stubs/native/Native.targets and copied to the
  * output directory as libuser32.dll.so, libole32.dll.so and libkernel32.dll.so, the names the .NET
  * runtime probes for DllImport("user32.dll") and the others. Keys, pointer and windows are read
