@@ -53,11 +53,11 @@ public class DownloadSigLip2ModelJob : JobDefinition<NoJobPayload, NoJobFailure>
         long completedPreviousFilesBytes = 0;
         // Files are downloaded strictly one after another, which keeps the combined byte progress
         // monotonic.
-        for (int fileIndex_ = 0; fileIndex_ < _modelInfo.Files.Count; fileIndex_++)
+        for (int zeroBasedFileIndex = 0; zeroBasedFileIndex < _modelInfo.Files.Count; zeroBasedFileIndex++)
         {
-            RequiredDownloadFile file = _modelInfo.Files[fileIndex_];
+            RequiredDownloadFile file = _modelInfo.Files[zeroBasedFileIndex];
             // One-based, for display in the progress notification.
-            int fileIndex = fileIndex_ + 1;
+            int fileIndex = zeroBasedFileIndex + 1;
             string fileName = System.IO.Path.GetFileName(file.TargetPath);
             // Reset per file so each file logs its own 0% step first; starting at -1 guarantees
             // the first callback is logged.

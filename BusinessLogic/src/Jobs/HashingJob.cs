@@ -67,7 +67,7 @@ public class HashingJob(
             await Task.Run(async () => await _itemRepository.UpdateStorageItemChecksumAsync(AppInfo.GetDataAccessSettings(), StorageModel.Id, ItemModel.Id, storageItem.NormalizedItemPath, combinedChecksum, cancellationToken), cancellationToken);
 
             // Indexing throws if the hashing service returned no checksum for some asset id.
-            var assets = ItemModel.Assets.Select(assetModels => assetModels with { Checksum = assetIdsChecksums[assetModels.Id] }).ToList();
+            var assets = ItemModel.Assets.Select(assetModel => assetModel with { Checksum = assetIdsChecksums[assetModel.Id] }).ToList();
 
             // Reference equality picks out the exact instance found above, leaving other entries
             // unchanged.

@@ -69,9 +69,9 @@ public class ImageEmbeddingJob(
         // stored.
         cancellationToken.ThrowIfCancellationRequested();
 
-        var (ct, max, attention) = _embeddingPooler.Pool(embeddings);
+        var (mean, max, attention) = _embeddingPooler.Pool(embeddings);
         var vectorStoreSettings = AppInfo.GetVectorStoreSettings();
-        await _embeddingRepository.UpsertEmbeddingAsync(vectorStoreSettings, ItemIdentifier, PoolingType.Mean, ct, cancellationToken);
+        await _embeddingRepository.UpsertEmbeddingAsync(vectorStoreSettings, ItemIdentifier, PoolingType.Mean, mean, cancellationToken);
         await _embeddingRepository.UpsertEmbeddingAsync(vectorStoreSettings, ItemIdentifier, PoolingType.Max, max, cancellationToken);
         await _embeddingRepository.UpsertEmbeddingAsync(vectorStoreSettings, ItemIdentifier, PoolingType.Attention, attention, cancellationToken);
 

@@ -47,13 +47,13 @@ public sealed class ItemJobsService : IItemJobsService
         IEnumerable<ItemModel> itemModels,
         CancellationToken cancellationToken = default)
     {
-        var downloadSigLip2JobModelId = _jobManager
+        var downloadSigLip2ModelJobId = _jobManager
             .GetActiveDownloadSigLip2ModelJob()
             .Map(downloadSigLip2ModelJob => downloadSigLip2ModelJob.Identifier);
         
         // Embedding jobs are created only when the model files are already present or a download
         // job is active; otherwise no embedding job is queued for any item in this call.
-        var isDownloadAllFilesSigLip2Active = _requiredDownloadInfo.IsAllFilesAvailable || downloadSigLip2JobModelId is Some<JobIdentifier>;
+        var isSigLip2ModelAvailableOrDownloading = _requiredDownloadInfo.IsAllFilesAvailable || downloadSigLip2ModelJobId is Some<JobIdentifier>;
 
         // Active jobs that carry an item id are keyed by job type and item. ToDictionary throws if
         // two active jobs share a type and item.
@@ -110,11 +110,11 @@ public sealed class ItemJobsService : IItemJobsService
             // embeddings wait for the download to finish.
             if (_requiredDownloadInfo.IsAllFilesAvailable is false)
             {
-                if (downloadSigLip2JobModelId is Some<JobIdentifier>(var downloadJobId))
+                if (downloadSigLip2ModelJobId is Some<JobIdentifier>(var downloadJobId))
                     imageEmbeddingDependencies = [..imageEmbeddingDependencies, downloadJobId];
             }
 
-            if (isDownloadAllFilesSigLip2Active && itemModel.CanAddImageEmbeddingJob())
+            if (isSigLip2ModelAvailableOrDownloading && itemModel.CanAddImageEmbeddingJob())
                 EnsureJob<ImageEmbeddingJob>(itemModel.Id, activeJobs, jobsToAdd, () =>
                     _imageEmbeddingJobFactory(itemModel.StorageItems.GetStorageIds(), itemModel.Id,
                         itemModel.Identifier,

@@ -70,10 +70,10 @@ public class EnabledFileService : IEnabledFileService
                 if (match.Success && !string.IsNullOrWhiteSpace(match.Groups[1].Value))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    StorageIdentifier si = new StorageIdentifier(match.Groups[1].Value);
-                    _logger.LogInformation($"Successfully extracted Identifier {si} from malformed JSON file.");
+                    StorageIdentifier storageIdentifier = new StorageIdentifier(match.Groups[1].Value);
+                    _logger.LogInformation($"Successfully extracted Identifier {storageIdentifier} from malformed JSON file.");
 
-                    EnabledFileData recovered = new(si);
+                    EnabledFileData recovered = new(storageIdentifier);
 
                     // Auto-Heal: Overwrite the bad file with a valid one
                     try

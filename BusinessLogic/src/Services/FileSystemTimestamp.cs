@@ -44,7 +44,7 @@ internal static class FileSystemTimestamp
             timestampUtc = timestamp.UtcDateTime;
             return true;
         }
-        catch (Exception exception2) when (exception2 is FormatException or InvalidCastException or OverflowException or ArgumentOutOfRangeException)
+        catch (Exception conversionException) when (conversionException is FormatException or InvalidCastException or OverflowException or ArgumentOutOfRangeException)
         {
             // Any value that cannot be converted or lies outside the DateTimeOffset range falls
             // back to the caller's default.

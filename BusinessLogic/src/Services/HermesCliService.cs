@@ -71,7 +71,7 @@ public class HermesCliService : IHermesService
         var blackListFilters = HermesServiceHelper.GetDefaultBlackListFilter();
         var whiteListFilters = HermesServiceHelper.GetWhiteListFilters();
 
-        var filteredPaths = new List<ItemModel>();
+        var itemModels = new List<ItemModel>();
         foreach (var clip in hermesParsedClips)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -88,15 +88,15 @@ public class HermesCliService : IHermesService
 
             // For sequences, ClipAssets[0].Path is the first frame file (e.g. image_0001.png),
             // not the directory. Use the file path for whitelist/blacklist filtering.
-            var rawFilterPath = clip.ClipAssets[0].Path;
-            if (rawFilterPath == null || !HermesServiceHelper.PassesWhiteListFilter(rawFilterPath, true, whiteListFilters, false))
+            var firstAssetPath = clip.ClipAssets[0].Path;
+            if (firstAssetPath == null || !HermesServiceHelper.PassesWhiteListFilter(firstAssetPath, true, whiteListFilters, false))
                 continue;
             // The first asset file has to pass both lists. Its directory is then checked against
             // the blacklist only, so a blacklisted folder drops every clip inside it.
-            if (!HermesServiceHelper.PassesBlackListFilter(rawFilterPath, true, blackListFilters, false))
+            if (!HermesServiceHelper.PassesBlackListFilter(firstAssetPath, true, blackListFilters, false))
                 continue;
 
-            var clipDirectory = Path.GetDirectoryName(rawFilterPath);
+            var clipDirectory = Path.GetDirectoryName(firstAssetPath);
             if (clipDirectory == null || !HermesServiceHelper.PassesBlackListFilter(clipDirectory, false, blackListFilters, true))
                 continue;
 
@@ -113,11 +113,11 @@ public class HermesCliService : IHermesService
             // D:\lib\shots\a\image_0001.png, the result is shots\a.
             var relativePath =
                 Path.GetDirectoryName(Path.GetRelativePath(platformPath.GetRoot()!,
-                    rawFilterPath));
+                    firstAssetPath));
 
             // A multi-asset clip is dated by its folder, and a single-file clip by the file
             // itself.
-            var fileSystemInfo = isSequence ? (FileSystemInfo)new DirectoryInfo(clipDirectory!) : new FileInfo(rawFilterPath);
+            var fileSystemInfo = isSequence ? (FileSystemInfo)new DirectoryInfo(clipDirectory!) : new FileInfo(firstAssetPath);
             if (relativePath == null || clip.ClipName == null)
                 continue;
 
@@ -134,7 +134,7 @@ public class HermesCliService : IHermesService
                 Domain.Types.FileState.OK,
                 totalSize,
                 null);
-            filteredPaths.Add(ItemModel.New(
+            itemModels.Add(ItemModel.New(
                 clip.ClipName,
                 ItemTypeHelper.ToItemType(clip.Format),
                 [storageItemModel],
@@ -143,7 +143,7 @@ public class HermesCliService : IHermesService
 
         // Items come back in the order the controller returned the clips, with skipped clips left
         // out.
-        return filteredPaths;
+        return itemModels;
     }
 
     public IEnumerable<MetadataFieldValueModel> ExtractMetadata(PlatformPath platformPath, CancellationToken cancellationToken = default)

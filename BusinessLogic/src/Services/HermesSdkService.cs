@@ -161,7 +161,7 @@ public class HermesSdkService : IHermesService
             var whiteListFilters = HermesServiceHelper.GetWhiteListFilters();
 
             // Convert the parsed clips to item models
-            var filteredPaths = new List<ItemModel>();
+            var itemModels = new List<ItemModel>();
             foreach (var clip in hermesParsedClips)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -217,14 +217,14 @@ public class HermesSdkService : IHermesService
                     Domain.Types.FileState.OK,
                     totalSize,
                     null);
-                filteredPaths.Add(ItemModel.New(
+                itemModels.Add(ItemModel.New(
                     clip.ClipName,
                     ItemTypeHelper.ToItemType(clip.Format),
                     [storageItemModel],
                     assets));
             }
 
-            return filteredPaths;
+            return itemModels;
         }
         finally
         {

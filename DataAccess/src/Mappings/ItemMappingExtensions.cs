@@ -15,7 +15,7 @@ public static class ItemMappingExtensions
         var type = itemEntity.Type;
         // Missing poster index and scrub count both map to 0, so a stored null and a stored 0 read
         // back the same.
-        var posterThumnailIndex = itemEntity.PosterThumbnailIndex ?? 0;
+        var posterThumbnailIndex = itemEntity.PosterThumbnailIndex ?? 0;
         var scrubCount = itemEntity.ScrubCount ?? 0;
         // Each collection is copied into a materialised list here, so the model does not hold a
         // deferred query over the entity's navigation.
@@ -37,7 +37,7 @@ public static class ItemMappingExtensions
             identifier,
             name,
             (ItemType)type,
-            posterThumnailIndex,
+            posterThumbnailIndex,
             scrubCount,
             storageItems,
             customMetadataFieldValueModels,

@@ -25,13 +25,13 @@ public static class StorageItemMappingExtensions
     /// </summary>
     public static StorageItem ToEntity(
         this StorageItemModel storageItemModel,
-        Item itemEnitity) =>
+        Item itemEntity) =>
             new()
             {
                 StorageId = storageItemModel.StorageId,
-                ItemId = itemEnitity.Id,
+                ItemId = itemEntity.Id,
                 Path = storageItemModel.NormalizedItemPath,
-                Item = itemEnitity,
+                Item = itemEntity,
                 CreationDate = storageItemModel.CreationDate,
                 ModificationDate = storageItemModel.ModificationDate,
                 FileState = storageItemModel.FileState,

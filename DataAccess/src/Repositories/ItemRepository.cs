@@ -34,7 +34,7 @@ public class ItemRepository : IItemRepository
             var newItemModels = itemModelsList.Where(itemModel => itemModel.Id == ItemId.Default).ToList();
             var existingItemModels = itemModelsList.Where(itemModel => itemModel.Id != ItemId.Default).ToList();
 
-            var addedEntities = new List<Item>();
+            var addedOrUpdatedEntities = new List<Item>();
 
             foreach (var itemModel in newItemModels)
             {
@@ -42,7 +42,7 @@ public class ItemRepository : IItemRepository
 
                 var itemEntity = itemModel.ToEntity();
                 context.Items.Add(itemEntity);
-                addedEntities.Add(itemEntity);
+                addedOrUpdatedEntities.Add(itemEntity);
             }
 
             if (existingItemModels.Count > 0)
@@ -74,7 +74,7 @@ public class ItemRepository : IItemRepository
                     if (!existingItemEntitiesById.TryGetValue(itemModel.Id, out var itemEntity)) continue;
 
                     itemModel.UpdateEntity(itemEntity);
-                    addedEntities.Add(itemEntity);
+                    addedOrUpdatedEntities.Add(itemEntity);
                 }
             }
 
@@ -84,7 +84,7 @@ public class ItemRepository : IItemRepository
             await transaction.CommitAsync(cancellationToken);
 
             // New items come first in the result and updated items follow, each in input order.
-            return addedEntities.ToModels();
+            return addedOrUpdatedEntities.ToModels();
         }
         catch
         {

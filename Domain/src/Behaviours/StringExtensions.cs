@@ -14,11 +14,11 @@ public static class StringExtensions
             value,
             NumberStyles.Float,
             CultureInfo.InvariantCulture,
-            out double durationSeconds
+            out double parsedValue
         ))
         {
             return Option.None<double>();
         }
-        return Option.Some(durationSeconds);
+        return Option.Some(parsedValue);
     }
 }

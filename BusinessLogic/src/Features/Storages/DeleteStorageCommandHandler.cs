@@ -140,9 +140,9 @@ public sealed class DeleteStorageCommandHandler : ICommandHandler<DeleteStorageC
             _settings.GeneralSettingsThumbnailSize,
             _settings.GeneralSettingsThumbnailCountTable.ToArray());
 
-        foreach (var (storageIdentifiers, items) in itemsToResumeByStorage)
+        foreach (var (storageKey, items) in itemsToResumeByStorage)
         {
-            var (resumeStorageId, storageRoot) = storageIdentifiers;
+            var (resumeStorageId, storageRoot) = storageKey;
 
             await _itemJobsService
                 .EnsureJobs(resumeStorageId, storageRoot, settingsSnapshot, items, cancellationToken)
@@ -213,12 +213,12 @@ public sealed class DeleteStorageCommandHandler : ICommandHandler<DeleteStorageC
                     continue;
                 }
 
-                var storageIdentifier = (storageModel.Id, storageRoot.Value);
+                var storageKey = (storageModel.Id, storageRoot.Value);
 
-                if (!itemsToResumeByStorage.TryGetValue(storageIdentifier, out var items))
+                if (!itemsToResumeByStorage.TryGetValue(storageKey, out var items))
                 {
                     items = [];
-                    itemsToResumeByStorage.Add(storageIdentifier, items);
+                    itemsToResumeByStorage.Add(storageKey, items);
                 }
 
                 items.Add(itemModel);

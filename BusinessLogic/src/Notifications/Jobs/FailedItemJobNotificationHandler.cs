@@ -26,7 +26,7 @@ public sealed class FailedItemJobNotificationHandler(IItemRepository itemReposit
 
         // Maps each item job type to its item and job flag; any other job type yields None and is
         // ignored.
-        var (getItemIdOption, processedJob) = failedJob.JobDefinition switch
+        var (itemIdOption, processedJob) = failedJob.JobDefinition switch
         {
             MetadataJob metadataJob =>
                 (Option.Some(metadataJob.ItemId), Domain.Types.ProcessedItemJobs.MetadataJob),
@@ -41,7 +41,7 @@ public sealed class FailedItemJobNotificationHandler(IItemRepository itemReposit
 
         // Only the four item job types reach the repository; ProcessedItemJobs.None is never
         // written.
-        if (getItemIdOption is not Some<Domain.Models.ItemId>(var itemId))
+        if (itemIdOption is not Some<Domain.Models.ItemId>(var itemId))
         {
             return;
         }

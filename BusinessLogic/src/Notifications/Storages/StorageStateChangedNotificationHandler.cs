@@ -47,10 +47,10 @@ public class StorageStateChangedNotificationHandler(IStorageRepository storageRe
         // for a disconnect are touched.
         if (storageRootOption is None<Domain.Models.StorageRoot>)
         {
-            var getJobsInProgressToCancel = _jobManager.GetActiveCancellableJobsForStorageDisconnect(storageModel.Id)
+            var jobIdentifiersToCancel = _jobManager.GetActiveCancellableJobsForStorageDisconnect(storageModel.Id)
                 .Select(static job => job.Identifier);
 
-            var cancelledJobIdentifiers = await _jobManager.CancelJobsAsync(getJobsInProgressToCancel)
+            var cancelledJobIdentifiers = await _jobManager.CancelJobsAsync(jobIdentifiersToCancel)
                 .ConfigureAwait(false);
 
             // Only the identifiers that were actually cancelled are removed, so jobs that could
