@@ -243,7 +243,7 @@ public class HermesSdkService : IHermesService
             Dictionary<string, FenleNex.Win.SharedDependencies.HermesController.Metadata.HermesClipMetadata> hermesClipMetadata;
             try
             {
-                hermesClipMetadata = InvokeNative(hermesSDKController, () => hermesSDKController.ExtractMetadata([platformPath], null, null, 0),
+                hermesClipMetadata = InvokeNative(hermesSDKController, () => hermesSDKController.ExtractMetadata([platformPath], null, null, IHermesLogLevel.HermesLogLevel.Off),
                     $"extracting metadata for '{platformPath}'",
                     platformPath);
             }
@@ -298,7 +298,7 @@ public class HermesSdkService : IHermesService
                         thumbnailCount,
                         thumbnailOffset,
                         useSeek: true,
-                        logLevel: 0),
+                        logLevel: IHermesLogLevel.HermesLogLevel.Off),
                     $"generating {thumbnailCount} thumbnails for '{platformPath}'",
                     platformPath);
             }

@@ -68,12 +68,10 @@ public static class ItemIdentifierExtensions
         }
 
         // Enumerable.Range throws if count is negative.
-        var thumbnails = Enumerable.Range(startIndex, count)
-                                   .Select(index => itemIdentifier.GetThumbnailFilePath(thumbnailsFolderPath, index))
-                                   .Where(thumbnail => File.Exists(thumbnail))
-                                   .ToList();
-
-        return thumbnails;
+        return Enumerable.Range(startIndex, count)
+                         .Select(index => itemIdentifier.GetThumbnailFilePath(thumbnailsFolderPath, index))
+                         .Where(thumbnail => File.Exists(thumbnail))
+                         .ToList();
     }
 
     public static Option<string> TryGetPosterThumbnailFilePath(this ItemIdentifier itemIdentifier, string thumbnailsFolderPath)

@@ -22,7 +22,7 @@ public static class ItemModelExtensions
                         assetModel.FileName,
                         assetModel.FileSize
                     ))];
-                return (IReadOnlyList<AssetIdentity>)assetIdentities;
+                return assetIdentities;
             })
             .DistinctBy(assetIdentities => assetIdentities.GetAssetIdentityCollectionHash())];
         return distinctAssetIdentities;
@@ -43,8 +43,7 @@ public static class ItemModelExtensions
                     .SelectMany(itemModel => itemModel.StorageItems));
                 // The with-expression makes a copy, so the input item's StorageItems is left
                 // untouched.
-                ItemModel mergedItemModel = group.First() with { StorageItems = mergedStorageItemModels };
-                return mergedItemModel;
+                return group.First() with { StorageItems = mergedStorageItemModels };
             })];
         return mergedItemModels;
     }

@@ -10,7 +10,7 @@ using Microsoft.Extensions.VectorData;
 public class EmbeddingCollectionFactory : IEmbeddingCollectionFactory
 {
     /// <summary>
-    /// Only the SqlVec store type is handled; any other value throws ArgumentOutOfRangeException.
+    /// Only the SQLite (sqlite-vec) store type is handled; any other value throws ArgumentOutOfRangeException.
     /// </summary>
     public VectorStoreCollection<string, ItemEmbeddingRecord> Create(VectorStoreSettings vectorStoreSettings) =>
         vectorStoreSettings.VectorStoreType switch

@@ -24,13 +24,9 @@ namespace BusinessLogic.Features.Storages
             GetStorageRootCommand command,
             CancellationToken cancellationToken = default)
         {
-            var storageIdentifier = command.StorageIdentifier;
-
-            var result = _storageService.GetStorageRoot(storageIdentifier);
-
             // The service call is synchronous, so the result is wrapped in a completed task and
             // the cancellation token is never observed.
-            return Task.FromResult(result);
+            return Task.FromResult(_storageService.GetStorageRoot(command.StorageIdentifier));
         }
     }
 }

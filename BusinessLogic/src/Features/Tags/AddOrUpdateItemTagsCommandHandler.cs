@@ -18,11 +18,9 @@ public sealed class AddOrUpdateItemTagsCommandHandler(IItemTagRepository itemTag
 
         try
         {
-            var result = await Task.Run(
+            return await Task.Run(
                 async () => await this._itemTagRepository.AddOrUpdateItemTagsAsync(AppInfo.GetDataAccessSettings(), itemId, itemTagModels, cancellationToken),
                 cancellationToken).ConfigureAwait(false);
-
-            return result;
         }
         catch (OperationCanceledException)
         {
