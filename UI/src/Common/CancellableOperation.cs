@@ -18,17 +18,17 @@ public sealed class CancellableOperation : ICancellableOperation, IDisposable {
 	public async Task RunAsync(Func<CancellationToken, Task> func) {
 		// A null source means this instance is disposed, and the call returns without running the
 		// function.
-		CancellationTokenSource cancellationTokenSourceer = Start();
-		if (cancellationTokenSourceer == null) {
+		CancellationTokenSource cancellationTokenSource = Start();
+		if (cancellationTokenSource == null) {
 			return;
 		}
 
 		try {
-			await func(cancellationTokenSourceer.Token);
+			await func(cancellationTokenSource.Token);
 		}
 		finally {
-			Complete(cancellationTokenSourceer);
-			cancellationTokenSourceer.Dispose();
+			Complete(cancellationTokenSource);
+			cancellationTokenSource.Dispose();
 		}
 	}
 

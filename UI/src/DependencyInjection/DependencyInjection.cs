@@ -251,10 +251,10 @@ public static class NativeMenuExtensions
         customMenu.Add(new NativeMenuItem(Localized.NativeMenuSettings){ Command = nativeMenuViewModel.SettingsCommand});
         
         // Add a help menu item
-        var customMenu2 = new NativeMenu();
-        customMenu2.Add(new NativeMenuItem(Localized.NativeMenuDocs) { Command = nativeMenuViewModel.OpenDocsCommand });
-        customMenu2.Add(new NativeMenuItem(Localized.NativeMenuFeedback) { Command = nativeMenuViewModel.SendFeedbackCommand});
-        customMenu.Add(new NativeMenuItem(Localized.NativeMenuHelp) { Menu = customMenu2 });
+        var helpMenu = new NativeMenu();
+        helpMenu.Add(new NativeMenuItem(Localized.NativeMenuDocs) { Command = nativeMenuViewModel.OpenDocsCommand });
+        helpMenu.Add(new NativeMenuItem(Localized.NativeMenuFeedback) { Command = nativeMenuViewModel.SendFeedbackCommand});
+        customMenu.Add(new NativeMenuItem(Localized.NativeMenuHelp) { Menu = helpMenu });
         
         NativeMenu.SetMenu(avaloniaObject, customMenu);
     }
@@ -373,8 +373,8 @@ public static class SentryExtensions
             }
             
             var dialogProvider = app.Services.GetService<IDialogProvider>();
-            var sentryViewModel = app.Services.GetService<LicenseController>();
-            var userEmail = sentryViewModel?.LicenseInformation?.Email;
+            var licenseController = app.Services.GetService<LicenseController>();
+            var userEmail = licenseController?.LicenseInformation?.Email;
             
             using var cts = new CancellationTokenSource();
             List<string>? tempResult = null;

@@ -61,7 +61,7 @@ public sealed class ClipViewerSelection(
             }
 
             var changedItemModels = new List<ItemModel>();
-            var selectedWebAppItemIdentifiersToItemModels = new Dictionary<WebAppItemIdentifier, ItemViewModel>();
+            var selectedWebAppItemIdentifiersToItemViewModels = new Dictionary<WebAppItemIdentifier, ItemViewModel>();
 
             var associatedStorageViewModels = _messenger.Send(new AssociatedStoragesForSelectedListItemRequestMessage()).Response;
             foreach (var (webAppItemIdentifier, itemViewModel) in itemIdentifiersToItemViewModels)
@@ -80,12 +80,12 @@ public sealed class ClipViewerSelection(
                 if (itemViewModel.StorageItem.FileState != oldFileState)
                     changedItemModels.Add(itemViewModel.ItemModel);
 
-                selectedWebAppItemIdentifiersToItemModels[webAppItemIdentifier] = itemViewModel;
+                selectedWebAppItemIdentifiersToItemViewModels[webAppItemIdentifier] = itemViewModel;
             }
 
             // The selection is replaced before saving, so the returned set reflects this call even
             // if saving is slow.
-            _clipViewerStore.ReplaceSelectedItemViewModels(selectedWebAppItemIdentifiersToItemModels);
+            _clipViewerStore.ReplaceSelectedItemViewModels(selectedWebAppItemIdentifiersToItemViewModels);
 
             if (changedItemModels.Count > 0)
             {

@@ -68,12 +68,12 @@ internal static class WindowsPrintToPdfStreamAsync
     {
         // A false result is returned when there is no desktop lifetime or main window storage
         // provider to show the save picker.
-        if (Avalonia.Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime { MainWindow.StorageProvider: { } sp })
+        if (Avalonia.Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime { MainWindow.StorageProvider: { } storageProvider })
         {
             return false;
         }
 
-        var file = await sp.SaveFilePickerAsync(new FilePickerSaveOptions
+        var file = await storageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "Save PDF",
             SuggestedFileName = fileName,

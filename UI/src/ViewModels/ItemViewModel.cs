@@ -182,12 +182,12 @@ public partial class ItemViewModel : ViewModelBase
     {
         get
         {
-            var frameCount = EffectiveMetadataFieldValues?
+            var durationText = EffectiveMetadataFieldValues?
                 .FirstOrDefault(metadataFieldValueViewModel => metadataFieldValueViewModel.MetadataField?.Name == HermesMetadataConstants.Duration.Name)?.Value;
             var frameRate = EffectiveMetadataFieldValues?
                 .FirstOrDefault(metadataFieldValueViewModel => metadataFieldValueViewModel.MetadataField?.Name == HermesMetadataConstants.FPS.Name)?.Value;
             // The Duration value in seconds times FPS, floored: 10.5 s at 24 fps gives 252 frames.
-            return !string.IsNullOrEmpty(frameCount) && TryParseDouble(frameCount, out var durationSeconds) && durationSeconds > 0 &&
+            return !string.IsNullOrEmpty(durationText) && TryParseDouble(durationText, out var durationSeconds) && durationSeconds > 0 &&
                    !string.IsNullOrEmpty(frameRate) && TryParseDouble(frameRate, out var fps) && fps > 0
                 ? (int)Math.Floor(durationSeconds * fps)
                 : null;

@@ -33,10 +33,10 @@ public partial class SidebarViewModel : ViewModelBase,
     public MediaFilterViewModel? SelectedMediaFilter => MediaFilterListViewModel.SelectedMediaFilter;
     public ISidebarListItem? SelectedListItem { get; private set; }
 
-    public SidebarViewModel(MediaFilterListViewModel mediaFilterViewModel, StorageListViewModel storageListViewModel,
+    public SidebarViewModel(MediaFilterListViewModel mediaFilterListViewModel, StorageListViewModel storageListViewModel,
         CollectionsViewModel collectionsViewModel, UtilitiesViewModel utilitiesViewModel)
     {
-        MediaFilterListViewModel = mediaFilterViewModel;
+        MediaFilterListViewModel = mediaFilterListViewModel;
         StorageListViewModel = storageListViewModel;
         CollectionsViewModel = collectionsViewModel;
         UtilitiesViewModel = utilitiesViewModel;

@@ -308,7 +308,7 @@ public partial class StorageListViewModel : ViewModelBase, IDisposable
                     currentDialogWindow = desktop.MainWindow;
                 }
 
-                bool shouldCancel = await FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.AlertDialog.AlertDialog
+                bool shouldDelete = await FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Dialogs.AlertDialog.AlertDialog
                     .Create(
                         Localized.DeleteStorageWithActiveJobsAlertHeader,
                         string.Format(Localized.DeleteStorageWithActiveJobsAlertDescription, activeJobs.Count))
@@ -322,7 +322,7 @@ public partial class StorageListViewModel : ViewModelBase, IDisposable
                         false)
                     .ShowDialog<bool>(currentDialogWindow);
 
-                if (!shouldCancel)
+                if (!shouldDelete)
                 {
                     return;
                 }

@@ -206,11 +206,11 @@ public class WebAppViewModel : ViewModelBase, IWebAppViewModel
                         var groupName = GetGroupName(itemViewModel, section);
                         // The lookup rebuilds the same key as the grouping, so a missing entry
                         // means only an empty group name.
-                        var groupId = groupDtoMap.TryGetValue(new GroupingKey(groupName, sectionId), out var groupDto)
+                        var groupIds = groupDtoMap.TryGetValue(new GroupingKey(groupName, sectionId), out var groupDto)
                             ? new List<string> { groupDto.Id }
                             : new List<string>();
 
-                        return itemViewModel.ToItemDto(sectionId, groupId, additionalDataFactory(itemViewModel));
+                        return itemViewModel.ToItemDto(sectionId, groupIds, additionalDataFactory(itemViewModel));
                     })
                     .ToList();
                 cancellationToken.ThrowIfCancellationRequested();

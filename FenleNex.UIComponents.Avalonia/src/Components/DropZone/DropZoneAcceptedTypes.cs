@@ -1,7 +1,7 @@
 namespace FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Components.DropZone;
 
 /// <summary>
-/// Defines the types of content accepted by a <see cref="PathDropZoneControl"/>.
+/// Defines the types of content accepted by a <see cref="DropZone"/>.
 /// </summary>
 public enum DropZoneAcceptedTypes
 {

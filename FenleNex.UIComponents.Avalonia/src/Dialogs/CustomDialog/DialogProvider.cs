@@ -56,8 +56,8 @@ public class DialogProvider : IDialogProvider
         }
 
         var content = Activator.CreateInstance(viewType);
-        if (content is not Control foo) return (null, null);
-        foo.DataContext = viewModelInstance;
+        if (content is not Control contentControl) return (null, null);
+        contentControl.DataContext = viewModelInstance;
 
         var viewModel = new DialogWindowViewModel(title, icon);
         var view = new DialogWindow(content);

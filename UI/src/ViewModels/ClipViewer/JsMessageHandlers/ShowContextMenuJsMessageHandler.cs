@@ -36,8 +36,8 @@ public class ShowContextMenuJsMessageHandler(
 
         // Selection is updated before the menu is shown, so the menu acts on the items under the
         // cursor.
-        var webAppItemIdentifier = selectedItems.ParseItemIdentifiers();
-        var selectedItemViewModels = await selectionService.UpdateSelectionAsync(webAppItemIdentifier);
+        var webAppItemIdentifiers = selectedItems.ParseItemIdentifiers();
+        var selectedItemViewModels = await selectionService.UpdateSelectionAsync(webAppItemIdentifiers);
 
         messenger.Send(new SelectedItemViewModelsChangedMessage(
             selectedItemViewModels.Count > 0 ? [..selectedItemViewModels] : null));

@@ -21,14 +21,14 @@ public sealed class VisibleItemsChangedJsMessageHandler(
     /// </summary>
     public Task HandleAsync(JsonElement payload)
     {
-        var itemIds = (JsonSerializer.Deserialize<string[]>(payload) ?? [])
+        var webAppItemIdentifiers = (JsonSerializer.Deserialize<string[]>(payload) ?? [])
             .Select(value => new WebAppItemIdentifier(Guid.Parse(value)))
             .ToArray();
 
-        var webAppItemIdentifierToItemViewModels = clipViewerStore.FindItemViewModels(itemIds);
+        var webAppItemIdentifierToItemViewModels = clipViewerStore.FindItemViewModels(webAppItemIdentifiers);
         // Maps each visible item's Id to its first position in the list; identifiers not in the
         // store are skipped. E.g. ids [a, b, a'] where a' shares a's Id give {a.Id: 0, b.Id: 1}.
-        var itemIdToInt = itemIds
+        var itemIdToPosition = webAppItemIdentifiers
             .Select((webAppItemIdentifier, index) => (webAppItemIdentifier, index))
             .Where(item => webAppItemIdentifierToItemViewModels.ContainsKey(item.webAppItemIdentifier))
             .DistinctBy(item => webAppItemIdentifierToItemViewModels[item.webAppItemIdentifier].Id)
@@ -37,23 +37,23 @@ public sealed class VisibleItemsChangedJsMessageHandler(
         // Each selector is limited to jobs for visible items, ranked by on-screen position; the
         // priority lambda only runs for jobs that pass the filter.
         metadataJobSelector.UpdateFilter(
-            job => itemIdToInt.ContainsKey(job.ItemId),
-            job => itemIdToInt[job.ItemId]
+            job => itemIdToPosition.ContainsKey(job.ItemId),
+            job => itemIdToPosition[job.ItemId]
         );
 
         generatePosterThumbnailJobSelector.UpdateFilter(
-            job => itemIdToInt.ContainsKey(job.ItemId),
-            job => itemIdToInt[job.ItemId]
+            job => itemIdToPosition.ContainsKey(job.ItemId),
+            job => itemIdToPosition[job.ItemId]
         );
 
         generateThumbnailsJobSelector.UpdateFilter(
-            job => itemIdToInt.ContainsKey(job.ItemId),
-            job => itemIdToInt[job.ItemId]
+            job => itemIdToPosition.ContainsKey(job.ItemId),
+            job => itemIdToPosition[job.ItemId]
         );
 
         imageEmbeddingJobSelector.UpdateFilter(
-            job => itemIdToInt.ContainsKey(job.ItemId),
-            job => itemIdToInt[job.ItemId]
+            job => itemIdToPosition.ContainsKey(job.ItemId),
+            job => itemIdToPosition[job.ItemId]
         );
 
         return Task.CompletedTask;

@@ -49,8 +49,8 @@ public static class PdfReportDataMappingExtensions
     /// </summary>
     public static PdfReportDataDto ToPdfReportDataDto(this ItemViewModel itemViewModel)
     {
-        var item = itemViewModel.CreationDate;
-        var metadata = itemViewModel.Duration;
+        var creationDate = itemViewModel.CreationDate;
+        var duration = itemViewModel.Duration;
         var container = itemViewModel.GetMetadataValue(HermesMetadataConstants.Format.Name);
         var codec = itemViewModel.GetMetadataValue(HermesMetadataConstants.Codec.Name);
         var resolution = itemViewModel.Resolution;
@@ -77,8 +77,8 @@ public static class PdfReportDataMappingExtensions
 
         return new PdfReportDataDto(
             itemViewModel.GetThumbnailUris().SelectReportImages(),
-            item,
-            metadata,
+            creationDate,
+            duration,
             container,
             codec,
             resolution,
