@@ -297,12 +297,10 @@ public class NativeWebViewBridge : IDisposable
             throw new InvalidOperationException("WebView is not ready");
 
         // Script must run on the UI thread, so callers on any thread are marshalled there.
-        var result = await global::Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
+        return await global::Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
         {
             return await _webView.InvokeScript(script);
         });
-
-        return result;
     }
 
     private void OnWebMessageReceived(object? sender, WebMessageReceivedEventArgs e)

@@ -179,7 +179,7 @@ public class DragSourceBehavior : Behavior<Control> {
 
 	private Border GetDragAdornerStyling(Border originalObject) {
 		if (originalObject.Name == "DraggableKeywordPill" && originalObject.Child is TextBlock originalTextBlock) {
-			Border adorner = new Border {
+			return new Border {
 				Background = originalObject.Background,
 				BorderBrush = originalObject.BorderBrush,
 				BorderThickness = originalObject.BorderThickness,
@@ -192,7 +192,6 @@ public class DragSourceBehavior : Behavior<Control> {
 					FontSize = originalTextBlock.FontSize,
 				}
 			};
-			return adorner;
 		}
 
 		// Borders other than the keyword pill get an empty Border as their preview.

@@ -31,11 +31,10 @@ namespace UI.Converters
                 {
                     // First match wins if names repeat; fields with no MetadataField never match;
                     // a missing field gives null.
-                    string? fieldValue = metadataValues.FirstOrDefault(
+                    return metadataValues.FirstOrDefault(
                         metadataFieldValueModel => 
                             metadataFieldValueModel.MetadataField?.Name == metadataFieldName
                     )?.Value;
-                    return fieldValue;
                 }
             }
             return null;

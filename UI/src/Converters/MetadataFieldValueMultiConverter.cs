@@ -24,11 +24,9 @@ namespace UI.Converters
             if (values[0] is ObservableCollection<MetadataFieldValueViewModel> metadataValues &&
                 values[1] is string metadataFieldName && !string.IsNullOrEmpty(metadataFieldName))
             {
-                string? value = metadataValues.FirstOrDefault(
+                return metadataValues.FirstOrDefault(
                     m => m.MetadataField?.Name == metadataFieldName
                 )?.Value;
-
-                return value;
             }
 
             return null;

@@ -343,11 +343,9 @@ public static class SentryExtensions
             alphaOrBeta = AppInfo.AppReleaseType.ToString();
         }
 
-        var result = SentryHelper.ShowDialog<SentryCanopyAttachment>(sentryEvent, 
+        return SentryHelper.ShowDialog<SentryCanopyAttachment>(sentryEvent, 
             ShowSentryFeedbackDialog, uiThreadDispatcher, storedSentryCanopyLogsPath, 
             RestartApp, accountEmailAddress, alphaOrBeta);
-
-        return result;
     }
 
     /// <summary>

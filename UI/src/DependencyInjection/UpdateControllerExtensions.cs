@@ -33,8 +33,7 @@ namespace UI.DependencyInjection
                 var logger = AbstractLoggerFactory.Create<IUpdateController>(
                     sp.GetRequiredService<ILogger<IUpdateController>>()
                 );
-                var updateController = new FenleNex.Win.SharedDependencies.UpdateController.UpdateController(logger);
-                return updateController;
+                return new FenleNex.Win.SharedDependencies.UpdateController.UpdateController(logger);
             });
 
             return services;

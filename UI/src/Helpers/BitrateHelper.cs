@@ -1,5 +1,3 @@
-using Humanizer;
-
 namespace UI.Helpers;
 
 /// <summary>
@@ -9,8 +7,6 @@ public static class BitrateHelper
 {
     public static string HumanizeBitrate(this long bitsPerSecond)
     {
-        // Not used by the formatting below; the switch works on the raw bit count.
-        ByteSize bitrate = ByteSize.FromBits(bitsPerSecond);
         // Example: 1500000 becomes "1.5 Mbps". Negative values fall into the first arm and print
         // as raw bps.
         return bitsPerSecond switch

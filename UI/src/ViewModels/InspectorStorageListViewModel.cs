@@ -135,8 +135,8 @@ public partial class InspectorStorageListViewModel : ViewModelBase
 
             var platformPath = item.ItemModel.CreateBrowsablePlatformPath(storageRoot, occurrence);
             // The path is checked as both a file and a folder because an occurrence can be either.
-            var fileExists = File.Exists((string)platformPath);
-            var folderExists = Directory.Exists((string)platformPath);
+            var fileExists = File.Exists(platformPath);
+            var folderExists = Directory.Exists(platformPath);
 
             if (!fileExists && !folderExists)
             {

@@ -96,7 +96,7 @@ public partial class NativeWebViewViewModel : ObservableObject, IDisposable
 
         try
         {
-            try { ((IDisposable?)_jsRuntime)?.Dispose(); } catch { }
+            try { _jsRuntime?.Dispose(); } catch { }
             _jsRuntime = _jsRuntimeFactory.Invoke(NativeWebView);
 
             // A missing or unreadable embedded script yields null and is skipped, leaving the rest
@@ -124,7 +124,7 @@ public partial class NativeWebViewViewModel : ObservableObject, IDisposable
     {
         try
         {
-            ((IDisposable?)_jsRuntime)?.Dispose();
+            _jsRuntime?.Dispose();
         }
         catch { }
     }

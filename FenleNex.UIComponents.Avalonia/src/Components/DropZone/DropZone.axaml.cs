@@ -280,7 +280,7 @@ namespace FenleNex.Win.SharedDependencies.UIComponents.Avalonia.Components.DropZ
                 // the resource, a fixed blue is used so the accepted state stays visible.
                 ActiveStroke = this.TryFindResource("Blue700Brush", out var accent) && accent is IBrush accentBrush
                     ? accentBrush
-                    : (IBrush?)Brushes.DodgerBlue;
+                    : Brushes.DodgerBlue;
             }
             else
             {
