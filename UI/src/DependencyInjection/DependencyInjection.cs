@@ -469,14 +469,14 @@ public static class SettingsProviderExtensions
         settingsProvider.AddSupportedSetting("HermesDebugLoggingEnabled", false);
         // These are timeouts whose units are decided by the consumer, which is not part of this
         // file.
-        settingsProvider.AddSupportedSetting("HermesCliParsingTimeout", 600);
-        settingsProvider.AddSupportedSetting("HermesCliProcessingTimeout", 30);
-        settingsProvider.AddSupportedSetting("HermesMetadataJobConcurrency", 1);
-        settingsProvider.AddSupportedSetting("HermesGenerateThumbnailsJobConcurrency", 1);
-        settingsProvider.AddSupportedSetting("HermesGeneratePosterThumbnailJobConcurrency", 1);
+        settingsProvider.AddSupportedSetting("HermesCliParsingTimeout", global::Settings.Settings.HERMES_CLI_PARSING_TIMEOUT_DEFAULT);
+        settingsProvider.AddSupportedSetting("HermesCliProcessingTimeout", global::Settings.Settings.HERMES_CLI_PROCESSING_TIMEOUT_DEFAULT);
+        settingsProvider.AddSupportedSetting("HermesMetadataJobConcurrency", global::Settings.Settings.HERMES_METADATA_JOB_CONCURRENCY_DEFAULT);
+        settingsProvider.AddSupportedSetting("HermesGenerateThumbnailsJobConcurrency", global::Settings.Settings.HERMES_GENERATE_THUMBNAILS_JOB_CONCURRENCY_DEFAULT);
+        settingsProvider.AddSupportedSetting("HermesGeneratePosterThumbnailJobConcurrency", global::Settings.Settings.HERMES_GENERATE_POSTER_THUMBNAIL_JOB_CONCURRENCY_DEFAULT);
         settingsProvider.AddSupportedSetting("HermesMaxConcurrentSdkInstances", null);
-        settingsProvider.AddSupportedSetting("GeneralSettingsThumbnailOffset", 0);
-        settingsProvider.AddSupportedSetting("GeneralSettingsThumbnailSize", 512);
+        settingsProvider.AddSupportedSetting("GeneralSettingsThumbnailOffset", global::Settings.Settings.GENERAL_SETTINGS_THUMBNAIL_OFFSET_DEFAULT);
+        settingsProvider.AddSupportedSetting("GeneralSettingsThumbnailSize", global::Settings.Settings.GENERAL_SETTINGS_THUMBNAIL_SIZE_DEFAULT);
         settingsProvider.AddSupportedSetting("GeneralSettingsThumbnailCountTable", null);
         settingsProvider.AddSupportedSetting("ExportPdfReportImagePath", null);
         settingsProvider.AddSupportedSetting("ExportPdfReportIsLightMode", false);

@@ -27,9 +27,9 @@ public partial class GeneralSettingsViewModel : ViewModelBase
 
 
     public string ThumbnailOffsetWatermark => 
-        0.ToString();
+        Settings.Settings.GENERAL_SETTINGS_THUMBNAIL_OFFSET_DEFAULT.ToString();
     public string ThumbnailSizeWatermark =>
-        512.ToString();
+        Settings.Settings.GENERAL_SETTINGS_THUMBNAIL_SIZE_DEFAULT.ToString();
 
 
     public GeneralSettingsViewModel(Settings.ISettings settings)
@@ -55,7 +55,7 @@ public partial class GeneralSettingsViewModel : ViewModelBase
     {
         if (string.IsNullOrEmpty(value))
         {
-            _settings.SetGeneralSettingsThumbnailOffset(0);
+            _settings.SetGeneralSettingsThumbnailOffset(Settings.Settings.GENERAL_SETTINGS_THUMBNAIL_OFFSET_DEFAULT);
             return;
         }
 
@@ -78,7 +78,7 @@ public partial class GeneralSettingsViewModel : ViewModelBase
     {
         if (string.IsNullOrEmpty(value))
         {
-            _settings.SetGeneralSettingsThumbnailSize(512);
+            _settings.SetGeneralSettingsThumbnailSize(Settings.Settings.GENERAL_SETTINGS_THUMBNAIL_SIZE_DEFAULT);
             return;
         }
 
