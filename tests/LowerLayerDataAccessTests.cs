@@ -120,8 +120,10 @@ public sealed class LowerLayerDataAccessTests : IDisposable
 
         Assert.Equal(["sunset"], second.Select(label => label.Tag.Value));
         Assert.Equal(["beach", "sunset"], Query("SELECT Value FROM Tags ORDER BY Value"));
+        // A label added to an item that holds others comes back alone, as the inspector adds it to the ones it shows.
+        Assert.Equal(["dusk"], (await tags.AddOrUpdateItemTagsAsync(_settings, added[0].Id, [Label("dusk")])).Select(label => label.Tag.Value));
 
-        await tags.DeleteItemTagsAsync(_settings, added[0].Id, [Label("sunset"), Label("beach")]);
+        await tags.DeleteItemTagsAsync(_settings, added[0].Id, [Label("sunset"), Label("beach"), Label("dusk")]);
 
         Assert.Empty(await tags.GetItemTagsAsync(_settings, added[0].Id));
         Assert.Equal(["sunset"], Query("SELECT Value FROM Tags"));

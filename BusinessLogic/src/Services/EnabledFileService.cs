@@ -45,8 +45,8 @@ public class EnabledFileService : IEnabledFileService
 
             cancellationToken.ThrowIfCancellationRequested();
 
-            // DeserializeObject returns null for content such as the literal null, so Some may
-            // carry a null value here.
+            // DeserializeObject returns null for content such as the literal null, which Option.Some
+            // turns into None.
             EnabledFileData? data = JsonConvert.DeserializeObject<EnabledFileData>(jsonContent, new StorageIdentifierConverter());
 
             return Option.Some(data);

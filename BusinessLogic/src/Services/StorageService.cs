@@ -103,7 +103,7 @@ public class StorageService : IStorageService, IDisposable
 
     public Option<StorageRoot> GetStorageRoot(StorageIdentifier storageIdentifier)
     {
-        // When no drive matches, FirstOrDefault returns null wrapped in Some, not None.
+        // When no drive matches, FirstOrDefault returns null, which Option.Some turns into None.
         return Option.Some(_storages
             .Where(kvp => kvp.Value.EnabledFileData.HasIdentifier(storageIdentifier))
             .Select(kvp => kvp.Key)

@@ -30,6 +30,7 @@ public class ItemTagRepository(ICanopyContextFactory contextFactory) : IItemTagR
 			await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken);
 
 			Item? itemEntity = null;
+			var addedOrUpdatedItemTags = new HashSet<ItemTag>();
 			try
 			{
 				cancellationToken.ThrowIfCancellationRequested();
@@ -59,6 +60,7 @@ public class ItemTagRepository(ICanopyContextFactory contextFactory) : IItemTagR
 						// Move tag to top by removing and re-adding to collection to change priority
 						itemEntity.ItemTags.Remove(existingTag);
 						itemEntity.ItemTags.Add(existingTag);
+						addedOrUpdatedItemTags.Add(existingTag);
 					}
 					else
 					{
@@ -68,6 +70,7 @@ public class ItemTagRepository(ICanopyContextFactory contextFactory) : IItemTagR
 							?? tagModel.ToEntity();
 						var itemTagEntity = new ItemTag { ItemId = itemId, Tag = tagEntity, Type = itemTagModel.Type };
 						itemEntity.ItemTags.Add(itemTagEntity);
+						addedOrUpdatedItemTags.Add(itemTagEntity);
 					}
 				}
 
@@ -90,7 +93,7 @@ public class ItemTagRepository(ICanopyContextFactory contextFactory) : IItemTagR
 
 			if (itemEntity != null)
 			{
-				return itemEntity.ItemTags.ToModels();
+				return itemEntity.ItemTags.Where(addedOrUpdatedItemTags.Contains).ToModels();
 			}
 		}
 

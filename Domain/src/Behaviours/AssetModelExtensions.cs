@@ -17,8 +17,8 @@ public static class AssetModelExtensions
 {
     public static Option<AssetModel> TryFindFirst(this IReadOnlyCollection<AssetModel> assetModels)
     {
-        // FirstOrDefault gives null on an empty collection, and that null is wrapped in Some
-        // rather than returned as None.
+        // FirstOrDefault gives null on an empty collection, and Option.Some turns that null into
+        // None.
         return Option.Some(assetModels.FirstOrDefault());
     }
 
